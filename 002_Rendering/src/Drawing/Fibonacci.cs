@@ -1,0 +1,5 @@
+namespace CYSAREN.ChartEngine.Drawing;
+
+class Fibonacci
+{
+}

@@ -1,0 +1,5 @@
+namespace CYSAREN.ChartEngine.Interaction;
+
+class MouseController
+{
+}

@@ -1,0 +1,19 @@
+using CYSAREN.Core.Interfaces;
+using CYSAREN.Domain.Entities;
+using CYSAREN.Domain.Enums;
+
+namespace CYSAREN.Core.CostBasis;
+
+public static class CostBasisEngineFactory
+{
+    public static ICostBasisEngine Create(Portfolio portfolio)
+    {
+        ICostBasisEngine engine = portfolio.CostBasisMethod switch
+        {
+            CostBasisMethod.Fifo => new FifoEngine(),
+            _ => new AverageCostEngine()
+        };
+
+        return engine;
+    }
+}

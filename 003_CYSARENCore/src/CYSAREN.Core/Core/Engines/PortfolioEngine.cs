@@ -1,0 +1,87 @@
+using CYSAREN.Core.Builders;
+using CYSAREN.Core.Factory;
+using CYSAREN.Core.Interfaces;
+using CYSAREN.Domain.Entities;
+
+namespace CYSAREN.Core.Engines;
+
+public sealed class PortfolioEngine : IPortfolioEngine
+{
+    private readonly IPositionBuilder _positionBuilder;
+
+    public PortfolioEngine()
+        : this(CoreFactory.PositionBuilder)
+    {
+    }
+
+    public PortfolioEngine(IPositionBuilder positionBuilder)
+    {
+        ArgumentNullException.ThrowIfNull(positionBuilder);
+
+        _positionBuilder = positionBuilder;
+    }
+
+    public void Rebuild(Portfolio portfolio)
+    {
+        ArgumentNullException.ThrowIfNull(portfolio);
+
+        var assets = portfolio.Transactions
+            .Where(t => t.Asset != null)
+            .Select(t => t.Asset!)
+            .GroupBy(a => a.Id)
+            .Select(g => g.First())
+            .ToList();
+
+        portfolio.Positions.Clear();
+
+        foreach (var asset in assets)
+        {
+            var position = new PortfolioPosition
+            {
+                Asset = asset
+            };
+
+            _positionBuilder.Build(portfolio, position);
+            ApplyCorporateActions(portfolio, position);
+
+            if (position.Quantity != 0)
+            {
+                portfolio.Positions.Add(position);
+            }
+        }
+    }
+
+    private static void ApplyCorporateActions(Portfolio portfolio, PortfolioPosition position)
+    {
+        if (position.Asset is null)
+        {
+            return;
+        }
+
+        foreach (var action in portfolio.CorporateActions
+                         .Where(a => a.Asset != null && a.Asset.Id == position.Asset.Id && a.Ratio > 0)
+                         .OrderBy(a => a.Date)
+                         .ThenBy(a => a.Id)
+                         .ToList())
+        {
+            action.QuantityBefore = position.Quantity;
+            Domain.Services.CorporateActionCalculator.Calculate(action);
+            position.Quantity = action.QuantityAfter;
+
+            if (action.Ratio != 1m && position.AveragePrice > 0)
+            {
+                position.AveragePrice /= action.Ratio;
+            }
+
+            if (action.CostBasisReduction > 0 && position.Quantity != 0)
+            {
+                var total = position.Quantity * position.AveragePrice;
+                var reduced = Math.Max(0, Math.Abs(total) - action.CostBasisReductionPortfolioCurrency);
+                var signed = total < 0 ? -reduced : reduced;
+                position.AveragePrice = signed / position.Quantity;
+            }
+        }
+
+        position.TotalCost = position.Quantity * position.AveragePrice;
+    }
+}

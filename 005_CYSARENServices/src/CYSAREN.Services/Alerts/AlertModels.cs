@@ -1,0 +1,8 @@
+namespace CYSAREN.Services.Alerts;
+
+public enum AlertRuleType
+{
+    PriceAbove,
+    PriceBelow,
+    DailyChangePct
+}

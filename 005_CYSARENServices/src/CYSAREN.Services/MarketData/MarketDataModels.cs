@@ -1,0 +1,9 @@
+namespace CYSAREN.Services.MarketData;
+
+public enum FundRankingPeriod
+{
+    Ytd,
+    Semester,
+    OneYear,
+    FullHistory
+}

@@ -1,0 +1,9 @@
+namespace CYSAREN.Services.Membership;
+
+public enum AnalysisQuotaType
+{
+    Asset,
+    Portfolio,
+    News,
+    UpcomingDividends
+}

@@ -1,0 +1,8 @@
+namespace CYSAREN.Services.Membership;
+
+public enum MembershipPlan
+{
+    Free,
+    Lite,
+    Premium
+}

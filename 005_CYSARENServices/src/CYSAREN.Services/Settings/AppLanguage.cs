@@ -1,0 +1,8 @@
+namespace CYSAREN.Services.Settings;
+
+public enum AppLanguage
+{
+    Spanish,
+    English,
+    German
+}
