@@ -51,7 +51,7 @@ public sealed class PerformanceBreakdown
 
     public decimal Dividends { get; set; }
 
-    public decimal Profit => RealizedProfit + UnrealizedProfit + Dividends - Costs;
+    public decimal Profit => RealizedProfit + UnrealizedProfit + Dividends;
 
     public decimal ReturnPct => InvestedCapital == 0 ? 0 : (Profit / InvestedCapital) * 100m;
 

@@ -89,7 +89,7 @@ public sealed class PerformanceResult
     public decimal TotalCosts { get; set; }
     public decimal Costs => TotalCosts;
 
-    public decimal Profit => RealizedProfit + UnrealizedProfit + NetDividends - TotalCosts;
+    public decimal Profit => RealizedProfit + UnrealizedProfit + NetDividends;
     public decimal ReturnPct => InvestedCapital == 0 ? 0 : Profit / InvestedCapital * 100m;
 
     public List<PerformanceBreakdown> Breakdown { get; set; } = [];
@@ -116,6 +116,7 @@ public static class PortfolioHistoryReconstructor
         var ordered = portfolioTransactions
             .Where(t => t.Asset is not null)
             .OrderBy(t => t.Date)
+            .ThenBy(t => t.Type == TransactionType.Sell ? 1 : 0) // Compras del mismo día antes que ventas
             .ThenBy(t => t.Id)
             .ToList();
 
@@ -216,6 +217,7 @@ public static class PortfolioHistoryReconstructor
         var ordered = portfolioTransactions
             .Where(t => t.Asset is not null)
             .OrderBy(t => t.Date)
+            .ThenBy(t => t.Type == TransactionType.Sell ? 1 : 0) // Compras del mismo día antes que ventas
             .ThenBy(t => t.Id)
             .ToList();
 
@@ -322,6 +324,7 @@ public static class PortfolioHistoryReconstructor
         var ordered = portfolioTransactions
             .Where(t => t.Asset is not null)
             .OrderBy(t => t.Date)
+            .ThenBy(t => t.Type == TransactionType.Sell ? 1 : 0) // Compras del mismo día antes que ventas
             .ThenBy(t => t.Id)
             .ToList();
 

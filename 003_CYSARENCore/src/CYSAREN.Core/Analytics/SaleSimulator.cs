@@ -34,7 +34,7 @@ public static class SaleSimulator
         var sale = new Transaction
         {
             Asset = asset,
-            Type = TransactionType.SELL,
+            Type = TransactionType.Sell,
             Date = date ?? DateTime.Now,
             Quantity = quantity,
             Price = price,

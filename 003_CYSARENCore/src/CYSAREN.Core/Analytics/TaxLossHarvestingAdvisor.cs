@@ -60,7 +60,7 @@ public static class TaxLossHarvestingAdvisor
 
         var windowStart = asOfDate.AddMonths(-2);
         var recentBuyAssetIds = allTransactions
-            .Where(t => t.Type == TransactionType.BUY && t.Asset is not null && t.Date >= windowStart && t.Date <= asOfDate)
+            .Where(t => t.Type == TransactionType.Buy && t.Asset is not null && t.Date >= windowStart && t.Date <= asOfDate)
             .Select(t => t.Asset!.Id)
             .ToHashSet();
 

@@ -1,4 +1,6 @@
+using CYSAREN.Core.CostBasis;
 using CYSAREN.Domain.Entities;
+using CYSAREN.Domain.Enums;
 
 namespace CYSAREN.Core.Analytics;
 
@@ -28,4 +30,200 @@ public sealed class RealizedLotMatch
     /// asks "what did I lose?") but excluded from the savings base the tax estimator computes.
     /// </summary>
     public bool LossDisallowed { get; set; }
+}
+
+public sealed record CapitalReturnExcess(CorporateAction Action, decimal ExcessPortfolioCurrency);
+
+/// <summary>
+/// Matches Portfolio-currency sales against open BUY lots (FIFO) using the same
+/// normalised price space as <see cref="CostCalculator"/>, adjusting open lots for
+/// corporate actions, then applies the two-month rule for securities:
+/// a loss sale with another BUY of the same asset within two months of it is disallowed.
+/// </summary>
+public static class TaxLotMatcher
+{
+   private sealed record TimelineEvent(DateTime Date, Transaction? Transaction, CorporateAction? Action);
+   private sealed class OpenLot
+   {
+      public DateTime Date;
+      public decimal Quantity;
+      public decimal UnitCost;
+      public Transaction Transaction = null!;
+   }
+
+   public static List<CapitalReturnExcess> CapitalReturnExcesses(
+      IEnumerable<Transaction> transactions,
+      IEnumerable<CorporateAction> corporateActions)
+   {
+      var excesses = new List<CapitalReturnExcess>();
+      Match(transactions, corporateActions, excesses);
+      return excesses;
+   }
+
+   public static List<RealizedLotMatch> Match(
+      IEnumerable<Transaction> transactions,
+      IEnumerable<CorporateAction>? corporateActions = null,
+      List<CapitalReturnExcess>? capitalReturnExcesses = null)
+   {
+      ArgumentNullException.ThrowIfNull(transactions);
+      var matches = new List<RealizedLotMatch>();
+      var actions = (corporateActions ?? Enumerable.Empty<CorporateAction>())
+         .Where(a => a.Asset != null)
+         .ToList();
+
+      var events = transactions
+         .Where(t => t.Asset != null &&
+                     (t.Type == TransactionType.Buy || t.Type == TransactionType.Sell))
+         .GroupBy(t => t.Asset!.Id);
+
+      foreach (var assetGroup in events)
+      {
+         var assetActions = actions.Where(a => a.Asset!.Id == assetGroup.Key).ToList();
+         var timeline = assetGroup
+            .Select(t => new TimelineEvent(t.Date, t, null))
+            .Concat(assetActions.Select(a => new TimelineEvent(a.Date, null, a)))
+            .OrderBy(e => e.Date)
+            .ThenBy(e => e.Transaction == null ? 1 : 0) // Same-day transactions happen before CAs
+            .ThenBy(e => e.Transaction?.Type == TransactionType.Sell ? 1 : 0) // Same-day buys before sells
+            .ThenBy(e => e.Transaction?.Id ?? e.Action!.Id)
+            .ToList();
+
+         var openLots = new List<OpenLot>();
+
+         foreach (var tx in timeline)
+         {
+            if (tx.Action != null)
+            {
+                var applied = ApplyCorporateActionToLots(openLots, tx.Action);
+                if (applied > 0)
+                    capitalReturnExcesses?.Add(new CapitalReturnExcess(tx.Action, applied));
+                continue;
+            }
+
+            // It's a Transaction
+            var actualTx = tx.Transaction!;
+            if (actualTx.Type == TransactionType.Buy)
+            {
+               openLots.Add(new OpenLot
+               {
+                  Date = actualTx.Date,
+                  Quantity = actualTx.Quantity,
+                  UnitCost = CostCalculator.GetUnitCost(actualTx),
+                  Transaction = actualTx
+               });
+               continue;
+            }
+
+            var remaining = actualTx.Quantity;
+            while (remaining > 0 && openLots.Count > 0)
+            {
+               var lot = openLots[0];
+               var matched = Math.Min(lot.Quantity, remaining);
+               var saleValue = CostCalculator.GetPortfolioSaleValue(
+                  actualTx,
+                  matched);
+
+               matches.Add(new RealizedLotMatch
+               {
+                  Asset = actualTx.Asset!,
+                  BuyDate = lot.Date,
+                  SellDate = actualTx.Date,
+                  Quantity = matched,
+                  BuyUnitPrice = lot.UnitCost,
+                  SellUnitPrice = matched > 0 ? saleValue / matched : 0m,
+                  CostBasis = matched * lot.UnitCost,
+                  SaleValue = saleValue,
+                  BuyTransactionId = lot.Transaction.Id
+               });
+
+               lot.Quantity -= matched;
+               remaining -= matched;
+               if (lot.Quantity <= 0) openLots.RemoveAt(0);
+            }
+         }
+      }
+
+      if (capitalReturnExcesses != null)
+      {
+         var assetsWithTrades = events.Select(g => g.Key).ToHashSet();
+         foreach (var action in actions.Where(a => a.Type == CorporateActionType.ReturnOfCapital && a.CapitalReturnAmount > 0 && !assetsWithTrades.Contains(a.Asset!.Id)))
+         {
+             capitalReturnExcesses.Add(new CapitalReturnExcess(action, action.CostBasisReductionPortfolioCurrency));
+         }
+      }
+
+      return matches.OrderBy(m => m.Asset.Ticker).ThenBy(m => m.SellDate).ToList();
+   }
+
+   private static decimal ApplyCorporateActionToLots(List<OpenLot> openLots, CorporateAction action)
+   {
+       var isCR = action.Type == CorporateActionType.ReturnOfCapital;
+       if (openLots.Count == 0) return isCR ? action.CostBasisReductionPortfolioCurrency : 0m;
+
+       decimal excess = 0;
+       if (action.Ratio > 0 && action.Ratio != 1m)
+       {
+           foreach (var lot in openLots)
+           {
+               lot.Quantity *= action.Ratio;
+               lot.UnitCost /= action.Ratio;
+           }
+       }
+
+       if (action.CostBasisReduction > 0)
+       {
+           decimal totalHistoricalUSD = openLots.Sum(l => l.Quantity * l.UnitCost);
+           if (isCR)
+           {
+               excess = Math.Max(0m, action.CostBasisReductionPortfolioCurrency - Math.Max(0m, totalHistoricalUSD));
+           }
+
+           decimal totalReductionUSD = action.CostBasisReductionPortfolioCurrency; 
+           if (totalHistoricalUSD > 0)
+           {
+               foreach (var lot in openLots)
+               {
+                   if (lot.Quantity <= 0) continue;
+                   decimal lotValueUSD = lot.Quantity * lot.UnitCost;
+                   decimal lotProportionUSD = lotValueUSD / totalHistoricalUSD;
+                   decimal reductionUSD = Math.Min(lotValueUSD, totalReductionUSD * lotProportionUSD);
+                   decimal newLotValueUSD = Math.Max(0m, lotValueUSD - reductionUSD);
+                   lot.UnitCost = newLotValueUSD / lot.Quantity;
+               }
+           }
+       }
+       return excess;
+   }
+
+   public static void ApplyTwoMonthRule(List<RealizedLotMatch> matches, IEnumerable<Transaction> allTransactions)
+   {
+      ArgumentNullException.ThrowIfNull(matches);
+      ArgumentNullException.ThrowIfNull(allTransactions);
+
+      var buyWindowsByAsset = allTransactions
+         .Where(t => t.Type == TransactionType.Buy && t.Asset != null)
+         .GroupBy(t => t.Asset!.Id)
+         .ToDictionary(
+            g => g.Key,
+            g => g.Select(t => (t.Id, t.Date)).ToList());
+
+      foreach (var match in matches)
+      {
+         if (match.Profit >= 0) continue; // Only loss sales are disallowed
+         if (!buyWindowsByAsset.TryGetValue(match.Asset.Id, out var buys)) continue;
+
+         var windowStart = match.SellDate.AddMonths(-2);
+         var windowEnd = match.SellDate.AddMonths(2);
+
+         var hasOverlappingBuy = buys.Any(b =>
+            b.Id != match.BuyTransactionId &&
+            b.Date >= windowStart &&
+            b.Date <= windowEnd);
+
+         if (hasOverlappingBuy)
+         {
+            match.LossDisallowed = true;
+         }
+      }
+   }
 }

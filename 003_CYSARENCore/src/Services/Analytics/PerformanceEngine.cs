@@ -145,15 +145,30 @@ public sealed class PerformanceEngine
                     result.ClosedPositionCount++;
                 }
 
-                var realized = engine.GetRealizedProfit(tempPortfolio, asset);
+                var realized = RealizedFrom(engine, tempPortfolio, asset, dateRange.StartDate);
                 result.RealizedProfit += realized;
             }
         }
 
         var breakdownAssets = allAssetsForPosition.Where(a => statusMatchedAssetIds.Contains(a.Id)).ToList();
 
-        result.Breakdown = BuildBreakdown(filtered, breakdownAssets, transactions, portfolio.CostBasisMethod, engine, effectiveEnd, currentFxToBase);
+        result.Breakdown = BuildBreakdown(filtered, breakdownAssets, transactions, portfolio.CostBasisMethod, engine, effectiveEnd, currentFxToBase, dateRange.StartDate);
         return result;
+    }
+
+    // Beneficio realizado solo por ventas dentro del periodo: se resta lo realizado antes de su inicio.
+    private static decimal RealizedFrom(ICostBasisEngine engine, Portfolio upToEnd, Asset asset, DateTime? startDate)
+    {
+        var realized = engine.GetRealizedProfit(upToEnd, asset);
+        if (startDate is null)
+            return realized;
+
+        var before = new Portfolio
+        {
+            CostBasisMethod = upToEnd.CostBasisMethod,
+            Transactions = new(upToEnd.Transactions.Where(t => t.Date.Date < startDate.Value.Date))
+        };
+        return realized - engine.GetRealizedProfit(before, asset);
     }
 
     private static decimal FxRate(Func<Asset, decimal>? currentFxToBase, Asset asset)
@@ -171,7 +186,8 @@ public sealed class PerformanceEngine
         CostBasisMethod costBasisMethod,
         ICostBasisEngine engine,
         DateTime effectiveEnd,
-        Func<Asset, decimal>? currentFxToBase)
+        Func<Asset, decimal>? currentFxToBase,
+        DateTime? startDate)
     {
         var breakdown = new List<PerformanceBreakdown>();
 
@@ -203,7 +219,7 @@ public sealed class PerformanceEngine
                 unrealizedProfit = marketValue - cost;
             }
 
-            var realizedProfit = engine.GetRealizedProfit(tempPortfolio, asset);
+            var realizedProfit = RealizedFrom(engine, tempPortfolio, asset, startDate);
             var dividends = assetFiltered.Sum(t => t.DividendNet);
             var costs = assetFiltered.Sum(t => t.TotalCosts);
 

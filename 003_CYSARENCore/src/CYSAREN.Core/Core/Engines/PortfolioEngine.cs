@@ -1,4 +1,5 @@
 using CYSAREN.Core.Builders;
+using CYSAREN.Core.CostBasis;
 using CYSAREN.Core.Factory;
 using CYSAREN.Core.Interfaces;
 using CYSAREN.Domain.Entities;
@@ -58,20 +59,28 @@ public sealed class PortfolioEngine : IPortfolioEngine
             return;
         }
 
+        var transactionQuantity = position.Quantity;
+
         foreach (var action in portfolio.CorporateActions
                          .Where(a => a.Asset != null && a.Asset.Id == position.Asset.Id && a.Ratio > 0)
                          .OrderBy(a => a.Date)
                          .ThenBy(a => a.Id)
                          .ToList())
         {
-            action.QuantityBefore = position.Quantity;
-            Domain.Services.CorporateActionCalculator.Calculate(action);
-            position.Quantity = action.QuantityAfter;
+            // La acción afecta a lo que se tenía en su fecha, no a compras posteriores.
+            var held = QuantityAt(portfolio, position.Asset, action.Date) + position.Quantity - transactionQuantity;
+            action.QuantityBefore = held;
+            action.QuantityAfter = held;
+            if (action.Ratio != 1m)
+                Domain.Services.CorporateActionCalculator.Calculate(action);
+            var quantity = position.Quantity + action.QuantityAfter - held;
 
-            if (action.Ratio != 1m && position.AveragePrice > 0)
+            if (action.Ratio != 1m && position.AveragePrice > 0 && quantity != 0)
             {
-                position.AveragePrice /= action.Ratio;
+                position.AveragePrice = position.AveragePrice * position.Quantity / quantity;
             }
+
+            position.Quantity = quantity;
 
             if (action.CostBasisReduction > 0 && position.Quantity != 0)
             {
@@ -83,5 +92,16 @@ public sealed class PortfolioEngine : IPortfolioEngine
         }
 
         position.TotalCost = position.Quantity * position.AveragePrice;
+    }
+
+    private static decimal QuantityAt(Portfolio portfolio, Asset asset, DateTime date)
+    {
+        var upToDate = new Portfolio
+        {
+            CostBasisMethod = portfolio.CostBasisMethod,
+            Transactions = new(portfolio.Transactions.Where(t => t.Date.Date <= date.Date))
+        };
+
+        return CostBasisEngineFactory.Create(upToDate).GetCurrentQuantity(upToDate, asset);
     }
 }

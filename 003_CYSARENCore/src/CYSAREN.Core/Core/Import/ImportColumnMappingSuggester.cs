@@ -7,7 +7,7 @@ public static class ImportColumnMappingSuggester
     private static readonly Dictionary<ImportField, string[]> Synonyms = new()
     {
         [ImportField.Date] = new[] { "fecha", "fecha operacion", "fecha operación", "fecha valor", "date", "trade date", "datum" },
-        [ImportField.Type] = new[] { "tipo", "tipo operacion", "tipo operación", "operacion", "operación", "type", "transaction type", "typ", "art" },
+        [ImportField.TransactionType] = new[] { "tipo", "tipo operacion", "tipo operación", "operacion", "operación", "type", "transaction type", "typ", "art" },
         [ImportField.Ticker] = new[] { "ticker", "simbolo", "símbolo", "codigo", "código", "isin", "valor", "symbol", "wertpapier", "wkn" },
         [ImportField.Name] = new[] { "nombre", "descripcion", "descripción", "activo", "name", "description", "bezeichnung" },
         [ImportField.Quantity] = new[] { "cantidad", "titulos", "títulos", "numero titulos", "número títulos", "acciones", "quantity", "shares", "units", "stuck", "stück", "anzahl" },
@@ -20,7 +20,7 @@ public static class ImportColumnMappingSuggester
         [ImportField.Currency] = new[] { "divisa", "moneda", "currency", "wahrung", "währung" },
         [ImportField.Broker] = new[] { "broker", "entidad", "banco", "bank" },
         [ImportField.Account] = new[] { "cuenta", "account", "konto" },
-        [ImportField.Note] = new[] { "notas", "observaciones", "notes", "comment", "bemerkung" }
+        [ImportField.Notes] = new[] { "notas", "observaciones", "notes", "comment", "bemerkung" }
     };
 
     public static Dictionary<string, ImportField> Suggest(IReadOnlyList<string> headers)

@@ -1,0 +1,18 @@
+namespace CYSAREN.Domain.Enums;
+
+public enum AssetType
+{
+    Stock,
+    ETF,
+    Fund,
+    Bond,
+    Option,
+    Future,
+    Crypto,
+    Cash,
+    REIT,
+    Warrant,
+    CFD,
+    Commodity,
+    Index
+}

@@ -1,0 +1,7 @@
+namespace CYSAREN.Domain.Enums;
+
+public enum CostBasisMethod
+{
+    Fifo,
+    AverageCost
+}

@@ -1,0 +1,6 @@
+namespace CYSAREN.Domain.Enums;
+
+public enum OwnershipRole
+{
+    Owner
+}

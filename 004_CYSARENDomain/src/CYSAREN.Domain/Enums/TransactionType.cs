@@ -1,0 +1,11 @@
+namespace CYSAREN.Domain.Enums;
+
+public enum TransactionType
+{
+    Buy,
+    Sell,
+    Dividend,
+    Interest,
+    Expenses,
+    Incidence
+}
