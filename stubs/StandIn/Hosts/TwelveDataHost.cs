@@ -1,0 +1,54 @@
+// Stand-in de Twelve Data (api.twelvedata.com): quote y stocks. Los errores van con HTTP 200 y
+// status "error", como en Twelve Data. Cualquier apikey no vacía vale.
+namespace StandIn.Hosts;
+
+public static class TwelveDataHost
+{
+    public const string Host = "api.twelvedata.com";
+
+    public static void Map(WebApplication app)
+    {
+        var api = app.MapGroup("").RequireHost(Host);
+        api.AddEndpointFilter(async (ctx, next) =>
+            string.IsNullOrWhiteSpace(ctx.HttpContext.Request.Query["apikey"])
+                ? Results.Json(new
+                {
+                    code = 401, status = "error",
+                    message = "**apikey** parameter is incorrect or not specified. You can get your free API key instantly following this link: https://twelvedata.com/pricing."
+                })
+                : await next(ctx));
+
+        api.MapGet("/quote", (string? symbol) =>
+        {
+            if (MarketData.FindLoose(symbol) is not { } s || MarketData.Quote(s) is not { } q)
+                return Results.Json(new
+                {
+                    code = 404, status = "error",
+                    message = $"**symbol** not found: {symbol}. Please specify it correctly according to API Documentation."
+                });
+            var change = q.Last.Close - q.Previous.Close;
+            return Results.Json(new
+            {
+                symbol = s.Symbol, name = s.Name, exchange = s.Market, currency = s.Currency,
+                datetime = q.Last.Date.ToString("yyyy-MM-dd"), timestamp = MarketData.Unix(q.Last.Date),
+                open = MarketData.Text(q.Last.Open, 5), high = MarketData.Text(q.Last.High, 5),
+                low = MarketData.Text(q.Last.Low, 5), close = MarketData.Text(q.Last.Close, 5),
+                volume = q.Last.Volume.ToString(), previous_close = MarketData.Text(q.Previous.Close, 5),
+                change = MarketData.Text(change, 5),
+                percent_change = MarketData.Text(q.Previous.Close == 0 ? 0 : change / q.Previous.Close * 100, 5),
+                is_market_open = false
+            });
+        });
+
+        api.MapGet("/stocks", (string? symbol) => Results.Json(new
+        {
+            data = (MarketData.FindLoose(symbol) is { Type: "EQUITY" } s ? new[] { s } : [])
+                .Select(x => new
+                {
+                    symbol = x.BaseSymbol, name = x.Name, currency = x.Currency, exchange = x.Market,
+                    country = MarketData.CountryName(x.Country), type = "Common Stock", isin = x.Isin
+                }),
+            status = "ok"
+        }));
+    }
+}
