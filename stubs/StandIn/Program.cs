@@ -40,7 +40,10 @@ OpenFigiHost.Map(app);
 CoinGeckoHost.Map(app);
 NasdaqTraderHost.Map(app);
 ResendHost.Map(app);
-// Supabase, API remota, IA y Financial Modeling Prep: una línea XxxHost.Map(app); por cada fichero de Hosts/.
+SupabaseHost.Map(app);
+RemoteApiHost.Map(app);
+AiHosts.Map(app);
+FmpHost.Map(app);
 
 // Host con stand-in pero ruta desconocida: 404 como el servidor real. Host sin stand-in: 502 (también rutas con extensión).
 HashSet<string>? knownHosts = null;
