@@ -107,6 +107,7 @@ public sealed class PerformanceEngine
             var assetTransactions = transactions.Where(t =>
                     t.Asset != null && t.Asset!.Id == asset.Id && t.Date.Date <= effectiveEnd.Date)
                 .OrderBy(t => t.Date)
+                .ThenBy(t => t.Type == TransactionType.Sell ? 1 : 0) // Compras del mismo día antes que ventas
                 .ThenBy(t => t.Id)
                 .ToList();
 
