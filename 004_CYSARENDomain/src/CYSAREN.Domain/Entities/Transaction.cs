@@ -28,8 +28,8 @@ public sealed class Transaction
     public decimal WithholdingTax { get; set; }
     public decimal WithholdingTaxOrigin { get; set; }
 
-    // Neto cobrado: bruto menos retención en destino y en origen.
-    public decimal DividendNet => GrossDividend - WithholdingTax - WithholdingTaxOrigin;
+    // Neto cobrado: bruto menos retención, la misma regla que PositionBuilder.
+    public decimal DividendNet => GrossDividend - WithholdingTax;
 
     public decimal GrossAmount => Quantity * Price;
 
