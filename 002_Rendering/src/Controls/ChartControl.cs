@@ -14,6 +14,7 @@ public class ChartControl : Control
     private Point lastMouse;
     private readonly ChartRenderer renderer = new();
     private readonly ChartViewport viewport = new();
+    private string _symbol = "AAPL";
 
     public ChartControl()
     {
@@ -28,10 +29,19 @@ public class ChartControl : Control
     public override void Render(DrawingContext context)
     {
         base.Render(context);
+        context.FillRectangle(Brushes.Transparent, new Rect(Bounds.Size)); // recibe el puntero en toda el área
 
-        viewport.PlotArea = Bounds;
+        viewport.PlotArea = new Rect(Bounds.Size).Deflate(new Thickness(0, 0, ChartViewport.RightMargin, ChartViewport.BottomMargin));
 
         renderer.Render(context, viewport);
+    }
+
+    // Carga las velas de un símbolo en el gráfico y lo redibuja
+    public void LoadCandles(IEnumerable<Models.Candle> candles, string symbol)
+    {
+        _symbol = symbol;
+        renderer.LoadCandles(candles);
+        InvalidateVisual();
     }
 
     private void ChartWheel(object? sender, PointerWheelEventArgs e)
@@ -73,7 +83,7 @@ public class ChartControl : Control
             var candle =
                 renderer.Data.Candles[candleIndex];
 
-            renderer.Info.Symbol = "AAPL";
+            renderer.Info.Symbol = _symbol;
             renderer.Info.Open = candle.Open;
             renderer.Info.High = candle.High;
             renderer.Info.Low = candle.Low;

@@ -57,10 +57,10 @@ public class CandleRenderer
                 .ToList();
 
         decimal max =
-            visible.Max(c => c.High);
+            candles.Max(c => c.High);
 
         decimal min =
-            visible.Min(c => c.Low);
+            candles.Min(c => c.Low);
 
         if (max == min)
             return;
@@ -115,7 +115,7 @@ public class CandleRenderer
                 bullish ? bullBrush : bearBrush;
 
             double centerX =
-                left + candleWidth / 2.0;
+                left + total / 2.0;
 
             // Wick
             context.DrawLine(
@@ -128,7 +128,7 @@ public class CandleRenderer
                 brush,
                 pen,
                 new Rect(
-                    left + 2,
+                    centerX - candleWidth / 2.0,
                     Math.Min(openY, closeY),
                     Math.Max(
                     2,

@@ -135,10 +135,13 @@ public class ChartRenderer
             context,
             viewport,
             data.Candles);
+        // Los indicadores reparten toda la serie con el paso de las velas, desplazada a la primera visible
+        var seriesArea = new Avalonia.Rect(area.Left + (0.5 - viewport.FirstVisibleCandle) * viewport.TotalCandleWidth, area.Top, data.Count * viewport.TotalCandleWidth, area.Height);
+        using (context.PushClip(area))
         foreach (var indicator in indicators.Items)
         {
             indicator.Calculate(data.Candles);
-            indicator.Draw(context, area, data.Candles);
+            indicator.Draw(context, seriesArea, data.Candles);
         }
 
         foreach (var layer in layers.Items)

@@ -18,7 +18,8 @@ public class ChartViewport
 
     public int FirstVisibleCandle { get; set; } = 0;
 
-    public int VisibleCandles => Math.Clamp((int)(120 / ZoomX), 20, 500);
+    // Las velas que caben en el área de velas (PlotArea.Deflate(25))
+    public int VisibleCandles => Math.Max(1, (int)((PlotArea.Width - 50) / TotalCandleWidth));
 
     public double CandleSpacing
         => CandleWidth * 0.15;
