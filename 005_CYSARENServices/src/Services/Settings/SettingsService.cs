@@ -1,4 +1,3 @@
-using CYSAREN.Core.Models;
 using System;
 using System.IO;
 using System.Text.Json;

@@ -1,4 +1,5 @@
 using CYSAREN.Domain.Entities;
+using CYSAREN.Services.Accounts;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -8,7 +9,7 @@ using System.Text.Json;
 
 namespace CYSAREN.Services.Settings;
 
-public sealed class UserService
+public sealed class UserService : IAccountService
 {
     private static readonly string FileName =
         Path.Combine(
@@ -99,6 +100,34 @@ public sealed class UserService
         Save();
         return user;
     }
+
+    IReadOnlyList<User> IAccountService.Users => Users;
+
+    public Task<User> CreateUserAsync(string name, string taxId = "")
+        => Task.FromResult(CreateUser(name, taxId));
+
+    /// <summary>Copia los datos editables sobre el usuario guardado con el mismo id y guarda.</summary>
+    public Task<AccountResult> UpdateUserAsync(User user)
+    {
+        var stored = Users.FirstOrDefault(u => u.Id == user.Id);
+        if (stored == null)
+            return Task.FromResult(AccountResult.Fail("Usuario no encontrado."));
+
+        stored.Name = user.Name;
+        stored.TaxId = user.TaxId;
+        stored.Address = user.Address;
+        Save();
+        return Task.FromResult(AccountResult.Ok(stored));
+    }
+
+    /// <summary>Las cuentas locales no inician sesión: eso lo hace la cuenta en la nube.</summary>
+    public Task<AccountResult> SignInAsync(string username, string password)
+        => Task.FromResult(AccountResult.Fail("La cuenta local no inicia sesión; usa una cuenta en la nube."));
+
+    public Task<AccountResult> SignUpAsync(string email, string password, string name, string username, string place = "")
+        => Task.FromResult(AccountResult.Fail("La cuenta local no se registra; usa una cuenta en la nube."));
+
+    public Task SignOutAsync() => Task.CompletedTask;
 
     public static string FormatDisplayName(string? name)
     {
