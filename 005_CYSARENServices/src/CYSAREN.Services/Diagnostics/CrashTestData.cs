@@ -1,7 +1,6 @@
 using CYSAREN.Domain.Entities;
 using CYSAREN.Domain.Enums;
 using CYSAREN.Domain.Services;
-using CYSAREN.Domain.ValueObjects;
 
 namespace CYSAREN.Services.Diagnostics
 {
@@ -681,7 +680,7 @@ namespace CYSAREN.Services.Diagnostics
 
             var feeTransaction = CreateTransaction(
                 asset,
-                TransactionType.Incidence,
+                TransactionType.Expenses,
                 0,
                 0,
                 sellDate.AddDays(-10),
@@ -836,7 +835,7 @@ namespace CYSAREN.Services.Diagnostics
 
             var feeTransaction = CreateTransaction(
                 asset,
-                TransactionType.Incidence,
+                TransactionType.Expenses,
                 0,
                 0,
                 buyDate.AddMonths(6),
@@ -955,19 +954,19 @@ namespace CYSAREN.Services.Diagnostics
                 var action = capitalIncreaseService.Create(
                     asset,
                     new DateTime(2025, 9, 10),
-                    ratio: 200,
-                    settlementPrice: 15m);
+                    rightsAssigned: 0m,
+                    subscriptionPrice: 15m);
 
                 rightsService.AssignRights(
                     portfolio,
                     action,
-                    sharesHeld: 200);
+                    quantity: 200);
 
                 RightsService.ExerciseRights(
                     action,
-                    sharesHeld: 200,
-                    exercisedQuantity: 100,
-                    settlementPrice: 15m);
+                    rightsQuantity: 200,
+                    newShares: 100,
+                    subscriptionPrice: 15m);
 
                 portfolio.Transactions.Add(
                     new Transaction
@@ -990,19 +989,18 @@ namespace CYSAREN.Services.Diagnostics
                 var action = capitalIncreaseService.Create(
                     asset,
                     new DateTime(2025, 10, 5),
-                    ratio: 75,
-                    settlementPrice: 30m);
+                    rightsAssigned: 0m,
+                    subscriptionPrice: 30m);
 
                 rightsService.AssignRights(
                     portfolio,
                     action,
-                    sharesHeld: 75);
+                    quantity: 75);
 
                 RightsService.SellRights(
                     action,
-                    soldQuantity: 75,
+                    quantity: 75,
                     price: 0.42m,
-                    gross: 1.50m,
                     commission: 0m);
             }
 
@@ -1013,17 +1011,17 @@ namespace CYSAREN.Services.Diagnostics
                 var action = capitalIncreaseService.Create(
                     asset,
                     new DateTime(2025, 11, 20),
-                    ratio: 500,
-                    settlementPrice: 4m);
+                    rightsAssigned: 0m,
+                    subscriptionPrice: 4m);
 
                 rightsService.AssignRights(
                     portfolio,
                     action,
-                    sharesHeld: 500);
+                    quantity: 500);
 
                 RightsService.ExpireRights(
                     action,
-                    sharesHeld: 500);
+                    quantity: 500);
             }
 
             // Final Corporate Action - Ratio Split

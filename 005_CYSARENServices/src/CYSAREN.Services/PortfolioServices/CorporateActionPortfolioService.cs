@@ -32,6 +32,7 @@ namespace CYSAREN.Services.PortfolioServices
             action.ExchangeRate = exchangeRate > 0m ? exchangeRate : 1m;
 
             var applied = _corporateActionService.Apply(portfolio, action);
+            CYSAREN.Core.Factory.CoreFactory.PortfolioEngine.Rebuild(portfolio);
 
             if (applied)
                 portfolio.RecordSnapshot(action.Date);

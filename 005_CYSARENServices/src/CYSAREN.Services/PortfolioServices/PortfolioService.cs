@@ -1,0 +1,20 @@
+using CYSAREN.Domain.Entities;
+
+namespace CYSAREN.Services.PortfolioServices;
+
+/// <summary>
+/// Envoltorio de una cartera abierta: PortfolioManager guarda una por cartera y las guarda todas cuando
+/// una avisa de un cambio (<see cref="Changed"/>).
+/// </summary>
+public sealed class PortfolioService
+{
+    public PortfolioService(Portfolio portfolio)
+    {
+        ArgumentNullException.ThrowIfNull(portfolio);
+        CurrentPortfolio = portfolio;
+    }
+
+    public Portfolio CurrentPortfolio { get; }
+
+    public event Action? Changed;
+}
