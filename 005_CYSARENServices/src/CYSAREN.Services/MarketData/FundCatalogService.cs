@@ -58,7 +58,7 @@ public sealed class FundCatalogService
     {
         try
         {
-            var results = await new CYSAREN.Services.AssetServices.YahooAssetSearchProvider().SearchAsync(isin);
+            var results = await new YahooFinanceProvider().SearchAsync(isin);
             return results
                 .Where(r =>
                 {

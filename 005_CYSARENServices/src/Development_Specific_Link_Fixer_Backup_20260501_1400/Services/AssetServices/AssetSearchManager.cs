@@ -10,7 +10,7 @@ public sealed class AssetSearchManager
 
     private AssetSearchManager()
     {
-        Register(new YahooAssetSearchProvider());
+        Register(new MarketData.YahooFinanceProvider());
     }
 
     public void Register(IAssetSearchProvider provider)

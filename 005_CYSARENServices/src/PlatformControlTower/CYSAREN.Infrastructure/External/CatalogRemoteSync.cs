@@ -1,7 +1,6 @@
 using System.IO.Compression;
 using System.Net.Http.Json;
 using System.Text.Json;
-using CYSAREN.Domain.Models;
 
 namespace CYSAREN.Services.AssetServices;
 
