@@ -947,7 +947,7 @@ public sealed class AssetCatalogService
             if (!row.TryGetProperty("data", out var dataEl) || dataEl.ValueKind != JsonValueKind.Object)
                 return null;
 
-            return JsonSerializer.Deserialize<AssetMarketSnapshot>(dataEl.GetRawText());
+            return JsonSerializer.Deserialize<AssetMarketSnapshot>(dataEl.GetRawText(), new JsonSerializerOptions(JsonSerializerDefaults.Web));
         }
         catch
         {
