@@ -43,7 +43,9 @@ public sealed class CurrencyExchangeService
             return cached;
 
         var rate = await FetchRateAsync(from, to, date, cancellationToken);
-        _cache[cacheKey] = rate;
+        // El 1 de respaldo (sin datos) no se guarda: la próxima consulta lo reintenta.
+        if (rate != 1m)
+            _cache[cacheKey] = rate;
 
         return rate;
     }

@@ -156,6 +156,9 @@ public sealed class FinnhubProvider : RestMarketProvider
                         return null;
                     }
                 }
+
+                Console.WriteLine("Finnhub Quote: precio 0, sin cotización.");
+                return null;
             }
 
             var quote = new MarketQuote

@@ -57,7 +57,7 @@ public sealed class FundCatalogEntry
         ManagingEntity = ManagingEntity,
         Sector = Category,
         Currency = Currency,
-        Type = AssetType.Etf
+        Type = AssetType.ETF
     };
 
     public FundRankingRow ToRankingRow() => new()

@@ -103,7 +103,7 @@ public sealed class MarketCacheService
     {
         lock (_lock)
         {
-            _quotes[quote.Ticker.ToUpperInvariant()] =
+            _quotes[quote.Ticker.Trim().ToUpperInvariant()] =
                 new QuoteCacheEntry
                 {
                     Quote = quote,

@@ -27,10 +27,7 @@ public sealed class PortfolioHistoricalReconstructionService
             cancellationToken.ThrowIfCancellationRequested();
             var asset = g.First().Asset!;
             if (string.IsNullOrWhiteSpace(asset.Ticker)) continue;
-            var qty = g.Sum(t => t.Type == TransactionType.Buy ? t.Quantity : -t.Quantity);
-            if (portfolio.CorporateActions.Count > 0)
-                foreach (var ca in portfolio.CorporateActions.Where(a => a.Asset?.Id == asset.Id && a.Date.Date <= date.Date).OrderBy(a => a.Date).ToList())
-                    qty = CalculateHistoricalQuantity(qty, ca);
+            var qty = QuantityAtDate(portfolio, asset.Id, g, date.Date);
             if (qty <= 0) continue;
             var history = await _marketDataService.GetHistoryAsync(asset.Ticker, fromDate, date.Date, cancellationToken);
             var price = history.Where(p => p.Date <= date.Date).OrderByDescending(p => p.Date).FirstOrDefault();
@@ -143,25 +140,7 @@ public sealed class PortfolioHistoricalReconstructionService
         {
             var asset = group.First().Asset!;
 
-            var quantity = group.Sum(t =>
-                t.Type == TransactionType.Buy
-                    ? t.Quantity
-                    : -t.Quantity);
-
-            if (portfolio.CorporateActions.Count > 0)
-            {
-                var actions = portfolio.CorporateActions
-                    .Where(a => a.Asset is not null
-                                && a.Asset.Id == asset.Id
-                                && a.Date.Date <= date)
-                    .OrderBy(a => a.Date)
-                    .ToList();
-
-                foreach (var action in actions)
-                {
-                    quantity = CalculateHistoricalQuantity(quantity, action);
-                }
-            }
+            var quantity = QuantityAtDate(portfolio, asset.Id, group, date);
 
             if (quantity <= 0)
             {
@@ -226,6 +205,34 @@ public sealed class PortfolioHistoricalReconstructionService
         snapshot.ReturnPct = totalCost == 0
             ? 0m
             : unrealizedProfit / totalCost * 100m;
+    }
+
+    // Títulos en la fecha: las compras suman y las ventas restan (dividendos, intereses y gastos no
+    // mueven títulos); cada operación corporativa se aplica a los títulos de ese momento, tras las
+    // operaciones del mismo día y antes de las posteriores.
+    private static decimal QuantityAtDate(Portfolio portfolio, Guid assetId, IEnumerable<Transaction> transactions, DateTime date)
+    {
+        var actions = portfolio.CorporateActions
+            .Where(a => a.Asset?.Id == assetId && a.Date.Date <= date.Date)
+            .OrderBy(a => a.Date)
+            .ToList();
+        var quantity = 0m;
+        var next = 0;
+
+        foreach (var tx in transactions.Where(t => t.Date.Date <= date.Date).OrderBy(t => t.Date))
+        {
+            while (next < actions.Count && actions[next].Date.Date < tx.Date.Date)
+                quantity = CalculateHistoricalQuantity(quantity, actions[next++]);
+
+            quantity += tx.Type == TransactionType.Buy ? tx.Quantity
+                : tx.Type == TransactionType.Sell ? -tx.Quantity
+                : 0m;
+        }
+
+        while (next < actions.Count)
+            quantity = CalculateHistoricalQuantity(quantity, actions[next++]);
+
+        return quantity;
     }
 
     private static decimal CalculateHistoricalQuantity(decimal quantity, CorporateAction action)
