@@ -8,7 +8,9 @@ set -u
 root="$(cd "$(dirname "$0")/.." && pwd)"
 [ $# -gt 0 ] || { echo "uso: $0 CMD [ARGS...]" >&2; exit 2; }
 
-# 1) Antes de poner el proxy: la restauración necesita el registro de paquetes.
+# 1) Antes de poner el proxy: la restauración necesita el registro de paquetes. NuGet sigue con la configuración,
+#    la caché y los paquetes del HOME de siempre (DOTNET_CLI_HOME), así la restauración dentro de CMD no cambia nada.
+export DOTNET_CLI_HOME="${DOTNET_CLI_HOME:-$HOME}" NUGET_PACKAGES="${NUGET_PACKAGES:-$HOME/.nuget/packages/}" NuGetAudit=false
 dotnet build "$root/CYSAREN.sln" -nologo -v q || exit $?
 dotnet build "$root/stubs/StandIn/StandIn.csproj" -nologo -v q || exit $?
 
@@ -36,9 +38,6 @@ mkdir -p "$work/home/Documents" "$work/home/.local/share"
 export HTTPS_PROXY="http://127.0.0.1:$port" https_proxy="http://127.0.0.1:$port"
 export HTTP_PROXY="http://127.0.0.1:$port" http_proxy="http://127.0.0.1:$port"
 export NO_PROXY="localhost,127.0.0.1" no_proxy="localhost,127.0.0.1"
-# Los paquetes NuGet siguen en la carpeta de siempre: así la restauración dentro de CMD no pide nada a la red.
-# (sin la auditoría de vulnerabilidades, que consultaría el registro).
-export NUGET_PACKAGES="${NUGET_PACKAGES:-$HOME/.nuget/packages}" NuGetAudit=false
 unset XDG_DATA_HOME XDG_CONFIG_HOME XDG_DOCUMENTS_DIR
 export SSL_CERT_FILE="$work/bundle.pem" HOME="$work/home"
 "$@"

@@ -1,5 +1,8 @@
 using System.Net.Http.Headers;
 using System.Text.Json;
+using Avalonia;
+using Avalonia.Headless.XUnit;
+using Avalonia.Styling;
 using CYSAREN.Services.Accounts;
 using CYSAREN.Services.Accounts.Supabase;
 using CYSAREN.Services.AiServices;
@@ -13,7 +16,7 @@ namespace CYSAREN.Tests;
 [Collection("Services")]
 public class SettingsTests
 {
-    [Fact]
+    [AvaloniaFact]
     public void Settings_SaveLoadNotify_ThemeToggle()
     {
         var settings = SettingsService.Instance;
@@ -24,7 +27,12 @@ public class SettingsTests
         try
         {
             ThemeManager.Instance.ToggleTheme();
-            Assert.Equal((!dark, !dark, 1), (settings.DarkMode, ThemeManager.Instance.IsDark, changes));
+            Assert.Equal((!dark, 1), (settings.DarkMode, changes));
+            Assert.Equal(dark ? ThemeVariant.Light : ThemeVariant.Dark, Application.Current!.RequestedThemeVariant);
+            settings.DarkMode = dark;
+            ThemeManager.Instance.ApplyTheme();
+            Assert.Equal(dark ? ThemeVariant.Dark : ThemeVariant.Light, Application.Current.RequestedThemeVariant);
+            settings.DarkMode = !dark;
 
             settings.Currency = "USD";
             settings.UiZoom = 1.15;
