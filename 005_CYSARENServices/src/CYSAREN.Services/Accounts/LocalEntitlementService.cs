@@ -18,8 +18,8 @@ public sealed class LocalEntitlementService : IEntitlementService
     public int UpcomingDividendsUsed => Quota.UpcomingDividendsUsed;
     public int RechargeCreditsBalance => Quota.RechargeCreditsBalance;
 
-    /// <summary>Los contadores locales se reinician cada mes natural: el periodo acaba el último día del mes.</summary>
-    public DateTime? UsagePeriodEnd => new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1).AddMonths(1).AddDays(-1);
+    /// <summary>Los contadores locales se reinician el día 1 de cada mes: ahí acaba el periodo.</summary>
+    public DateTime? UsagePeriodEnd => new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1).AddMonths(1);
 
     /// <summary>Sin suscripción local: nunca anual.</summary>
     public bool IsAnnualBilling => false;
