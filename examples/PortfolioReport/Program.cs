@@ -11,6 +11,11 @@ CrashTestVerification.OutputSink = _ => checks++;
 CrashTestVerification.Run(portfolio);
 Console.WriteLine($"Verificación de la cartera de diagnóstico: {checks} comprobaciones correctas.");
 
+// La cartera de diagnóstico no trae cotizaciones: cada activo se valora a su último precio de operación,
+// el mismo que usan sus posiciones, para que el rendimiento y el patrimonio del informe coincidan.
+foreach (var position in portfolio.Positions.Where(p => p.Asset.LastPrice <= 0m))
+    position.Asset.LastPrice = position.CurrentPrice;
+
 var filter = PerformanceFilter.All();
 var result = PerformanceEngine.Calculate(portfolio, filter);
 var transactions = PerformanceEngine.GetFilteredTransactions(portfolio, filter);

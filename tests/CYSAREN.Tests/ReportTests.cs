@@ -40,7 +40,7 @@ public class ReportTests
             PerformanceEngine.GetFilteredTransactions(p, filter), "Todo", path, year, yearEnd, fraction, owner,
             users ?? new List<User>(), language: language);
         using var pdf = PdfDocument.Open(path);
-        var text = string.Join("\n", pdf.GetPages().Select(pg => pg.Text));
+        var text = string.Join(" ", pdf.GetPages().SelectMany(pg => pg.GetWords()).Select(w => w.Text));
         File.Delete(path);
         return text;
     }

@@ -225,7 +225,7 @@ public sealed class PortfolioReportService
                 }
                 else if (historicalYearEndPositions != null && historicalYearEndPositions.Count > 0)
                 {
-                    column.Item().Element(c => BuildPatrimonioTable(c, historicalYearEndPositions, ownershipFraction));
+                    column.Item().Element(c => BuildPatrimonioTable(c, historicalYearEndPositions, ownershipFraction, fiscalYear));
                     column.Item().Text(string.Format(Settings.LocalizationService.Instance.T("PortfolioReport.Patrimonio.ValuedAtYearEndNote"), fiscalYear))
                         .FontSize(7).Italic().FontColor(Colors.Grey.Darken1);
                 }
@@ -327,7 +327,7 @@ public sealed class PortfolioReportService
 
     private static void BuildModelo720Section(IContainer container, Modelo720Result result, decimal ownershipFraction = 1m)
     {
-        decimal scaledTotal = result.TotalValue;
+        decimal scaledTotal = result.TotalValue * ownershipFraction;
         bool exceedsThreshold = scaledTotal > 50_000m;
 
         container.Column(column =>
@@ -419,7 +419,7 @@ public sealed class PortfolioReportService
     private static void AddCategoryTotal(ColumnDescriptor column, string title, List<ForeignAssetManualEntry> entries, decimal ownershipFraction)
     {
         if (entries.Count == 0) return;
-        decimal total = entries.Sum(e => e.ValueEur);
+        decimal total = entries.Sum(e => e.ValueEur) * ownershipFraction;
         bool exceeds = total > 50_000m;
 
         column.Item().PaddingTop(8).Text(title).FontSize(10).Bold();
@@ -700,11 +700,14 @@ public sealed class PortfolioReportService
         });
     }
 
-    private static void BuildPatrimonioTable(IContainer container, IReadOnlyList<PortfolioPosition> positions, decimal ownershipFraction = 1m)
+    private static void BuildPatrimonioTable(IContainer container, IReadOnlyList<PortfolioPosition> positions, decimal ownershipFraction = 1m, int? yearEnd = null)
     {
         container.Column(column =>
         {
-            SectionTitle(column, string.Format(Settings.LocalizationService.Instance.T("PortfolioReport.Patrimonio.SectionTitleToday"), $"{DateTime.Now:dd/MM/yyyy}"));
+            // Posiciones al cierre de un ejercicio: el título lleva el 31/12 de ese año, no la fecha de hoy.
+            SectionTitle(column, yearEnd.HasValue
+                ? string.Format(Settings.LocalizationService.Instance.T("PortfolioReport.Patrimonio.SectionTitleAtYearEnd"), yearEnd)
+                : string.Format(Settings.LocalizationService.Instance.T("PortfolioReport.Patrimonio.SectionTitleToday"), $"{DateTime.Now:dd/MM/yyyy}"));
 
             if (positions.Count == 0)
             {
