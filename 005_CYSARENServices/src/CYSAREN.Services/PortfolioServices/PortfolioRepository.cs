@@ -23,11 +23,9 @@ public sealed class PortfolioRepository
 
     public static PortfolioRepository Instance => _instance;
 
-    // Preserve: transacciones, acciones corporativas y posiciones comparten el mismo objeto Asset.
     private static readonly JsonSerializerOptions _jsonOptions = new()
     {
-        WriteIndented = true,
-        ReferenceHandler = ReferenceHandler.Preserve
+        WriteIndented = true
     };
 
     private readonly HttpClient _http;
@@ -87,7 +85,7 @@ public sealed class PortfolioRepository
                 return cached;
             }
 
-            var portfolios = JsonSerializer.Deserialize<PersistedPortfolios>(row.Data.GetRawText(), _jsonOptions)?.Portfolios ?? [];
+            var portfolios = ShareAssets(JsonSerializer.Deserialize<PersistedPortfolios>(row.Data.GetRawText(), _jsonOptions)?.Portfolios ?? []);
             syncState.Version = row.UpdatedAt;
             WriteCache(userId, portfolios);
 
@@ -293,12 +291,34 @@ public sealed class PortfolioRepository
                 return [];
             }
 
-            return JsonSerializer.Deserialize<PersistedPortfolios>(File.ReadAllText(file), _jsonOptions)?.Portfolios ?? [];
+            return ShareAssets(JsonSerializer.Deserialize<PersistedPortfolios>(File.ReadAllText(file), _jsonOptions)?.Portfolios ?? []);
         }
         catch
         {
             return [];
         }
+    }
+
+    // El JSON guarda una copia del activo en cada referencia: al leerlo, un mismo activo (por Id) vuelve a ser
+    // un solo objeto en transacciones, acciones corporativas y posiciones.
+    private static List<Portfolio> ShareAssets(List<Portfolio> portfolios)
+    {
+        var assets = new Dictionary<Guid, Asset>();
+        Asset? Shared(Asset? asset) => asset is null || assets.TryAdd(asset.Id, asset) ? asset : assets[asset.Id];
+
+        foreach (var portfolio in portfolios)
+        {
+            foreach (var transaction in portfolio.Transactions)
+                transaction.Asset = Shared(transaction.Asset);
+
+            foreach (var action in portfolio.CorporateActions)
+                action.Asset = Shared(action.Asset);
+
+            foreach (var position in portfolio.Positions)
+                position.Asset = Shared(position.Asset)!;
+        }
+
+        return portfolios;
     }
 
     private static void WriteCache(Guid userId, List<Portfolio> portfolios)
