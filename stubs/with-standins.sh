@@ -8,7 +8,9 @@ set -u
 root="$(cd "$(dirname "$0")/.." && pwd)"
 [ $# -gt 0 ] || { echo "uso: $0 CMD [ARGS...]" >&2; exit 2; }
 
-# 1) Antes de poner el proxy: la restauración necesita el registro de paquetes.
+# 1) Antes de poner el proxy: la restauración necesita el registro de paquetes. NuGet sigue con la configuración,
+#    la caché y los paquetes del HOME de siempre (DOTNET_CLI_HOME), así la restauración dentro de CMD no cambia nada.
+export DOTNET_CLI_HOME="${DOTNET_CLI_HOME:-$HOME}" NUGET_PACKAGES="${NUGET_PACKAGES:-$HOME/.nuget/packages/}" NuGetAudit=false
 dotnet build "$root/CYSAREN.sln" -nologo -v q || exit $?
 dotnet build "$root/stubs/StandIn/StandIn.csproj" -nologo -v q || exit $?
 
