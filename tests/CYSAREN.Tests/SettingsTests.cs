@@ -5,6 +5,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Styling;
 using CYSAREN.Services.Accounts;
 using CYSAREN.Services.Accounts.Supabase;
+using CYSAREN.Domain.Enums;
 using CYSAREN.Services.AiServices;
 using CYSAREN.Services.Settings;
 using CYSAREN.Services.SystemServices;
@@ -74,6 +75,30 @@ public class SettingsTests
             var data = rows[0].GetProperty("data");
             Assert.Equal(("pending", "3", "oscuro"),
                 (data.GetProperty("tour.state").GetString(), data.GetProperty("tour.step").GetString(), data.GetProperty("tema").GetString()));
+        }
+        finally
+        {
+            await AppAccountServices.Cloud.SignOutAsync();
+        }
+    }
+
+    [Fact]
+    public async Task AllocationTargets_LocalCache_AndCloudRow()
+    {
+        var localId = UserService.Instance.CurrentUser.Id;
+        AllocationTargetsService.Instance.SetAll(new Dictionary<AssetType, decimal> { [AssetType.Stock] = 60m, [AssetType.Bond] = 40m }, localId, "");
+        Assert.Equal(60m, AllocationTargetsService.ForAccount(localId, "").Load(localId, "")[AssetType.Stock]);
+        try
+        {
+            await AccountTests.SignUpAsync();
+            var (id, token) = (AppAccountServices.Cloud.Session.UserId, AppAccountServices.Cloud.Session.AccessToken);
+            var targets = AllocationTargetsService.Instance;
+            var cache = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "CYSAREN Investor Suite", $"allocation-targets_{id}.json");
+            targets.SetAll(new Dictionary<AssetType, decimal> { [AssetType.ETF] = 70m }, id, token);
+            targets.SetAll(new Dictionary<AssetType, decimal> { [AssetType.ETF] = 80m, [AssetType.Crypto] = 5m }, id, token);
+            File.Delete(cache);
+            Assert.Equal((80m, 5m, 0m), (targets.Load(id, token)[AssetType.ETF], targets.GetTarget(AssetType.Crypto), targets.GetTarget(AssetType.Stock)));
+            Assert.True(File.Exists(cache));
         }
         finally
         {
