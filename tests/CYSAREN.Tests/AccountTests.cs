@@ -169,6 +169,8 @@ public class AccountTests
             Assert.Contains("planes Lite y Premium", free.Message);
 
             await local.SetPlanAsync(MembershipPlan.Lite);
+            Assert.Equal(MembershipPlan.Free, local.CurrentPlan);
+            quota.CurrentPlan = MembershipPlan.Lite;
             while (local.CanRunNewsAnalysis()) local.RegisterNewsAnalysis();
             var spent = Assert.Throws<QuotaExceededException>(quota.EnsureNewsQuota);
             Assert.Equal((MembershipPlan.Lite, 4, 4), (spent.Plan, spent.Limit, spent.Used));

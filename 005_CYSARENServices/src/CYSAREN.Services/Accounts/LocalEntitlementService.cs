@@ -37,9 +37,7 @@ public sealed class LocalEntitlementService : IEntitlementService
     public void EnsureNewsQuota() => Quota.EnsureNewsQuota();
     public void EnsureUpcomingDividendsQuota() => Quota.EnsureUpcomingDividendsQuota();
 
+    // Como RemoteEntitlementService: el plan solo cambia con una compra, nunca desde aquí.
     public Task SetPlanAsync(MembershipPlan plan)
-    {
-        Quota.CurrentPlan = plan;
-        return Task.CompletedTask;
-    }
+        => Task.CompletedTask;
 }
