@@ -34,7 +34,7 @@ public sealed class MarketDataTests
         Assert.Equal(last, quote.LastPrice);
 
         IMarketDataProvider[] providers =
-            [new YahooFinanceProvider(), new TwelveDataProvider(), new FinnhubProvider(), new EodHdProvider()];
+            [new YahooFinanceProvider(), new TwelveDataProvider(), new FinnhubProvider(), new AlphaVantageProvider(), new EodHdProvider()];
         foreach (var provider in providers)
         {
             var own = await provider.GetQuoteAsync("AAPL");
@@ -48,8 +48,9 @@ public sealed class MarketDataTests
     }
 
     [Fact]
-    public async Task Search_YahooAndFinnhub()
+    public async Task Search_Yahoo_AlphaVantage_Finnhub()
     {
+        Assert.Contains(await new AlphaVantageProvider().SearchAsync("Santander"), r => r.Ticker == "SAN.MC" && r.Currency == "EUR");
         Assert.Contains(await new YahooFinanceProvider().SearchAsync("apple"), r => r.Ticker == "AAPL" && r.Type == "EQUITY");
         Assert.Contains(await new FinnhubProvider().SearchAsync("Microsoft"), r => r.Ticker == "MSFT");
     }
@@ -74,8 +75,16 @@ public sealed class MarketDataTests
     }
 
     [Fact]
-    public async Task Dividends_Eodhd_And_FredMacroLine()
+    public async Task Fundamentals_Dividends_FredMacroLine()
     {
+        var alphaVantage = new AlphaVantageProvider();
+        var msft = await alphaVantage.GetFundamentalSnapshotAsync("MSFT");
+        Assert.True(msft.Financials.MarketCap > 0 && msft.Financials.TrailingPE > 0 && msft.Dividends.DividendRate > 0);
+        Assert.True(msft.Financials.FiftyTwoWeekLow < msft.Financials.FiftyTwoWeekHigh);
+        Assert.Equal(msft.Consensus.TotalAnalysts, msft.Consensus.NumberOfAnalystOpinions);
+        Assert.True(msft.Consensus.TargetMeanPrice > 0 && msft.Consensus.SpanishLabel != "Sin datos");
+        Assert.Null(await alphaVantage.GetFundamentalSnapshotAsync("SPY"));
+
         var dividends = await new EodHdProvider().GetDividendHistoryAsync("AAPL");
         Assert.NotEmpty(dividends);
         Assert.Equal(dividends.OrderByDescending(d => d.Date).Select(d => d.Date), dividends.Select(d => d.Date));

@@ -23,6 +23,7 @@ public sealed class MarketDataService
             new YahooFinanceProvider(),
             new TwelveDataProvider(),
             new FinnhubProvider(),
+            new AlphaVantageProvider(),
             new EodHdProvider()
         }
         .OrderByDescending(p => p.Priority)
