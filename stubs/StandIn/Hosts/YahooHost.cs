@@ -1,5 +1,6 @@
 // Stand-in de Yahoo Finance (query1.finance.yahoo.com): búsqueda, gráfico (cotización en meta e histórico
-// diario por range o period1/period2) y quoteSummary con el módulo assetProfile.
+// diario por range o period1/period2) y quoteSummary con los módulos assetProfile y, de las acciones, financialData,
+// recommendationTrend, summaryDetail y defaultKeyStatistics (ratios de MarketData.FundamentalsOf).
 namespace StandIn.Hosts;
 
 public static class YahooHost
@@ -108,8 +109,37 @@ public static class YahooHost
             }, statusCode: 404);
 
         var result = new Dictionary<string, object>();
-        if ((modules ?? "").Split(',').Contains("assetProfile"))
+        var asked = (modules ?? "").Split(',');
+        if (asked.Contains("assetProfile"))
             result["assetProfile"] = new { isin = s.Isin, country = MarketData.CountryName(s.Country), sector = s.Sector };
+        if (MarketData.FundamentalsOf(s) is { } f)
+        {
+            // Números con la forma de Yahoo: {raw, fmt}; sin dato, {}.
+            object R(decimal? v) => v is { } x ? new { raw = x, fmt = MarketData.Text(x, 2) } : new { };
+            var r = f.Ratings.Length == 5 ? f.Ratings : [0, 0, 0, 0, 0];
+            var total = r.Sum();
+            decimal? mean = total > 0 ? Math.Round((r[0] + 2m * r[1] + 3m * r[2] + 4m * r[3] + 5m * r[4]) / total, 2) : null;
+            if (asked.Contains("financialData"))
+                result["financialData"] = new
+                {
+                    recommendationKey = mean switch { null => "none", <= 1.5m => "strongBuy", <= 2.5m => "buy", <= 3.5m => "hold", <= 4.5m => "sell", _ => "strongSell" },
+                    recommendationMean = R(mean), numberOfAnalystOpinions = R(total), targetMeanPrice = R(f.TargetPrice),
+                    profitMargins = R(f.ProfitMargin), returnOnEquity = R(f.ReturnOnEquity), revenueGrowth = R(f.RevenueGrowth), ebitda = R(f.Ebitda)
+                };
+            if (asked.Contains("recommendationTrend"))
+                result["recommendationTrend"] = new { trend = new[] { new { period = "0m", strongBuy = r[0], buy = r[1], hold = r[2], sell = r[3], strongSell = r[4] } } };
+            if (asked.Contains("summaryDetail"))
+                result["summaryDetail"] = new
+                {
+                    dividendYield = R(f.DividendYield), dividendRate = R(f.DividendPerShare),
+                    payoutRatio = R(f.DividendPerShare is { } d && s.Eps is > 0 ? Math.Round(d / s.Eps.Value, 4) : null),
+                    exDividendDate = f.LastExDate is { } ex ? (object)new { raw = MarketData.Unix(ex), fmt = ex.ToString("yyyy-MM-dd") } : new { },
+                    marketCap = R(f.MarketCap), trailingPE = R(f.PeRatio), forwardPE = R(f.ForwardPe), beta = R(f.Beta),
+                    fiftyTwoWeekHigh = R(f.High52), fiftyTwoWeekLow = R(f.Low52)
+                };
+            if (asked.Contains("defaultKeyStatistics"))
+                result["defaultKeyStatistics"] = new { priceToBook = R(f.PriceToBook), forwardPE = R(f.ForwardPe), beta = R(f.Beta) };
+        }
         return Results.Json(new { quoteSummary = new { result = new[] { result }, error = (object?)null } });
     }
 }

@@ -162,7 +162,7 @@ public sealed class AssetAiAnalysisService
                 return null;
             }
 
-            var cached = JsonSerializer.Deserialize<AssetAiAnalysis>(dataElement.GetRawText());
+            var cached = JsonSerializer.Deserialize<AssetAiAnalysis>(dataElement.GetRawText(), JsonSerializerOptions.Web);
             if (cached is null || cached.GeneratedAtUtc == default)
             {
                 return null;
@@ -429,7 +429,7 @@ public sealed class AssetAiAnalysisService
             }
         }
 
-        return await _ai.GenerateAsync(userPrompt, systemInstruction, requireJsonObject: true, useSearchGrounding, cancellationToken);
+        return await _ai.GenerateAsync(userPrompt, systemInstruction, expectJson: true, useSearchGrounding, cancellationToken);
     }
 
     // webContext vacío si el grounding web no está disponible (respaldo de Gemini
@@ -540,7 +540,7 @@ public sealed class AssetAiAnalysisService
                 return null;
             }
 
-            return JsonSerializer.Deserialize<AssetDividendAnalysis>(dataElement.GetRawText());
+            return JsonSerializer.Deserialize<AssetDividendAnalysis>(dataElement.GetRawText(), JsonSerializerOptions.Web);
         }
         catch (Exception)
         {

@@ -310,7 +310,7 @@ public sealed class FundProfileService
             if (!response.IsSuccessStatusCode) return null;
             using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
             if (doc.RootElement.ValueKind != JsonValueKind.Array || doc.RootElement.GetArrayLength() == 0) return null;
-            return JsonSerializer.Deserialize<FundAiProfile>(doc.RootElement[0].GetProperty("data").GetRawText());
+            return JsonSerializer.Deserialize<FundAiProfile>(doc.RootElement[0].GetProperty("data").GetRawText(), JsonSerializerOptions.Web);
         }
         catch
         {
@@ -354,7 +354,7 @@ public sealed class FundProfileService
             "\"investmentPolicy\": \"(2-3 frases)\", \"sources\": [\"url\"]}";
 
         var ai = new AiTextClient();
-        var raw = await ai.GenerateAsync(prompt, system, useGrounding: true, jsonResponse: true, cancellationToken);
+        var raw = await ai.GenerateAsync(prompt, system, expectJson: true, useSearchGrounding: true, cancellationToken);
         var profile = Parse(key, raw);
         profile.Name = !string.IsNullOrWhiteSpace(profile.Name) ? profile.Name : (name ?? ticker);
 
