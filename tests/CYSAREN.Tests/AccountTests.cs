@@ -33,7 +33,7 @@ public class AccountTests
     }
 
     /// <summary>Escribe una fila de plan de pago con la clave de servicio (lo único que puede concederlo).</summary>
-    private static async Task WritePaidRowAsync(Guid account, string plan)
+    internal static async Task WritePaidRowAsync(Guid account, string plan)
     {
         using var http = new HttpClient();
         using var request = new HttpRequestMessage(HttpMethod.Post, $"{SupabaseAppConfig.Default.Url}/rest/v1/entitlements")

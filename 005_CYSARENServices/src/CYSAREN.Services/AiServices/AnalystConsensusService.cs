@@ -14,14 +14,14 @@ public sealed class AnalystConsensusService
     private static readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(20) };
     private static readonly ConcurrentDictionary<string, (DateTime At, AssetMarketSnapshot Snapshot)> _cache =
         new(StringComparer.OrdinalIgnoreCase);
-    private static readonly TimeSpan CacheTtl = TimeSpan.FromHours(12);
+    private static readonly TimeSpan _cacheTtl = TimeSpan.FromHours(12);
 
     /// <summary>Datos del valor, o null si Yahoo no lo conoce o la llamada falla.</summary>
     public async Task<AssetMarketSnapshot?> GetMarketSnapshotAsync(string ticker, CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrWhiteSpace(ticker)) return null;
         var key = ticker.Trim();
-        if (_cache.TryGetValue(key, out var cached) && DateTime.UtcNow - cached.At < CacheTtl)
+        if (_cache.TryGetValue(key, out var cached) && DateTime.UtcNow - cached.At < _cacheTtl)
             return cached.Snapshot;
 
         try
