@@ -26,7 +26,7 @@ public class ReportTests
         p.Transactions.Add(Tx(Acme, TransactionType.Buy, "2023-01-10", 1000, 100));
         p.Transactions.Add(Tx(Acme, TransactionType.Sell, "2023-06-01", 400, 130));
         p.Transactions.Add(Tx(World, TransactionType.Buy, "2023-02-01", 100, 50, "Bankinter"));
-        p.Transactions.Add(new Transaction { Asset = Acme, Type = TransactionType.Dividend, Date = new DateTime(2023, 7, 3), GrossDividend = 20m, WithholdingTaxOrigin = 3m, WithholdingTax = 6.23m });
+        p.Transactions.Add(new Transaction { Asset = Acme, Type = TransactionType.Dividend, Date = new DateTime(2023, 7, 3), GrossDividend = 20m, WithholdingTaxOrigin = 3m, WithholdingTax = 3.23m });
         CoreFactory.PortfolioEngine.Rebuild(p);
         return p;
     }
@@ -138,7 +138,7 @@ public class ReportTests
         };
         var matches = TaxLotMatcher.Match(txs);
         TaxLotMatcher.ApplyTwoMonthRule(matches, txs);
-        var dividend = new Transaction { Asset = Acme, Type = TransactionType.Dividend, GrossDividend = 100m, WithholdingTaxOrigin = 15m, WithholdingTax = 34m };
+        var dividend = new Transaction { Asset = Acme, Type = TransactionType.Dividend, GrossDividend = 100m, WithholdingTaxOrigin = 15m, WithholdingTax = 19m };
         var interest = new Transaction { Asset = Acme, Type = TransactionType.Interest, Quantity = 1, Price = 30m };
         var rights = new CorporateAction { Asset = Acme, RightsAssigned = 10, RightsSold = 10, RightsSaleAmount = 12m, RightsCommission = 2m };
         var capitalReturn = new CorporateAction { Asset = Acme, Type = CorporateActionType.ReturnOfCapital, Date = new DateTime(2023, 3, 1), CapitalReturnAmount = 1500m, CostBasisReduction = 1500m };

@@ -28,8 +28,8 @@ public sealed class Transaction
     public decimal WithholdingTax { get; set; }
     public decimal WithholdingTaxOrigin { get; set; }
 
-    // Neto cobrado: bruto menos retención, la misma regla que PositionBuilder.
-    public decimal DividendNet => GrossDividend - WithholdingTax;
+    // Neto cobrado: bruto menos retención en destino (WithholdingTax) y en origen, como el informe y el Modelo 100.
+    public decimal DividendNet => GrossDividend - WithholdingTax - WithholdingTaxOrigin;
 
     public decimal GrossAmount => Quantity * Price;
 
