@@ -56,7 +56,7 @@ public class PortfolioTests
 
         Assert.Same(second, manager.ActivePortfolio);
         Assert.DoesNotContain(scratch, manager.Portfolios);
-        Assert.Equal(5, started);
+        Assert.Equal(7, started); // 4 altas/bajas de cartera + 2 movimientos añadidos (Changed) + SaveAll
         Assert.All(results, s => Assert.Equal(PortfolioSaveStatus.Saved, s));
 
         // Otra carga desde el fichero: mismas carteras y transacciones; el activo sigue siendo uno solo.

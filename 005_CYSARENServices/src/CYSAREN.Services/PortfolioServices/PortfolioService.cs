@@ -12,6 +12,8 @@ public sealed class PortfolioService
     {
         ArgumentNullException.ThrowIfNull(portfolio);
         CurrentPortfolio = portfolio;
+        // Cada alta o baja de movimientos es un cambio que hay que guardar.
+        portfolio.Transactions.CollectionChanged += (_, _) => Changed?.Invoke();
     }
 
     public Portfolio CurrentPortfolio { get; }
