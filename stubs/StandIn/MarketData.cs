@@ -234,11 +234,32 @@ public static class MarketData
     }
 
     private static List<Bar> LoadBars(string symbol)
-        => File.ReadAllLines(Path.Combine(_dataDir, symbol + ".csv")).Skip(1).Where(l => l.Length > 0)
+        => ExtendToToday(File.ReadAllLines(Path.Combine(_dataDir, symbol + ".csv")).Skip(1).Where(l => l.Length > 0)
             .Select(l => l.Split(','))
             .Select(c => new Bar(DateTime.ParseExact(c[0], "yyyy-MM-dd", _inv), decimal.Parse(c[1], _inv),
                 decimal.Parse(c[2], _inv), decimal.Parse(c[3], _inv), decimal.Parse(c[4], _inv), long.Parse(c[5], _inv)))
-            .OrderBy(b => b.Date).ToList();
+            .OrderBy(b => b.Date).ToList());
+
+    /// <summary>
+    /// Tras el último día del fichero la serie sigue hasta hoy repitiendo los rendimientos de 52 semanas antes,
+    /// para que siempre haya sesiones recientes; las fechas del fichero no cambian.
+    /// </summary>
+    private static List<Bar> ExtendToToday(List<Bar> bars)
+    {
+        var index = bars.Select((b, i) => (b.Date, i)).ToDictionary(x => x.Date, x => x.i);
+        for (var day = bars[^1].Date.AddDays(1); day <= DateTime.Today; day = day.AddDays(1))
+        {
+            if (!index.TryGetValue(day.AddDays(-364), out var source) || source == 0)
+                continue;
+            var (from, before) = (bars[source], bars[source - 1]);
+            var scale = bars[^1].Close / before.Close;
+            index[day] = bars.Count;
+            bars.Add(new Bar(day, Round(from.Open * scale), Round(from.High * scale), Round(from.Low * scale), Round(from.Close * scale), from.Volume));
+        }
+        return bars;
+
+        static decimal Round(decimal value) => Math.Round(value, 4);
+    }
 
     private static Dictionary<string, List<(DateTime, string)>> LoadFred()
     {
