@@ -166,7 +166,7 @@ public sealed class MarketDataTests
     {
         var provider = new OpenFigiMetadataProvider();
         var msft = await provider.GetMetadataAsync("MSFT");
-        Assert.Equal(("MSFT", "US"), (msft.Ticker, msft.ExchangeName));
+        Assert.Equal(("MSFT", "US", ""), (msft.Ticker, msft.ExchangeName, msft.Isin));
 
         await OpenFigiMetadataProvider.PrefetchIsinsAsync(["US0378331005", "es0113900j37", "short"]);
         var santander = await provider.ResolveIsinAsync("ES0113900J37");

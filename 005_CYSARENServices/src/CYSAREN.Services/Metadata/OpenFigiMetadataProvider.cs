@@ -167,7 +167,7 @@ public sealed class OpenFigiMetadataProvider : IMetadataProvider
             Ticker = ticker,
             CompanyName = name,
             ExchangeName = exch,
-            Isin = queriedValue,
+            Isin = AiServices.DividendConsultService.LooksLikeIsin(queriedValue) ? queriedValue : string.Empty,
             LastUpdate = DateTime.UtcNow
         };
     }
