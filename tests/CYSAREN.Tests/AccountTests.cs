@@ -81,13 +81,13 @@ public class AccountTests
 
             var signedIn = await Cloud.SignInAsync(username, "secreto1");
             Assert.True(signedIn.Success, signedIn.Error);
-            Assert.Equal(email, signedIn.Data!.Email);
+            Assert.Equal(email, signedIn.User!.Email);
             Assert.Equal(Cloud.Session.RefreshToken, File.ReadAllText(SessionFile));
 
             // Arranque de la app: restaura con el refresh token guardado; después, renovación del token.
             var restored = await AppAccountServices.RestoreSessionAsync();
             Assert.True(restored.Success, restored.Error);
-            Assert.Equal(signedIn.Data.Id, restored.Data!.Id);
+            Assert.Equal(signedIn.User.Id, restored.User!.Id);
             var access = Cloud.Session.AccessToken;
             Assert.True(await Cloud.RefreshSessionAsync());
             Assert.NotEqual(access, Cloud.Session.AccessToken);
@@ -118,7 +118,7 @@ public class AccountTests
             await Cloud.SignOutAsync();
             var again = await Cloud.SignInAsync(username, "clave-nueva");
             Assert.True(again.Success, again.Error);
-            var me = again.Data!;
+            var me = again.User!;
             Assert.Equal(("nueva." + email, "Ana Pérez Gil", "12345678Z", "Calle Mayor 1", false),
                 (me.Email, me.Name, me.TaxId, me.Address, me.MonthlyDigestEnabled));
             Assert.Equal(new[] { "Ana Pérez Gil", "Luis Gil Soto" }, Cloud.Users.Select(u => u.Name));
@@ -200,6 +200,32 @@ public class AccountTests
             quota.WebOwnerAccountOverride = null;
             quota.CurrentPlan = MembershipPlan.Free;
             quota.SetRechargeCreditsBalance(0);
+        }
+    }
+
+    [Fact]
+    public async Task UsageQuota_FollowsTheAccountInUse()
+    {
+        var quota = UsageQuotaService.Instance;
+        try
+        {
+            quota.CurrentPlan = MembershipPlan.Lite;
+            quota.RegisterNewsAnalysis();
+            var local = (quota.NewsAnalysesUsed, quota.PortfolioAnalysesUsed);
+
+            // La cuenta en la nube tiene sus propios contadores (usage_{id}.json): no hereda los locales.
+            await SignUpAsync();
+            Assert.Equal((MembershipPlan.Free, 0), (quota.CurrentPlan, quota.NewsAnalysesUsed));
+            quota.RegisterPortfolioAnalysis();
+            Assert.Contains("\"PortfolioAnalysesUsed\": 1", File.ReadAllText(AppFile(Environment.SpecialFolder.MyDocuments, $"usage_{Cloud.Session.UserId}.json")));
+
+            await Cloud.SignOutAsync();
+            Assert.Equal((MembershipPlan.Lite, local), (quota.CurrentPlan, (quota.NewsAnalysesUsed, quota.PortfolioAnalysesUsed)));
+        }
+        finally
+        {
+            await Cloud.SignOutAsync();
+            quota.CurrentPlan = MembershipPlan.Free;
         }
     }
 

@@ -3,7 +3,7 @@ using CYSAREN.Domain.Entities;
 namespace CYSAREN.Services.Accounts;
 
 /// <summary>
-/// Resultado de una operación de cuenta: éxito con el usuario resultante (<see cref="Data"/>)
+/// Resultado de una operación de cuenta: éxito con el usuario resultante (<see cref="User"/>)
 /// o fallo con el mensaje para el usuario (<see cref="Error"/>).
 /// </summary>
 public sealed class AccountResult
@@ -12,13 +12,13 @@ public sealed class AccountResult
 
     public string? Error { get; }
 
-    public User? Data { get; }
+    public User? User { get; }
 
-    private AccountResult(bool success, string? error, User? data)
+    private AccountResult(bool success, string? error, User? user)
     {
         Success = success;
         Error = error;
-        Data = data;
+        User = user;
     }
 
     public static AccountResult Ok(User user) => new(true, null, user);

@@ -59,6 +59,9 @@ public sealed class UsageQuotaService
 
     private UsageQuotaState _state = new();
 
+    // Fichero (usage{sufijo}.json) de la cuenta cuyos contadores están cargados.
+    private string _loadedFile = string.Empty;
+
     /// <summary>Override de cuenta propietaria desde CYSAREN Web; si es null se usa la cuenta actual.</summary>
     public bool? WebOwnerAccountOverride { get; set; }
 
@@ -66,7 +69,9 @@ public sealed class UsageQuotaService
         WebOwnerAccountOverride ?? Settings.UserService.Instance.CurrentUser?.IsOwnerAccount == true;
 
     private MembershipPlan EffectivePlan
-        => IsOwnerEffective ? MembershipPlan.Premium : _state.Plan;
+    {
+        get { ResetIfNewMonth(); return IsOwnerEffective ? MembershipPlan.Premium : _state.Plan; }
+    }
 
     private UsageQuotaService()
     {
@@ -75,6 +80,8 @@ public sealed class UsageQuotaService
 
     private void Load()
     {
+        _loadedFile = FileName;
+        _state = new UsageQuotaState();
         if (File.Exists(FileName))
         {
             try
@@ -101,6 +108,10 @@ public sealed class UsageQuotaService
 
     private void ResetIfNewMonth()
     {
+        // Cambió la cuenta en uso: sus propios contadores, sin mezclarlos con los de la anterior.
+        if (_loadedFile != FileName)
+            Load();
+
         var now = DateTime.Now;
         if (_state.Year != now.Year || _state.Month != now.Month)
         {
@@ -119,6 +130,7 @@ public sealed class UsageQuotaService
         get => EffectivePlan;
         set
         {
+            ResetIfNewMonth();
             _state.Plan = value;
             Save();
         }
@@ -186,6 +198,7 @@ public sealed class UsageQuotaService
     /// <summary>Fija el saldo de bonos CYSAREN Web.</summary>
     public void SetRechargeCreditsBalance(int balance)
     {
+        ResetIfNewMonth();
         _state.RechargeCreditsBalance = balance;
         Save();
     }
