@@ -95,6 +95,9 @@ internal static class SupabaseRest
         }
         if (req.Method != "GET" && (role == Role.Anon || role == Role.User && _serviceWrites.Contains(table)))
             return Rls(role, table);
+        // La cuenta de propietario (plan sin límites) solo la marca el rol de servicio.
+        if (role == Role.User && table == "profiles" && body?.ToJsonString().Contains("\"is_owner_account\"") == true)
+            return Rls(role, table);
 
         lock (Gate)
         {
