@@ -44,7 +44,10 @@ public sealed class MarketDataTests
             Assert.False((await provider.GetQuoteAsync("ZZZZ"))?.Success ?? false, provider.Name);
         }
 
-        Assert.False((await MarketDataService.Instance.GetQuoteAsync("ZZZZ", true)).Success);
+        // Un ticker inexistente no cuenta como fallo de los proveedores: tras tres, Yahoo sigue cotizando.
+        for (var i = 0; i < 3; i++)
+            Assert.False((await MarketDataService.Instance.GetQuoteAsync("ZZZZ", true)).Success);
+        Assert.Equal("Yahoo Finance", (await MarketDataService.Instance.GetQuoteAsync("AAPL", true)).Provider);
     }
 
     [Fact]

@@ -438,3 +438,16 @@ public sealed class FundProfileService
         return "Has agotado las consultas de análisis de tu plan.";
     }
 }
+
+/// <summary>Fila de ranking de un fondo/plan por rentabilidad (actuales frente a históricos).</summary>
+public sealed class FundRankingRow
+{
+    public string Ticker { get; init; } = "";
+    public string Name { get; init; } = "";
+    public string Sector { get; init; } = "";
+    public string ManagingEntity { get; init; } = "";
+    public decimal? ReturnYtd { get; init; }
+    public decimal? Return6M { get; init; }
+    public decimal? Return1Y { get; init; }
+    public decimal? ReturnFull { get; init; }
+}

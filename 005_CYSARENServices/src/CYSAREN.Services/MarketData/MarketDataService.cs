@@ -5,7 +5,7 @@ namespace CYSAREN.Services.MarketData;
 /// <summary>
 /// Punto de entrada de las cotizaciones: consulta los proveedores registrados por prioridad
 /// (Yahoo, TwelveData, Finnhub, Alpha Vantage, EODHD) y devuelve la primera cotización válida.
-/// Omite los proveedores desactivados, sin clave, con el circuito abierto o sin cuota; guarda la
+/// Omite los proveedores desactivados, sin clave o con el circuito abierto; guarda la
 /// cotización en la caché de mercado y en la tabla colectiva de precios, y si ningún proveedor
 /// responde recurre al último precio guardado en esa tabla.
 /// </summary>
@@ -43,16 +43,15 @@ public sealed class MarketDataService
         if (!forceRefresh && MarketCacheService.Instance.TryGetQuote(ticker, out var cached))
             return cached;
 
+        // Fallo de un proveedor = no cotizar un ticker que otro sí cotiza; un ticker inexistente no abre circuitos.
+        var failed = new List<string>();
         foreach (var provider in _providers)
         {
             if (!provider.IsEnabled || !CircuitBreaker.Instance.CanExecute(provider.Name))
                 continue;
 
-            if (!await provider.IsAvailableAsync() ||
-                !RateLimitManager.Instance.CanExecute(provider.Name, ProviderSettings.GetLimits(provider.Name)))
+            if (!await provider.IsAvailableAsync())
                 continue;
-
-            RateLimitManager.Instance.RegisterRequest(provider.Name);
 
             MarketQuote? quote = null;
             try
@@ -67,12 +66,13 @@ public sealed class MarketDataService
             if (quote is { Success: true, LastPrice: > 0 })
             {
                 CircuitBreaker.Instance.RegisterSuccess(provider.Name);
+                failed.ForEach(CircuitBreaker.Instance.RegisterFailure);
                 MarketCacheService.Instance.StoreQuote(quote);
                 StoredPriceService.Instance.RememberInBackground(quote);
                 return quote;
             }
 
-            CircuitBreaker.Instance.RegisterFailure(provider.Name);
+            failed.Add(provider.Name);
         }
 
         // Ningún proveedor en vivo: último precio de la tabla colectiva.
