@@ -207,9 +207,13 @@ public static class MarketData
         };
     }
 
+    /// <summary>Líneas de un fichero de data/ sin su línea de comentario (#): la primera es la cabecera.</summary>
+    internal static string[] ReadData(string file)
+        => File.ReadAllLines(Path.Combine(_dataDir, file)).Where(l => !l.StartsWith('#')).ToArray();
+
     private static List<Security> LoadSecurities()
     {
-        var lines = File.ReadAllLines(Path.Combine(_dataDir, "tickers.csv"));
+        var lines = ReadData("tickers.csv");
         var head = lines[0].Split(',');
         var list = new List<Security>();
         foreach (var line in lines.Skip(1).Where(l => l.Length > 0))
@@ -234,7 +238,7 @@ public static class MarketData
     }
 
     private static List<Bar> LoadBars(string symbol)
-        => ExtendToToday(File.ReadAllLines(Path.Combine(_dataDir, symbol + ".csv")).Skip(1).Where(l => l.Length > 0)
+        => ExtendToToday(ReadData(symbol + ".csv").Skip(1).Where(l => l.Length > 0)
             .Select(l => l.Split(','))
             .Select(c => new Bar(DateTime.ParseExact(c[0], "yyyy-MM-dd", _inv), decimal.Parse(c[1], _inv),
                 decimal.Parse(c[2], _inv), decimal.Parse(c[3], _inv), decimal.Parse(c[4], _inv), long.Parse(c[5], _inv)))
@@ -263,7 +267,7 @@ public static class MarketData
 
     private static Dictionary<string, List<(DateTime, string)>> LoadFred()
     {
-        var lines = File.ReadAllLines(Path.Combine(_dataDir, "fred.csv"));
+        var lines = ReadData("fred.csv");
         var head = lines[0].Split(',');
         var series = head.Skip(1).ToDictionary(h => h, _ => new List<(DateTime, string)>(), StringComparer.OrdinalIgnoreCase);
         foreach (var cols in lines.Skip(1).Where(l => l.Length > 0).Select(l => l.Split(',')))

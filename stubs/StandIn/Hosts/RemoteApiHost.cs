@@ -17,7 +17,7 @@ public static class RemoteApiHost
 
     private static readonly Lazy<List<Dictionary<string, string>>> _funds = new(() =>
     {
-        var lines = File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "data", "funds.csv"));
+        var lines = MarketData.ReadData("funds.csv");
         var head = lines[0].Split(';');
         return lines.Skip(1).Where(l => l.Length > 0)
             .Select(l => head.Zip(l.Split(';')).ToDictionary(p => p.First, p => p.Second)).ToList();
