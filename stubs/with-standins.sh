@@ -38,8 +38,6 @@ mkdir -p "$work/home/Documents" "$work/home/.local/share"
 export HTTPS_PROXY="http://127.0.0.1:$port" https_proxy="http://127.0.0.1:$port"
 export HTTP_PROXY="http://127.0.0.1:$port" http_proxy="http://127.0.0.1:$port"
 export NO_PROXY="localhost,127.0.0.1" no_proxy="localhost,127.0.0.1"
-# Si aun así la restauración dentro de CMD consulta el registro (inalcanzable tras el proxy), usa la caché.
-export RestoreIgnoreFailedSources=true
 unset XDG_DATA_HOME XDG_CONFIG_HOME XDG_DOCUMENTS_DIR
 export SSL_CERT_FILE="$work/bundle.pem" HOME="$work/home"
 "$@"
