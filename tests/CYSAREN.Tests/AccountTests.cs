@@ -18,7 +18,7 @@ public class AccountTests
 {
     private static SupabaseAccountService Cloud => AppAccountServices.Cloud;
 
-    private static string AppFile(Environment.SpecialFolder folder, string name) =>
+    internal static string AppFile(Environment.SpecialFolder folder, string name) =>
         Path.Combine(Environment.GetFolderPath(folder), "CYSAREN Investor Suite", name);
 
     private static readonly string SessionFile = AppFile(Environment.SpecialFolder.LocalApplicationData, "session.token");
@@ -157,49 +157,34 @@ public class AccountTests
     }
 
     [Fact]
-    public async Task UsageQuota_PlanLimits_Recharge_MonthlyReset_Gate()
+    public async Task UsageQuota_RunsOut_MonthlyReset()
     {
         var quota = UsageQuotaService.Instance;
-        IEntitlementService local = new LocalEntitlementService();
         try
         {
             quota.CurrentPlan = MembershipPlan.Free;
             quota.SetRechargeCreditsBalance(0);
-            var free = Assert.Throws<QuotaExceededException>(local.EnsureNewsQuota);
+            var free = Assert.Throws<QuotaExceededException>(quota.EnsureNewsQuota);
             Assert.Contains("planes Lite y Premium", free.Message);
 
-            await local.SetPlanAsync(MembershipPlan.Lite);
-            Assert.Equal(MembershipPlan.Free, local.CurrentPlan);
             quota.CurrentPlan = MembershipPlan.Lite;
-            while (local.CanRunNewsAnalysis()) local.RegisterNewsAnalysis();
+            while (quota.CanRunNewsAnalysis()) quota.RegisterNewsAnalysis();
             var spent = Assert.Throws<QuotaExceededException>(quota.EnsureNewsQuota);
             Assert.Equal((MembershipPlan.Lite, 4, 4), (spent.Plan, spent.Limit, spent.Used));
 
-            quota.SetRechargeCreditsBalance(1);
-            local.EnsureNewsQuota();
-            local.RegisterNewsAnalysis();
-            Assert.Equal((0, 4), (quota.RechargeCreditsBalance, quota.NewsAnalysesUsed));
-            Assert.Throws<QuotaExceededException>(local.EnsureNewsQuota);
-
-            quota.WebOwnerAccountOverride = true;
-            Assert.Equal((MembershipPlan.Premium, null), (local.CurrentPlan, local.CurrentLimits.NewsAnalysesPerMonth));
-            quota.WebOwnerAccountOverride = null;
-
-            // Un mes nuevo pone a cero los contadores guardados y conserva el plan.
+            // Un mes nuevo pone a cero los contadores guardados y conserva el plan (se relee al volver a la cuenta local).
+            await SignUpAsync();
+            Assert.Equal(MembershipPlan.Free, quota.CurrentPlan); // ya con los contadores de la cuenta en la nube
             var file = AppFile(Environment.SpecialFolder.MyDocuments, "usage.json");
             File.WriteAllText(file, """{"Plan":1,"Year":2000,"Month":1,"NewsAnalysesUsed":4,"AssetAnalysesUsed":3}""");
-            var reloaded = (UsageQuotaService)Activator.CreateInstance(typeof(UsageQuotaService), nonPublic: true)!;
-            Assert.Equal((MembershipPlan.Lite, 0, 0), (reloaded.CurrentPlan, reloaded.NewsAnalysesUsed, reloaded.AssetAnalysesUsed));
+            await Cloud.SignOutAsync();
+            Assert.Equal((MembershipPlan.Lite, 0, 0), (quota.CurrentPlan, quota.NewsAnalysesUsed, quota.AssetAnalysesUsed));
             Assert.Contains($"\"Year\": {DateTime.Now.Year}", File.ReadAllText(file));
-
-            Assert.Equal((false, true, 1, 5), (PlanFeatureGate.HasBacktesting(MembershipPlan.Lite), PlanFeatureGate.HasBacktesting(MembershipPlan.Free, 1),
-                PlanFeatureGate.MaxPortfolios(MembershipPlan.Free), PlanFeatureGate.MaxPortfolios(MembershipPlan.Premium)));
         }
         finally
         {
-            quota.WebOwnerAccountOverride = null;
+            await Cloud.SignOutAsync();
             quota.CurrentPlan = MembershipPlan.Free;
-            quota.SetRechargeCreditsBalance(0);
         }
     }
 

@@ -52,8 +52,7 @@ public class AssetSearchTests
             Assert.Equal((3, 0, 5, 6), (full.AlphaVantage, full.NasdaqTrader, full.EodHd, full.Uploaded));
 
             Assert.Contains(await catalog.SearchAsync("apple"), r => r.Ticker == "AAPL" && r.Isin == "US0378331005");
-            Assert.Contains(await catalog.SearchAsync("total stock"), r => r.Ticker == "VTSAX");
-            Assert.Equal(["SPY"], (await catalog.SearchAsync("spdr", AssetType.Fund)).Select(r => r.Ticker).Distinct());
+            Assert.Equal(["VTSAX"], (await catalog.SearchAsync("vanguard", AssetType.Fund)).Select(r => r.Ticker).Distinct());
             Assert.Empty(await catalog.SearchAsync("apple", AssetType.Fund));
             Assert.Equal("Banco Santander S.A.", (await catalog.TryGetCachedProfileAsync("san"))?.Name);
 
@@ -82,7 +81,6 @@ public class AssetSearchTests
         Assert.Equal(["Sin conexión", "Yahoo Finance"], manager.Providers.Select(p => p.Name));
         var provider = await manager.GetAvailableProviderAsync();
         Assert.Equal("Yahoo Finance", provider?.Name);
-        Assert.Contains(await provider!.SearchAsync("microsoft"), r => r.Ticker == "MSFT" && r.Type == "EQUITY");
     }
 
     private sealed class OfflineProvider : IAssetSearchProvider

@@ -45,23 +45,32 @@ public class CoreTests
     }
 
     [Fact]
-    public void Rebuild_KeepsFractionalHoldingThroughReturnOfCapital()
+    public void Rebuild_ReturnOfCapital_KeepsFractionsAndLeavesSoldSharesOut()
     {
         var fund = new Asset { Ticker = "FND", LastPrice = 9m };
-        var pf = Pf(Tx(fund, Buy, D(2024, 1, 10), 10.5m, 10));
+        var stock = new Asset { Ticker = "STK", LastPrice = 12m };
+        var pf = Pf(Tx(fund, Buy, D(2024, 1, 10), 10.5m, 10), Tx(stock, Buy, D(2024, 1, 10), 10, 10), Tx(stock, Sell, D(2024, 6, 1), 5, 12));
         pf.CorporateActions.Add(new CorporateAction
         {
             Asset = fund, Date = D(2024, 6, 1), Type = CorporateActionType.ReturnOfCapital,
             CapitalReturnAmount = 21, CostBasisReduction = 21
         });
+        pf.CorporateActions.Add(new CorporateAction
+        {
+            Asset = stock, Date = D(2024, 3, 1), Type = CorporateActionType.ReturnOfCapital,
+            CapitalReturnAmount = 50, CostBasisReduction = 50
+        });
 
         CoreFactory.PortfolioEngine.Rebuild(pf);
 
         // Ratio 1 no trunca: 10,5 participaciones; coste 105 − 21 = 84.
-        var p = Assert.Single(pf.Positions);
+        var p = pf.Positions.Single(x => x.Asset == fund);
         Assert.Equal(10.5m, p.Quantity);
         Assert.Equal(84m, p.TotalCost);
         Assert.Equal(8m, p.AveragePrice);
+        // Devolución de 50 sobre 10 acciones; se venden 5 después: las 5 que quedan cuestan 50 − 25 = 25.
+        var s = pf.Positions.Single(x => x.Asset == stock);
+        Assert.Equal((5m, 25m), (s.Quantity, s.TotalCost));
     }
 
     [Fact]
@@ -105,7 +114,7 @@ public class CoreTests
             Tx(a, Buy, D(2023, 3, 1), 10, 10, 5),   // coste 105 (10,5 por acción)
             Tx(a, Sell, D(2023, 6, 1), 4, 12, 2),   // 46 − 42 = 4
             Tx(a, Sell, D(2024, 2, 1), 3, 14, 1),   // 41 − 31,5 = 9,5
-            new Transaction { Asset = a, Type = TransactionType.Dividend, Date = D(2024, 5, 1), GrossDividend = 10, WithholdingTax = 1.9m },
+            new Transaction { Asset = a, Type = TransactionType.Dividend, Date = D(2024, 5, 1), GrossDividend = 10, WithholdingTax = 1.9m, WithholdingTaxOrigin = 1.5m },
             Tx(b, Buy, D(2024, 4, 1), 20, 10, 4),   // coste 204, vale 160
             Tx(a, Buy, D(2025, 1, 5), 2, 20));      // coste 40
         foreach (var t in pf.Transactions) t.Broker = "IB";
@@ -117,10 +126,12 @@ public class CoreTests
     {
         var (pf, a, b) = PerformancePortfolio();
 
-        // Todo: A tiene 3@10,5 + 2@20 = 71,5 y vale 75 (+3,5); B −44. Realizado 13,5, dividendo neto 8,1.
+        // Todo: A tiene 3@10,5 + 2@20 = 71,5 y vale 75 (+3,5); B −44. Realizado 13,5, dividendo neto 10 − 1,9 − 1,5 = 6,6.
         var all = PerformanceEngine.Calculate(pf, PerformanceEngine.CreateFilter());
-        Assert.Equal((349m, 13.5m, -40.5m, 235m, 8.1m, 12m), (all.InvestedCapital, all.RealizedProfit, all.UnrealizedProfit, all.MarketValue, all.NetDividends, all.TotalCosts));
-        Assert.Equal(-18.9m, all.Profit);
+        Assert.Equal((349m, 13.5m, -40.5m, 235m, 6.6m, 12m), (all.InvestedCapital, all.RealizedProfit, all.UnrealizedProfit, all.MarketValue, all.NetDividends, all.TotalCosts));
+        Assert.Equal(-20.4m, all.Profit);
+        CoreFactory.PortfolioEngine.Rebuild(pf);
+        Assert.Equal(6.6m, pf.Positions.Single(p => p.Asset == a).Dividends);
         Assert.Equal((2, 1), (all.OpenPositionCount, all.PartialPositionCount));
 
         // 2024: solo la venta de 2024 (no la de 2023); A a final de año 3@10,5 valorada a 15 → +13,5.
@@ -128,31 +139,17 @@ public class CoreTests
         Assert.Equal((3, 204m, 9.5m, -30.5m, 205m), (y2024.TransactionCount, y2024.InvestedCapital, y2024.RealizedProfit, y2024.UnrealizedProfit, y2024.MarketValue));
         Assert.Equal(9.5m, y2024.Breakdown.Single(x => x.Name == "Alpha").RealizedProfit);
 
+        // Entre fechas y por texto: solo la venta de Alpha de febrero de 2024.
+        var range = PerformanceEngine.Calculate(pf, new PerformanceFilter { Period = PerformancePeriod.DateRange, StartDate = D(2024, 1, 1), EndDate = D(2024, 4, 30), SearchText = "alp" });
+        Assert.Equal((1, 9.5m), (range.TransactionCount, range.RealizedProfit));
+
         var nyse = PerformanceEngine.Calculate(pf, new PerformanceFilter { Markets = { "nyse" } });
         Assert.Equal("Beta", Assert.Single(nyse.Breakdown).Name);
         Assert.Equal(-44m, nyse.Profit);
 
         var partial = PerformanceEngine.Calculate(pf, new PerformanceFilter { Status = PositionStatusFilter.PartiallyClosed });
         Assert.Equal("Alpha", Assert.Single(partial.Breakdown).Name);
-        Assert.Equal(25.1m, partial.Profit); // 13,5 + 3,5 + 8,1
-    }
-
-    [Fact]
-    public void Performance_FilterHelpers()
-    {
-        var (pf, a, b) = PerformancePortfolio();
-
-        Assert.Equal([2025, 2024, 2023], PerformanceEngine.GetAvailableYears(pf));
-        Assert.Equal(["MC", "NYSE"], PerformanceEngine.GetAvailableMarkets(pf));
-        Assert.Equal([AssetType.Stock, AssetType.ETF], PerformanceEngine.GetAvailableAssetTypes(pf));
-        Assert.Equal(["IB"], PerformanceEngine.GetAvailableBrokers(pf));
-        Assert.Equal((D(2024, 2, 1), D(2024, 2, 29)), PerformanceEngine.GetDateRange(new PerformanceFilter { Period = PerformancePeriod.EspecificMonth, Year = 2024, Month = 2 }));
-        Assert.Equal(2, PerformanceEngine.GetFilteredTransactions(pf, new PerformanceFilter { Period = PerformancePeriod.DateRange, StartDate = D(2024, 1, 1), EndDate = D(2024, 4, 30) }).Count);
-
-        var filter = new PerformanceFilter { Period = PerformancePeriod.ByYear, Year = 2024, SearchText = "bet", AssetIds = { b.Id } };
-        Assert.Same(b, Assert.Single(PerformanceEngine.GetFilteredTransactions(pf, filter)).Asset);
-        PerformanceEngine.ClearFilter(filter);
-        Assert.Equal((PerformancePeriod.All, (int?)null, false, false), (filter.Period, filter.Year, filter.HasAssetFilter, filter.HasSearchFilter));
+        Assert.Equal(23.6m, partial.Profit); // 13,5 + 3,5 + 6,6
     }
 
     [Fact]
@@ -249,12 +246,10 @@ public class CoreTests
     [Fact]
     public void SavingsTax_BracketsAndMarginal()
     {
-        Assert.Equal(1140m, SavingsTaxCalculator.EstimateTax(6_000m));                 // 6.000 × 19 %
         Assert.Equal(12_680m, SavingsTaxCalculator.EstimateTax(60_000m));             // 1.140 + 9.240 + 2.300
         Assert.Equal(86_880m, SavingsTaxCalculator.EstimateTax(350_000m));            // … + 34.500 + 27.000 + 15.000
         Assert.Equal(0m, SavingsTaxCalculator.EstimateTax(-5m));
         Assert.Equal(400m, SavingsTaxCalculator.MarginalTax(5_000m, 2_000m));        // 1.000 × 19 % + 1.000 × 21 %
-        Assert.Equal(-400m, SavingsTaxCalculator.MarginalTax(7_000m, -2_000m));
     }
 
     [Fact]

@@ -16,7 +16,7 @@ public class ImportTests
             "Fecha;Tipo;Símbolo;Cantidad;Precio;Comisión;Divisa;Notas\n" +
             "02/01/2025;Compra;AAPL;10;150,25;1,50;USD;primera\n" +
             "03/02/2025;Venta;spy;2;500;0;USD;\n" +
-            "07/03/2025;Dividendo;BTC-USD;1;1.234,5;0;USD;\n" +
+            "07/03/2025;Dividendo;BTC-USD;2;1.234,5;0;USD;\n" +
             "32/01/2025;Compra;AAPL;1;1;0;USD;\n" +
             "04/01/2025;Compra;;1;1;0;USD;\n" +
             "05/01/2025;Compra;MSFT;abc;1;0;USD;\n" +
@@ -31,7 +31,7 @@ public class ImportTests
             (buy.Type, buy.Quantity, buy.Price, buy.Commission, buy.Notes, buy.PortfolioCurrency));
         Assert.Equal(("AAPL", "Apple Inc.", AssetType.Stock, "US0378331005"), (buy.Asset.Ticker, buy.Asset.Name, buy.Asset.Type, buy.Asset.Isin));
         Assert.Equal((TransactionType.Sell, "SPY", AssetType.ETF), (sell.Type, sell.Asset.Ticker, sell.Asset.Type));
-        Assert.Equal((TransactionType.Dividend, 1234.5m, AssetType.Crypto), (dividend.Type, dividend.Price, dividend.Asset.Type));
+        Assert.Equal((TransactionType.Dividend, 2469m, 0m, AssetType.Crypto), (dividend.Type, dividend.GrossDividend, buy.GrossDividend, dividend.Asset.Type));
 
         Assert.StartsWith("Fecha no reconocida ('32/01/2025')", rows[3].Error);
         Assert.StartsWith("Fila sin ticker", rows[4].Error);

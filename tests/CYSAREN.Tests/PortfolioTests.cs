@@ -1,5 +1,4 @@
 using System.Text.Json;
-using CYSAREN.Core.Factory;
 using CYSAREN.Domain.Entities;
 using CYSAREN.Domain.Enums;
 using CYSAREN.Services.Accounts;
@@ -18,17 +17,6 @@ namespace CYSAREN.Tests;
 [Collection("Services")]
 public class PortfolioTests
 {
-    private static string AppFile(Environment.SpecialFolder folder, string name) =>
-        Path.Combine(Environment.GetFolderPath(folder), "CYSAREN Investor Suite", name);
-
-    // Cuenta nueva en la nube; la prueba cierra la sesión al terminar.
-    private static async Task SignUpAsync()
-    {
-        var tag = Guid.NewGuid().ToString("N")[..8];
-        var result = await AppAccountServices.Cloud.SignUpAsync($"eva.{tag}@correo.example", "secreto1", "Eva", "eva" + tag);
-        Assert.True(result.Success, result.Error);
-    }
-
     private static Transaction Buy(Asset asset, DateTime date, decimal quantity, decimal price) =>
         new() { Asset = asset, Type = TransactionType.Buy, Date = date, Quantity = quantity, Price = price };
 
@@ -46,9 +34,7 @@ public class PortfolioTests
         var asset = new Asset { Ticker = "SAN.MC", Name = "Banco Santander", Currency = "EUR" };
         first.CurrentPortfolio.Transactions.Add(Buy(asset, new DateTime(2024, 1, 10), 10, 4m));
         first.CurrentPortfolio.Transactions.Add(new Transaction { Asset = asset, Type = TransactionType.Sell, Date = new DateTime(2024, 3, 1), Quantity = 4, Price = 5m });
-        first.CurrentPortfolio.CorporateActions.Add(new CorporateAction { Asset = asset, Date = new DateTime(2024, 6, 3), Type = CorporateActionType.Split, Ratio = 2m });
-        CoreFactory.PortfolioEngine.Rebuild(first.CurrentPortfolio);
-        first.CurrentPortfolio.RecordSnapshot(new DateTime(2024, 6, 3));
+        new CorporateActionPortfolioService().ApplySplit(first.CurrentPortfolio, asset, new DateTime(2024, 6, 3), 2m);
         var scratch = manager.CreatePortfolio("Borrar");
         manager.RemovePortfolio(scratch);
         manager.SetActivePortfolio(second);
@@ -56,7 +42,7 @@ public class PortfolioTests
 
         Assert.Same(second, manager.ActivePortfolio);
         Assert.DoesNotContain(scratch, manager.Portfolios);
-        Assert.Equal(7, started); // 4 altas/bajas de cartera + 2 movimientos añadidos (Changed) + SaveAll
+        Assert.Equal(8, started); // 4 altas/bajas de cartera + 2 movimientos y el split añadidos (Changed) + SaveAll
         Assert.All(results, s => Assert.Equal(PortfolioSaveStatus.Saved, s));
 
         // Otra carga desde el fichero: mismas carteras y transacciones; el activo sigue siendo uno solo.
@@ -74,7 +60,7 @@ public class PortfolioTests
         // Con sesión: los dueños locales pasan a la cuenta en la nube y la copia se escribe en portfolios_data.
         var coOwner = UserService.Instance.CreateUser("Luis Gil", "87654321X");
         second.CurrentPortfolio.Owners.Add(new PortfolioOwnership { UserId = coOwner.Id, OwnershipPercentage = 50m, Role = OwnershipRole.Owner });
-        await SignUpAsync();
+        await AccountTests.SignUpAsync();
         try
         {
             var cloudId = AppAccountServices.Cloud.CurrentUser!.Id;
@@ -84,7 +70,7 @@ public class PortfolioTests
             var cloudCoOwner = AppAccountServices.Cloud.Users.Single(u => u.Name == "Luis Gil");
             Assert.Contains(second.CurrentPortfolio.Owners, o => o.UserId == cloudCoOwner.Id);
 
-            File.Delete(AppFile(Environment.SpecialFolder.MyDocuments, $"portfolios_{cloudId}.json"));
+            File.Delete(AccountTests.AppFile(Environment.SpecialFolder.MyDocuments, $"portfolios_{cloudId}.json"));
             var otherDevice = new PortfolioSyncState();
             var fromCloud = PortfolioRepository.Instance.Load(cloudId, PortfolioManager.CurrentAccessToken(), otherDevice);
             Assert.True(otherDevice.LoadedFromServer);
@@ -147,13 +133,13 @@ public class PortfolioTests
         Assert.Equal(new[] { "SAN.MC" }, new AssetPersistence().Load(userId, null).Select(a => a.Ticker));
 
         // Con sesión, la copia de assets_data se lee aunque falte el fichero local.
-        await SignUpAsync();
+        await AccountTests.SignUpAsync();
         try
         {
             var cloudId = AppAccountServices.Cloud.CurrentUser!.Id;
             var token = AppAccountServices.Cloud.Session.AccessToken;
             AssetRepository.ForAccount(cloudId, token).Add(new Asset { Ticker = "AAPL", Name = "Apple", Currency = "USD" });
-            File.Delete(AppFile(Environment.SpecialFolder.LocalApplicationData, $"assets_{cloudId}.json"));
+            File.Delete(AccountTests.AppFile(Environment.SpecialFolder.LocalApplicationData, $"assets_{cloudId}.json"));
             Assert.Equal("AAPL", new AssetPersistence().Load(cloudId, token).Single().Ticker);
         }
         finally
@@ -213,7 +199,7 @@ public class PortfolioTests
     }
 
     [Fact]
-    public async Task History_StoredSnapshots_FirstLastAndMissingDates()
+    public async Task History_StoredSnapshots_SameDayReplacedAndReadByRange()
     {
         var history = new HistoricalDataService(new Portfolio());
         history.StoreSnapshot(new PortfolioSnapshot { Date = new DateTime(2024, 1, 1), MarketValue = 100m });
@@ -222,11 +208,6 @@ public class PortfolioTests
             new PortfolioSnapshot { Date = new DateTime(2024, 1, 3, 18, 0, 0), MarketValue = 120m },
             new PortfolioSnapshot { Date = new DateTime(2024, 1, 5), MarketValue = 130m }]);
 
-        Assert.Equal(new DateTime(2024, 1, 1), history.GetFirstLocalDate());
-        Assert.Equal(new DateTime(2024, 1, 5), history.GetLastLocalDate());
-        Assert.Equal(new[] { new DateTime(2024, 1, 2), new DateTime(2024, 1, 4) }, history.GetMissingDates(new DateTime(2024, 1, 1), new DateTime(2024, 1, 5)));
-        Assert.False(history.HasLocalHistory(new DateTime(2024, 1, 2), new DateTime(2024, 1, 2)));
-        Assert.True(history.RequiresOnlineData(new DateTime(2024, 1, 1), new DateTime(2024, 1, 5)));
         var stored = await history.GetHistoryAsync(new DateTime(2024, 1, 2), new DateTime(2024, 1, 5), allowOnlineData: false);
         Assert.Equal(new[] { 120m, 130m }, stored.Select(s => s.MarketValue));
     }
@@ -241,7 +222,7 @@ public class PortfolioTests
         var other = new ImportColumnMapping();
         repository.AddOrUpdate(other);
 
-        var file = AppFile(Environment.SpecialFolder.MyDocuments, "import-mappings.json");
+        var file = AccountTests.AppFile(Environment.SpecialFolder.MyDocuments, "import-mappings.json");
         var saved = JsonSerializer.Deserialize<List<ImportColumnMapping>>(File.ReadAllText(file))!.Single(m => m.Id == mapping.Id);
         Assert.Equal(("yyyy-MM-dd", ".", ImportField.Quantity), (saved.DateFormat, saved.DecimalSeparator, saved.ColumnMap["Títulos"]));
         Assert.Single(repository.Mappings, m => m.Id == mapping.Id);

@@ -59,7 +59,7 @@ public class ReportTests
     }
 
     [Fact]
-    public void FiscalReport_Modelo720ScaledByOwnership_InEnglish()
+    public void FiscalReport_Modelo720FullValueForCoOwner_InEnglish()
     {
         BrokerManager.Instance.Add(new Broker { Name = "IBKR", Country = "Irlanda" });
         BrokerManager.Instance.Add(new Broker { Name = "Bankinter", Country = "España" });
@@ -80,8 +80,8 @@ public class ReportTests
         Assert.DoesNotContain("87654321X", text);
         Assert.Contains($"{6000m:N2} €", text);                   // ganancia al 50 %
         Assert.Contains("Net worth at 31/12/2023", text);
-        Assert.Contains($"€{33000m:N2}", text);                    // 600 × 110 × 50 %
-        Assert.Contains("Does not exceed €50,000", text);
+        Assert.Contains($"€{66000m:N2}", text);                    // 600 × 110: el valor completo, no el 50 %
+        Assert.Contains("Exceeds €50,000", text);
         Assert.DoesNotContain("Resumen fiscal", text);
     }
 

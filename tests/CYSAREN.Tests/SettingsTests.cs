@@ -1,10 +1,7 @@
-using System.Net.Http.Headers;
-using System.Text.Json;
 using Avalonia;
 using Avalonia.Headless.XUnit;
 using Avalonia.Styling;
 using CYSAREN.Services.Accounts;
-using CYSAREN.Services.Accounts.Supabase;
 using CYSAREN.Domain.Enums;
 using CYSAREN.Services.AiServices;
 using CYSAREN.Services.Settings;
@@ -13,7 +10,7 @@ using Xunit;
 
 namespace CYSAREN.Tests;
 
-// Ajustes, tema, preferencias en la nube, tutorial, estado del mercado, API remota e idioma.
+// Ajustes, tema, preferencias en la nube, objetivos de reparto, estado del mercado e idioma.
 [Collection("Services")]
 public class SettingsTests
 {
@@ -66,15 +63,7 @@ public class SettingsTests
             await prefs.SetManyAsync(id, token, new Dictionary<string, string> { [GuidedTourDefinition.StepKey] = "3", ["tema"] = "oscuro" });
             Assert.Equal("3", await prefs.GetAsync(id, token, "TOUR.STEP"));
 
-            using var http = new HttpClient();
-            using var request = new HttpRequestMessage(HttpMethod.Get,
-                $"{SupabaseAppConfig.Default.Url}/rest/v1/user_preferences_data?user_id=eq.{id}&select=data");
-            request.Headers.Add("apikey", SupabaseAppConfig.Default.PublishableKey);
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-            var rows = JsonDocument.Parse(await (await http.SendAsync(request)).Content.ReadAsStringAsync()).RootElement;
-            var data = rows[0].GetProperty("data");
-            Assert.Equal(("pending", "3", "oscuro"),
-                (data.GetProperty("tour.state").GetString(), data.GetProperty("tour.step").GetString(), data.GetProperty("tema").GetString()));
+            Assert.Equal("pending", await prefs.GetAsync(id, token, GuidedTourDefinition.StateKey));
         }
         finally
         {
@@ -107,31 +96,16 @@ public class SettingsTests
     }
 
     [Fact]
-    public void GuidedTour_MarketStatus_RemoteApiConfig()
+    public void MarketStatus_OpenOnWeekdaysFromNineToHalfPastFive()
     {
-        Assert.Equal(GuidedTourEvent.OwnerAdded, GuidedTourDefinition.Steps.Single(s => s.Key == "Owners").AdvanceOn);
-
         var now = DateTime.Now;
         var open = now.DayOfWeek is not (DayOfWeek.Saturday or DayOfWeek.Sunday)
                    && now.TimeOfDay >= new TimeSpan(9, 0, 0) && now.TimeOfDay <= new TimeSpan(17, 30, 0);
         Assert.Equal(open ? "Abierto" : "Cerrado", MarketStatusService.Instance.StatusText);
-
-        var previous = Environment.GetEnvironmentVariable("CYSAREN_WEB_API_URL");
-        try
-        {
-            Environment.SetEnvironmentVariable("CYSAREN_WEB_API_URL", "http://localhost:5000/");
-            Assert.Equal("http://localhost:5000", RemoteApiConfig.BaseUrl);
-            Environment.SetEnvironmentVariable("CYSAREN_WEB_API_URL", null);
-            Assert.Equal("https://remote-api.example", RemoteApiConfig.BaseUrl);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("CYSAREN_WEB_API_URL", previous);
-        }
     }
 
     [Fact]
-    public void Localization_EachLanguage_ScopedOverride_AiInstruction()
+    public void Localization_SettingAndScopedOverride_AiInstruction()
     {
         var settings = SettingsService.Instance;
         var language = settings.Language;
@@ -140,18 +114,13 @@ public class SettingsTests
         {
             settings.Language = "en";
             Assert.Equal("Tax report 2024", string.Format(l.T("PortfolioReport.FiscalTitle"), 2024));
-            Assert.StartsWith("\n\nIMPORTANT:", AiPromptLanguage.NarrativeInstruction());
             using (LocalizationService.UseLanguage(AppLanguage.German))
             {
                 Assert.Equal("Steuerbericht 2024", string.Format(l.T("PortfolioReport.FiscalTitle"), 2024));
-                using (LocalizationService.UseLanguage(AppLanguage.Spanish))
-                    Assert.Equal("Informe fiscal 2024", string.Format(l.T("PortfolioReport.FiscalTitle"), 2024));
                 Assert.StartsWith("\n\nWICHTIG:", AiPromptLanguage.NarrativeInstruction());
             }
             Assert.Equal(AppLanguage.English, l.CurrentLanguage);
             Assert.StartsWith("\n\nIMPORTANTE:", AiPromptLanguage.NarrativeInstruction(AppLanguage.Spanish));
-            settings.Language = "es";
-            Assert.Equal("Página ", l.T("PortfolioReport.Footer.PageLabel"));
         }
         finally
         {

@@ -42,7 +42,7 @@ public sealed class PositionBuilder : IPositionBuilder
         position.TotalCost = quantity * averagePrice;
         position.Dividends = portfolio.Transactions
             .Where(t => t.Asset is not null && t.Asset.Id == asset.Id && t.Type == TransactionType.Dividend)
-            .Sum(t => t.GrossDividend - t.WithholdingTax);
+            .Sum(t => t.DividendNet);
         position.CurrentPrice = GetCurrentPrice(portfolio, asset);
     }
 

@@ -78,7 +78,7 @@ public sealed class PerformanceEngine
             Taxes = filtered.Sum(t => t.Taxes),
             TobinTaxes = filtered.Sum(t => t.TobinTax),
             GrossDividends = filtered.Sum(t => t.GrossDividend),
-            DividendTaxes = filtered.Sum(t => t.WithholdingTax),
+            DividendTaxes = filtered.Sum(t => t.WithholdingTax + t.WithholdingTaxOrigin),
             Breakdown = []
         };
 

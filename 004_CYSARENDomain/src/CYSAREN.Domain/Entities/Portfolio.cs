@@ -10,7 +10,7 @@ public sealed class Portfolio
     public CostBasisMethod CostBasisMethod { get; set; } = CostBasisMethod.Fifo;
 
     public ObservableCollection<Transaction> Transactions { get; set; } = new();
-    public List<CorporateAction> CorporateActions { get; set; } = new();
+    public ObservableCollection<CorporateAction> CorporateActions { get; set; } = new();
     public List<PortfolioPosition> Positions { get; set; } = new();
     public List<PortfolioSnapshot> History { get; set; } = new();
     public List<PortfolioOwnership> Owners { get; set; } = new();

@@ -768,7 +768,7 @@ public sealed class AssetCatalogService
 
         // Fund searches cover every casing of fund/ETF types stored in the catalog.
         var typeCondition = typeFilter == AssetType.Fund
-            ? "&type=in.(fund,etf,mutualfund,Fund,ETF)"
+            ? "&type=in.(fund,etf,mutualfund,Fund,ETF,FUND)"
             : "";
 
         text = text?.Trim() ?? string.Empty;

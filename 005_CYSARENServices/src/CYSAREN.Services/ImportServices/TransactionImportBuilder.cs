@@ -79,6 +79,7 @@ public sealed class TransactionImportBuilder
 			Date = date,
 			Quantity = quantity,
 			Price = ParseDecimal(values, ImportField.Price, mapping),
+			GrossDividend = type == TransactionType.Dividend ? quantity * ParseDecimal(values, ImportField.Price, mapping) : 0m,
 			Commission = ParseDecimal(values, ImportField.Commission, mapping),
 			MarketFees = ParseDecimal(values, ImportField.MarketFees, mapping),
 			CurrencyExchangeFee = ParseDecimal(values, ImportField.CurrencyExchangeFee, mapping),

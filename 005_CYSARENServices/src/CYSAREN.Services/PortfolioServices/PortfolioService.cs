@@ -12,8 +12,9 @@ public sealed class PortfolioService
     {
         ArgumentNullException.ThrowIfNull(portfolio);
         CurrentPortfolio = portfolio;
-        // Cada alta o baja de movimientos es un cambio que hay que guardar.
+        // Cada alta o baja de movimientos o de acciones corporativas es un cambio que hay que guardar.
         portfolio.Transactions.CollectionChanged += (_, _) => Changed?.Invoke();
+        portfolio.CorporateActions.CollectionChanged += (_, _) => Changed?.Invoke();
     }
 
     public Portfolio CurrentPortfolio { get; }

@@ -327,7 +327,7 @@ public sealed class PortfolioReportService
 
     private static void BuildModelo720Section(IContainer container, Modelo720Result result, decimal ownershipFraction = 1m)
     {
-        decimal scaledTotal = result.TotalValue * ownershipFraction;
+        decimal scaledTotal = result.TotalValue;
         bool exceedsThreshold = scaledTotal > 50_000m;
 
         container.Column(column =>
@@ -419,7 +419,7 @@ public sealed class PortfolioReportService
     private static void AddCategoryTotal(ColumnDescriptor column, string title, List<ForeignAssetManualEntry> entries, decimal ownershipFraction)
     {
         if (entries.Count == 0) return;
-        decimal total = entries.Sum(e => e.ValueEur) * ownershipFraction;
+        decimal total = entries.Sum(e => e.ValueEur);
         bool exceeds = total > 50_000m;
 
         column.Item().PaddingTop(8).Text(title).FontSize(10).Bold();

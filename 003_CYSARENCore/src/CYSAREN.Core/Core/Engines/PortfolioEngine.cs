@@ -67,7 +67,7 @@ public sealed class PortfolioEngine : IPortfolioEngine
                          .ThenBy(a => a.Id)
                          .ToList())
         {
-            // La acción afecta a lo que se tenía en su fecha, no a compras posteriores.
+            // The action applies to what was held on its date, not to later purchases.
             var held = QuantityAt(portfolio, position.Asset, action.Date) + position.Quantity - transactionQuantity;
             action.QuantityBefore = held;
             action.QuantityAfter = held;
@@ -82,10 +82,13 @@ public sealed class PortfolioEngine : IPortfolioEngine
 
             position.Quantity = quantity;
 
-            if (action.CostBasisReduction > 0 && position.Quantity != 0)
+            if (action.CostBasisReduction > 0 && position.Quantity != 0 && action.QuantityAfter > 0)
             {
                 var total = position.Quantity * position.AveragePrice;
-                var reduced = Math.Max(0, Math.Abs(total) - action.CostBasisReductionPortfolioCurrency);
+                // Only the shares held on the action date that are still held keep their part of the reduction.
+                var stillHeld = Math.Min(action.QuantityAfter, Math.Abs(position.Quantity));
+                var reduction = action.CostBasisReductionPortfolioCurrency * stillHeld / action.QuantityAfter;
+                var reduced = Math.Max(0, Math.Abs(total) - reduction);
                 var signed = total < 0 ? -reduced : reduced;
                 position.AveragePrice = signed / position.Quantity;
             }
