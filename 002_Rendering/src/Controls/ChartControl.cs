@@ -14,7 +14,7 @@ public class ChartControl : Control
     private Point lastMouse;
     private readonly ChartRenderer renderer = new();
     private readonly ChartViewport viewport = new();
-    private string _symbol = "AAPL";
+    private string symbol = "AAPL";
 
     public ChartControl()
     {
@@ -29,17 +29,19 @@ public class ChartControl : Control
     public override void Render(DrawingContext context)
     {
         base.Render(context);
-        context.FillRectangle(Brushes.Transparent, new Rect(Bounds.Size)); // recibe el puntero en toda el área
+        context.FillRectangle(Brushes.Transparent, new Rect(Bounds.Size)); // receives the pointer over the whole area
 
-        viewport.PlotArea = new Rect(Bounds.Size).Deflate(new Thickness(0, 0, ChartViewport.RightMargin, ChartViewport.BottomMargin));
+        viewport.PlotArea =
+            new Rect(Bounds.Size)
+                .Deflate(new Thickness(0, 0, ChartViewport.RightMargin, ChartViewport.BottomMargin));
 
         renderer.Render(context, viewport);
     }
 
-    // Carga las velas de un símbolo en el gráfico y lo redibuja
+    // Loads a symbol's candles into the chart and redraws it
     public void LoadCandles(IEnumerable<Models.Candle> candles, string symbol)
     {
-        _symbol = symbol;
+        this.symbol = symbol;
         renderer.LoadCandles(candles);
         InvalidateVisual();
     }
@@ -83,7 +85,7 @@ public class ChartControl : Control
             var candle =
                 renderer.Data.Candles[candleIndex];
 
-            renderer.Info.Symbol = _symbol;
+            renderer.Info.Symbol = symbol;
             renderer.Info.Open = candle.Open;
             renderer.Info.High = candle.High;
             renderer.Info.Low = candle.Low;

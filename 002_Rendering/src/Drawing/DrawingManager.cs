@@ -2,15 +2,15 @@ using System.Collections.Generic;
 
 namespace CYSAREN.ChartEngine.Drawing;
 
-// Herramientas de dibujo del gráfico (líneas de tendencia…), en el orden en que se añaden
+// Chart drawing tools (trend lines…), in the order they are added
 public class DrawingManager
 {
-    private readonly List<IDrawingTool> _tools = new();
+    private readonly List<IDrawingTool> tools = new();
 
-    public IReadOnlyList<IDrawingTool> Items => _tools;
+    public IReadOnlyList<IDrawingTool> Items => tools;
 
     public void Add(IDrawingTool tool)
     {
-        _tools.Add(tool);
+        tools.Add(tool);
     }
 }

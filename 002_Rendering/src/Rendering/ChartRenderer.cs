@@ -135,8 +135,13 @@ public class ChartRenderer
             context,
             viewport,
             data.Candles);
-        // Los indicadores reparten toda la serie con el paso de las velas, desplazada a la primera visible
-        var seriesArea = new Avalonia.Rect(area.Left + (0.5 - viewport.FirstVisibleCandle) * viewport.TotalCandleWidth, area.Top, data.Count * viewport.TotalCandleWidth, area.Height);
+        // Indicators spread the whole series at the candles' step, shifted to the first visible candle
+        var seriesArea =
+            new Avalonia.Rect(
+                area.Left + (0.5 - viewport.FirstVisibleCandle) * viewport.TotalCandleWidth,
+                area.Top,
+                data.Count * viewport.TotalCandleWidth,
+                area.Height);
         using (context.PushClip(area))
         foreach (var indicator in indicators.Items)
         {

@@ -18,7 +18,7 @@ public class ChartViewport
 
     public int FirstVisibleCandle { get; set; } = 0;
 
-    // Las velas que caben en el área de velas (PlotArea.Deflate(25))
+    // The candles that fit in the candle area (PlotArea.Deflate(25))
     public int VisibleCandles => Math.Max(1, (int)((PlotArea.Width - 50) / TotalCandleWidth));
 
     public double CandleSpacing

@@ -116,7 +116,7 @@ public static class PortfolioHistoryReconstructor
         var ordered = portfolioTransactions
             .Where(t => t.Asset is not null)
             .OrderBy(t => t.Date)
-            .ThenBy(t => t.Type == TransactionType.Sell ? 1 : 0) // Compras del mismo día antes que ventas
+            .ThenBy(t => t.Type == TransactionType.Sell ? 1 : 0) // Same-day buys before sells
             .ThenBy(t => t.Id)
             .ToList();
 
@@ -217,7 +217,7 @@ public static class PortfolioHistoryReconstructor
         var ordered = portfolioTransactions
             .Where(t => t.Asset is not null)
             .OrderBy(t => t.Date)
-            .ThenBy(t => t.Type == TransactionType.Sell ? 1 : 0) // Compras del mismo día antes que ventas
+            .ThenBy(t => t.Type == TransactionType.Sell ? 1 : 0) // Same-day buys before sells
             .ThenBy(t => t.Id)
             .ToList();
 
@@ -324,7 +324,7 @@ public static class PortfolioHistoryReconstructor
         var ordered = portfolioTransactions
             .Where(t => t.Asset is not null)
             .OrderBy(t => t.Date)
-            .ThenBy(t => t.Type == TransactionType.Sell ? 1 : 0) // Compras del mismo día antes que ventas
+            .ThenBy(t => t.Type == TransactionType.Sell ? 1 : 0) // Same-day buys before sells
             .ThenBy(t => t.Id)
             .ToList();
 

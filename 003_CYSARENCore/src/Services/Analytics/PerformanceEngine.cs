@@ -107,7 +107,7 @@ public sealed class PerformanceEngine
             var assetTransactions = transactions.Where(t =>
                     t.Asset != null && t.Asset!.Id == asset.Id && t.Date.Date <= effectiveEnd.Date)
                 .OrderBy(t => t.Date)
-                .ThenBy(t => t.Type == TransactionType.Sell ? 1 : 0) // Compras del mismo día antes que ventas
+                .ThenBy(t => t.Type == TransactionType.Sell ? 1 : 0) // Same-day buys before sells
                 .ThenBy(t => t.Id)
                 .ToList();
 
@@ -157,7 +157,7 @@ public sealed class PerformanceEngine
         return result;
     }
 
-    // Beneficio realizado solo por ventas dentro del periodo: se resta lo realizado antes de su inicio.
+    // Realized profit only from sales within the period: what was realized before its start is subtracted.
     private static decimal RealizedFrom(ICostBasisEngine engine, Portfolio upToEnd, Asset asset, DateTime? startDate)
     {
         var realized = engine.GetRealizedProfit(upToEnd, asset);

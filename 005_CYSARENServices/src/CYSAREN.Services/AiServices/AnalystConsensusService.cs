@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Text.Json;
 using CYSAREN.Services.MarketData;
 
@@ -6,23 +5,17 @@ namespace CYSAREN.Services.AiServices;
 
 /// <summary>
 /// Consenso real de analistas, dividendos y métricas financieras de un valor desde Yahoo Finance
-/// (quoteSummary: financialData, recommendationTrend, summaryDetail, defaultKeyStatistics), con
-/// caché en memoria de 12 horas por ticker.
+/// (quoteSummary: financialData, recommendationTrend, summaryDetail, defaultKeyStatistics).
 /// </summary>
 public sealed class AnalystConsensusService
 {
     private static readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(20) };
-    private static readonly ConcurrentDictionary<string, (DateTime At, AssetMarketSnapshot Snapshot)> _cache =
-        new(StringComparer.OrdinalIgnoreCase);
-    private static readonly TimeSpan _cacheTtl = TimeSpan.FromHours(12);
 
     /// <summary>Datos del valor, o null si Yahoo no lo conoce o la llamada falla.</summary>
     public async Task<AssetMarketSnapshot?> GetMarketSnapshotAsync(string ticker, CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrWhiteSpace(ticker)) return null;
         var key = ticker.Trim();
-        if (_cache.TryGetValue(key, out var cached) && DateTime.UtcNow - cached.At < _cacheTtl)
-            return cached.Snapshot;
 
         try
         {
@@ -89,14 +82,12 @@ public sealed class AnalystConsensusService
                 FiftyTwoWeekLow = Raw(detail, "fiftyTwoWeekLow"),
             };
 
-            var snapshot = new AssetMarketSnapshot
+            return new AssetMarketSnapshot
             {
                 Consensus = consensus.TotalAnalysts > 0 || consensus.RecommendationKey is not null ? consensus : null,
                 Dividends = dividends.HasData ? dividends : null,
                 Financials = financials.HasData ? financials : null,
             };
-            _cache[key] = (DateTime.UtcNow, snapshot);
-            return snapshot;
         }
         catch (Exception ex)
         {

@@ -4,6 +4,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using CYSAREN.Domain.Entities;
+using CYSAREN.Services.Accounts;
 using CYSAREN.Services.Accounts.Supabase;
 
 namespace CYSAREN.Services.PortfolioServices;
@@ -74,15 +75,7 @@ public sealed class PortfolioRepository
 
             if (row is null)
             {
-                // Aún no hay copia en la nube: se sube la local si la hay.
-                var cached = LoadFromCache(userId);
-
-                if (cached.Count > 0)
-                {
-                    Save(cached, userId, accessToken, syncState);
-                }
-
-                return cached;
+                return LoadFromCache(userId);
             }
 
             var portfolios = ShareAssets(JsonSerializer.Deserialize<PersistedPortfolios>(row.Data.GetRawText(), _jsonOptions)?.Portfolios ?? []);
@@ -241,44 +234,10 @@ public sealed class PortfolioRepository
         return _http.Send(build(token));
     }
 
-    private bool TryRefresh(SupabaseSession? session)
-    {
-        if (string.IsNullOrEmpty(session?.RefreshToken))
-        {
-            return false;
-        }
-
-        try
-        {
-            using var response = _http.Send(new HttpRequestMessage(HttpMethod.Post,
-                $"{SupabaseAppConfig.Default.Url}/auth/v1/token?grant_type=refresh_token")
-            {
-                Content = JsonContent.Create(new { refresh_token = session.RefreshToken })
-            });
-
-            if (!response.IsSuccessStatusCode)
-            {
-                return false;
-            }
-
-            using var stream = response.Content.ReadAsStream();
-            var auth = JsonSerializer.Deserialize<SupabaseAuthResponse>(stream);
-
-            if (string.IsNullOrEmpty(auth?.AccessToken))
-            {
-                return false;
-            }
-
-            session.AccessToken = auth.AccessToken;
-            session.RefreshToken = auth.RefreshToken ?? session.RefreshToken;
-
-            return true;
-        }
-        catch
-        {
-            return false;
-        }
-    }
+    // La sesión es la de la cuenta en la nube: la refresca SupabaseAccountService (en Task.Run, pues Save es síncrono).
+    private static bool TryRefresh(SupabaseSession? session) =>
+        session == AppAccountServices.Cloud.Session
+        && Task.Run(() => AppAccountServices.Cloud.RefreshSessionAsync()).GetAwaiter().GetResult();
 
     private static List<Portfolio> LoadFromCache(Guid userId)
     {

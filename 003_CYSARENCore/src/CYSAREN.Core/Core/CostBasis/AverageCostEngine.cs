@@ -132,7 +132,7 @@ public sealed class AverageCostEngine : ICostBasisEngine
         return portfolio.Transactions
             .Where(t => t.Asset != null && t.Asset.Id == asset.Id)
             .OrderBy(t => t.Date)
-            .ThenBy(t => t.Type == TransactionType.Sell ? 1 : 0) // Compras del mismo día antes que ventas
+            .ThenBy(t => t.Type == TransactionType.Sell ? 1 : 0) // Same-day buys before sells
             .ThenBy(t => t.Id);
     }
 
