@@ -34,7 +34,6 @@ public sealed class Security
     public string Isin { get; init; } = "";
     /// <summary>País ISO 3166-1 alfa-2.</summary>
     public string Country { get; init; } = "";
-    public string Sector { get; init; } = "";
     public decimal? Shares { get; init; }
     public decimal? Eps { get; init; }
     public decimal? BookValue { get; init; }
@@ -94,9 +93,6 @@ public static class MarketData
     public static Security? FindLoose(string? symbol)
         => Find(symbol) ?? Securities.FirstOrDefault(x =>
             !string.IsNullOrWhiteSpace(symbol) && x.BaseSymbol.Equals(symbol.Trim(), StringComparison.OrdinalIgnoreCase));
-
-    public static Security? FindByIsin(string? isin)
-        => Securities.FirstOrDefault(x => x.Isin.Length > 0 && x.Isin.Equals(isin?.Trim(), StringComparison.OrdinalIgnoreCase));
 
     /// <summary>Búsqueda por símbolo, ISIN o nombre: primero el símbolo exacto, luego el prefijo, luego el resto.</summary>
     public static List<Security> Search(string? text)
@@ -227,7 +223,7 @@ public static class MarketData
             {
                 Symbol = Col("symbol"), Name = Col("name"), Exchange = Col("exchange"), Market = Col("market"),
                 Eod = Col("eod"), Currency = Col("currency"), Type = Col("type"), Isin = Col("isin"),
-                Country = Col("country"), Sector = Col("sector"), Shares = Num("shares"), Eps = Num("eps"),
+                Country = Col("country"), Shares = Num("shares"), Eps = Num("eps"),
                 BookValue = Num("bookValue"), Revenue = Num("revenue"), Ebitda = Num("ebitda"),
                 RevenueGrowth = Num("revenueGrowth"), AnnualDividend = Num("dividend"),
                 DividendMonths = Ints("divMonths", '|'), Ratings = Ints("ratings", '/'), TargetPrice = Num("target"),

@@ -1,19 +1,19 @@
 // Stand-in de los modelos de IA y del buscador que usan GeminiClient, GroqClient, DeepSeekClient y TavilyClient:
 //   Gemini   POST https://generativelanguage.googleapis.com/v1beta/models/{modelo}:generateContent
-//            clave en la cabecera x-goog-api-key (o ?key=); cuerpo {contents:[{role,parts:[{text}]}],
+//            clave en la cabecera x-goog-api-key; cuerpo {contents:[{role,parts:[{text}]}],
 //            systemInstruction:{parts:[{text}]}, tools:[{google_search:{}}]?, generationConfig:{responseMimeType}?}
-//            → {candidates:[{content:{role:"model",parts:[{text}]},finishReason:"STOP"}], usageMetadata, modelVersion}
+//            → {candidates:[{content:{parts:[{text}]}}]}
 //            error → {error:{code, message, status}}
 //   Groq     POST https://api.groq.com/openai/v1/chat/completions   (Authorization: Bearer clave)
-//   DeepSeek POST https://api.deepseek.com/chat/completions          (Authorization: Bearer clave; también /v1/…)
+//   DeepSeek POST https://api.deepseek.com/chat/completions          (Authorization: Bearer clave)
 //            cuerpo OpenAI {model, messages:[{role:"system"|"user", content}], response_format:{type:"json_object"}?}
-//            → {choices:[{index:0, message:{role:"assistant", content}, finish_reason:"stop"}], usage}
+//            → {choices:[{message:{content}}]}
 //            error → {error:{message, type, code}}
-//   Tavily   POST https://api.tavily.com/search   {api_key (o Bearer), query, max_results=5, topic, days?}
-//            → {query, results:[{title, url, content, score, published_date (yyyy-MM-dd)}]}; error → {detail:{error}}
+//   Tavily   POST https://api.tavily.com/search   {api_key, query, max_results, topic, days?}
+//            → {results:[{title, url, content, published_date (yyyy-MM-dd)}]}; error → {detail:{error}}
 // Claves especiales (cualquier otra clave no vacía vale; sin clave → 401/403 como el servicio real):
 //   una clave que empieza por "overloaded" → Gemini 503 {status:"UNAVAILABLE", message:"The model is overloaded…"},
-//   Groq/DeepSeek 503 {code:"overloaded"}, Tavily 429 (para probar el respaldo Gemini → Groq → DeepSeek);
+//   Groq/DeepSeek 503 {code:"overloaded"} (para probar el respaldo Gemini → Groq → DeepSeek);
 //   una clave de Gemini que empieza por "freetier" → 400 FAILED_PRECONDITION "Search Grounding is not supported…"
 //   si la petición pide google_search (la negativa del nivel gratuito).
 // Las respuestas de los modelos tienen la forma JSON que pide el prompt (análisis de activo, de dividendos o
@@ -37,7 +37,6 @@ public static class AiHosts
         app.MapPost("/v1beta/models/{action}", Gemini).RequireHost("generativelanguage.googleapis.com");
         app.MapPost("/openai/v1/chat/completions", Chat).RequireHost("api.groq.com");
         app.MapPost("/chat/completions", Chat).RequireHost("api.deepseek.com");
-        app.MapPost("/v1/chat/completions", Chat).RequireHost("api.deepseek.com");
         app.MapPost("/search", Tavily).RequireHost("api.tavily.com");
     }
 
@@ -49,7 +48,7 @@ public static class AiHosts
 
     private static async Task<IResult> Gemini(HttpRequest r, string action)
     {
-        var key = r.Headers["x-goog-api-key"].ToString() is { Length: > 0 } h ? h : r.Query["key"].ToString();
+        var key = r.Headers["x-goog-api-key"].ToString();
         var body = await Body(r);
         if (key.Length == 0)
             return Json(Error(403, "Method doesn't allow unregistered callers (callers without established identity). Please use API Key or other form of API consumer identity to call this API.", "PERMISSION_DENIED"), 403);
@@ -57,10 +56,10 @@ public static class AiHosts
             return Json(Error(404, $"models/{action} is not found for API version v1beta.", "NOT_FOUND"), 404);
         if (key.StartsWith("overloaded"))
             return Json(Error(503, "The model is overloaded. Please try again later.", "UNAVAILABLE"), 503);
-        var grounding = body["tools"] is JsonArray tools && tools.Any(t => t is JsonObject o && (o.ContainsKey("google_search") || o.ContainsKey("googleSearch")));
+        var grounding = body["tools"] is JsonArray tools && tools.Any(t => t is JsonObject o && o.ContainsKey("google_search"));
         if (key.StartsWith("freetier") && grounding)
             return Json(Error(400, "Search Grounding is not supported for this API key's tier.", "FAILED_PRECONDITION"), 400);
-        var system = string.Join("\n", Texts((body["systemInstruction"] ?? body["system_instruction"])?["parts"]));
+        var system = string.Join("\n", Texts(body["systemInstruction"]?["parts"]));
         var user = string.Join("\n", (body["contents"] as JsonArray ?? []).SelectMany(c => Texts(c?["parts"])));
         if (user.Length == 0)
             return Json(Error(400, "* GenerateContentRequest.contents: contents is not specified", "INVALID_ARGUMENT"), 400);
@@ -69,15 +68,8 @@ public static class AiHosts
         {
             ["candidates"] = new JsonArray(new JsonObject
             {
-                ["content"] = new JsonObject { ["role"] = "model", ["parts"] = new JsonArray(new JsonObject { ["text"] = text }) },
-                ["finishReason"] = "STOP", ["index"] = 0,
+                ["content"] = new JsonObject { ["parts"] = new JsonArray(new JsonObject { ["text"] = text }) },
             }),
-            ["usageMetadata"] = new JsonObject
-            {
-                ["promptTokenCount"] = (system.Length + user.Length) / 4, ["candidatesTokenCount"] = text.Length / 4,
-                ["totalTokenCount"] = (system.Length + user.Length + text.Length) / 4,
-            },
-            ["modelVersion"] = action.Split(':')[0],
         });
     }
 
@@ -91,7 +83,7 @@ public static class AiHosts
         if (key.StartsWith("overloaded"))
             return Json(new JsonObject { ["error"] = new JsonObject { ["message"] = "The model is overloaded. Please try again later.", ["type"] = "service_unavailable", ["code"] = "overloaded" } }, 503);
         var messages = (body["messages"] as JsonArray ?? []).OfType<JsonObject>().ToList();
-        string Content(JsonObject m) => m["content"] is JsonArray parts ? string.Join("\n", Texts(parts)) : Str(m["content"]) ?? "";
+        string Content(JsonObject m) => Str(m["content"]) ?? "";
         var system = string.Join("\n", messages.Where(m => Str(m["role"]) == "system").Select(Content));
         var user = string.Join("\n", messages.Where(m => Str(m["role"]) != "system").Select(Content));
         if (user.Length == 0)
@@ -99,28 +91,16 @@ public static class AiHosts
         var text = Answer(system, user);
         return Json(new JsonObject
         {
-            ["id"] = "chatcmpl-" + Guid.NewGuid().ToString("N"), ["object"] = "chat.completion",
-            ["created"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), ["model"] = Str(body["model"]) ?? "",
-            ["choices"] = new JsonArray(new JsonObject
-            {
-                ["index"] = 0, ["message"] = new JsonObject { ["role"] = "assistant", ["content"] = text }, ["finish_reason"] = "stop",
-            }),
-            ["usage"] = new JsonObject
-            {
-                ["prompt_tokens"] = (system.Length + user.Length) / 4, ["completion_tokens"] = text.Length / 4,
-                ["total_tokens"] = (system.Length + user.Length + text.Length) / 4,
-            },
+            ["choices"] = new JsonArray(new JsonObject { ["message"] = new JsonObject { ["content"] = text } }),
         });
     }
 
     private static async Task<IResult> Tavily(HttpRequest r)
     {
         var body = await Body(r);
-        var auth = r.Headers.Authorization.ToString();
-        var key = Str(body["api_key"]) ?? (auth.StartsWith("Bearer ") ? auth[7..].Trim() : "");
+        var key = Str(body["api_key"]) ?? "";
         var query = Str(body["query"])?.Trim() ?? "";
         if (key.Length == 0) return Json(new JsonObject { ["detail"] = new JsonObject { ["error"] = "Unauthorized: missing or invalid API key." } }, 401);
-        if (key.StartsWith("overloaded")) return Json(new JsonObject { ["detail"] = new JsonObject { ["error"] = "Your request has been blocked due to excessive requests." } }, 429);
         if (query.Length == 0) return Json(new JsonObject { ["detail"] = new JsonObject { ["error"] = "Query is missing." } }, 400);
 
         var max = (int?)body["max_results"] ?? 5;
@@ -142,12 +122,12 @@ public static class AiHosts
                         $"{s.Name} ({s.Symbol}) reparte un dividendo de {MarketData.Text(d.Amount, 4)} {s.Currency} por acción; " +
                         $"fecha ex-dividendo {d.ExDate:yyyy-MM-dd}, fecha de pago {d.PaymentDate:yyyy-MM-dd}."));
         }
-        var results = facts.Where(f => days is null || f.Date >= DateTime.Today.AddDays(-days.Value)).Take(max).Select((f, i) => (JsonNode)new JsonObject
+        var results = facts.Where(f => days is null || f.Date >= DateTime.Today.AddDays(-days.Value)).Take(max).Select(f => (JsonNode)new JsonObject
         {
             ["title"] = f.Title, ["url"] = $"https://finanzas.example/{Regex.Replace(f.Title.ToLowerInvariant(), "[^a-z0-9]+", "-").Trim('-')}",
-            ["content"] = f.Content, ["score"] = Math.Round(0.9 - 0.05 * i, 2), ["published_date"] = f.Date.ToString("yyyy-MM-dd"),
+            ["content"] = f.Content, ["published_date"] = f.Date.ToString("yyyy-MM-dd"),
         });
-        return Json(new JsonObject { ["query"] = query, ["answer"] = null, ["images"] = new JsonArray(), ["results"] = new JsonArray(results.ToArray()), ["response_time"] = 0.1 });
+        return Json(new JsonObject { ["results"] = new JsonArray(results.ToArray()) });
     }
 
     // ---- respuestas de los modelos ----

@@ -47,13 +47,7 @@ public static class AlphaVantageHost
         if (MarketData.Find(symbol) is { } s && MarketData.Quote(s) is { } q)
         {
             var change = q.Last.Close - q.Previous.Close;
-            quote["01. symbol"] = s.Symbol;
-            quote["02. open"] = MarketData.Text(q.Last.Open);
-            quote["03. high"] = MarketData.Text(q.Last.High);
-            quote["04. low"] = MarketData.Text(q.Last.Low);
             quote["05. price"] = MarketData.Text(q.Last.Close);
-            quote["06. volume"] = q.Last.Volume.ToString();
-            quote["07. latest trading day"] = q.Last.Date.ToString("yyyy-MM-dd");
             quote["08. previous close"] = MarketData.Text(q.Previous.Close);
             quote["09. change"] = MarketData.Text(change);
             quote["10. change percent"] = MarketData.Text(q.Previous.Close == 0 ? 0 : change / q.Previous.Close * 100) + "%";
@@ -72,9 +66,9 @@ public static class AlphaVantageHost
         string Rating(int i) => f.Ratings.Length > i ? f.Ratings[i].ToString() : "-";
         return Results.Json(new Dictionary<string, string>
         {
-            ["Symbol"] = s.Symbol, ["AssetType"] = "Common Stock", ["Name"] = s.Name, ["ISIN"] = s.Isin,
+            ["Symbol"] = s.Symbol, ["Name"] = s.Name, ["ISIN"] = s.Isin,
             ["Exchange"] = s.Market, ["Currency"] = s.Currency, ["Country"] = MarketData.CountryName(s.Country),
-            ["Sector"] = s.Sector, ["MarketCapitalization"] = T(f.MarketCap), ["EBITDA"] = T(f.Ebitda),
+            ["MarketCapitalization"] = T(f.MarketCap), ["EBITDA"] = T(f.Ebitda),
             ["PERatio"] = T(f.PeRatio), ["ForwardPE"] = T(f.ForwardPe), ["PriceToBookRatio"] = T(f.PriceToBook),
             ["Beta"] = T(f.Beta), ["ProfitMargin"] = T(f.ProfitMargin), ["ReturnOnEquityTTM"] = T(f.ReturnOnEquity),
             ["QuarterlyRevenueGrowthYOY"] = T(f.RevenueGrowth), ["DividendPerShare"] = T(f.DividendPerShare),

@@ -11,28 +11,14 @@ public static class CoinGeckoHost
         app.MapGet("/api/v3/coins/list", () => Results.Json(Coins().Select(c => new { c.id, c.symbol, c.name })))
             .RequireHost(Host);
 
+        // Solo en dólares (vs_currency=usd), que es lo que se pide.
         app.MapGet("/api/v3/coins/markets", (string? vs_currency, int? per_page, int? page) =>
         {
-            if (string.IsNullOrWhiteSpace(vs_currency))
-                return Results.Json(new { error = "Missing parameter vs_currency" }, statusCode: 400);
-            var vs = vs_currency.ToUpperInvariant();
-            var fx = 1m;
-            if (vs != "USD")
-            {
-                if (MarketData.Find("USD" + vs + "=X") is not { } pair || MarketData.Quote(pair) is not { } rate)
-                    return Results.Json(new { error = "invalid vs_currency" }, statusCode: 400);
-                fx = rate.Last.Close;
-            }
+            if (!"usd".Equals(vs_currency, StringComparison.OrdinalIgnoreCase))
+                return Results.Json(new { error = "invalid vs_currency" }, statusCode: 400);
             var size = Math.Clamp(per_page ?? 100, 1, 250);
-            var ranked = Coins()
-                .Select(c => (c, price: c.close * fx, cap: c.close * fx * c.supply))
-                .OrderByDescending(x => x.cap).ToList();
-            return Results.Json(ranked
-                .Select((x, i) => new
-                {
-                    x.c.id, x.c.symbol, x.c.name, current_price = Math.Round(x.price, 2),
-                    market_cap = Math.Round(x.cap), market_cap_rank = i + 1
-                })
+            return Results.Json(Coins().OrderByDescending(c => c.close * c.supply)
+                .Select((c, i) => new { c.id, market_cap_rank = i + 1 })
                 .Skip((Math.Max(page ?? 1, 1) - 1) * size).Take(size));
         }).RequireHost(Host);
     }

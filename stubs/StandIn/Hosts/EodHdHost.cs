@@ -21,9 +21,7 @@ public static class EodHdHost
             var change = q.Last.Close - q.Previous.Close;
             return Results.Json(new
             {
-                code = symbol, timestamp = MarketData.Unix(q.Last.Date), gmtoffset = 0,
-                open = q.Last.Open, high = q.Last.High, low = q.Last.Low, close = q.Last.Close, volume = q.Last.Volume,
-                previousClose = q.Previous.Close, change,
+                close = q.Last.Close, previousClose = q.Previous.Close, change,
                 change_p = q.Previous.Close == 0 ? 0 : Math.Round(change / q.Previous.Close * 100, 4)
             });
         });
@@ -32,7 +30,7 @@ public static class EodHdHost
             ? Results.Json(MarketData.Dividends(s).Select(d => new
             {
                 date = d.ExDate.ToString("yyyy-MM-dd"), paymentDate = d.PaymentDate.ToString("yyyy-MM-dd"),
-                value = d.Amount, unadjustedValue = d.Amount, currency = s.Currency
+                value = d.Amount, currency = s.Currency
             }))
             : Results.Json(Array.Empty<object>()));
 
@@ -50,11 +48,7 @@ public static class EodHdHost
 
         api.MapGet("/exchanges-list", () => Results.Json(MarketData.Securities.GroupBy(s => s.Eod).Select(g => new
         {
-            Name = g.Key switch { "US" => "USA Stocks", "CC" => "Cryptocurrencies", "FOREX" => "FOREX", _ => g.First().Market },
-            Code = g.Key,
-            Country = Country(g.First().Country),
-            Currency = g.First().Currency,
-            CountryISO2 = g.First().Country
+            Code = g.Key, CountryISO2 = g.First().Country
         })));
     }
 

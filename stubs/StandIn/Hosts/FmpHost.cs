@@ -1,15 +1,14 @@
 // Stand-in de Financial Modeling Prep (https://financialmodelingprep.com), para FinancialModelingPrepProvider
 // .GetFundamentalSnapshotAsync. Todo se calcula con MarketData (data/tickers.csv + precios diarios); clave en
-// ?apikey= (sin clave → 401 {"Error Message"}; una clave que empieza por "overloaded" → 429 "Limit Reach").
+// ?apikey= (sin clave → 401 {"Error Message"}).
 // Símbolo desconocido (o sin ese dato, p. ej. ratios de un fondo) → [] como FMP. Endpoints (todos GET, arrays):
-//   /api/v3/profile/{T}            → [{symbol, companyName, currency, exchangeShortName, isin, country, sector,
-//                                      price, mktCap, beta, lastDiv (dividendo anual), range "mín52-máx52"}]
+//   /api/v3/profile/{T}            → [{mktCap, beta, lastDiv (dividendo anual), range "mín52-máx52"}]
 //   /api/v3/ratios-ttm/{T}         → [{peRatioTTM, priceToBookRatioTTM, netProfitMarginTTM, returnOnEquityTTM,
 //                                      dividendYielTTM (sic, fracción), payoutRatioTTM}]
-//   /api/v3/income-statement/{T}?limit=N → [{date, symbol, revenue, ebitda, eps}] anual, más reciente primero
+//   /api/v3/income-statement/{T}?limit=N → [{revenue, ebitda}] anual, más reciente primero
 //                                      (crecimiento de ingresos = revenue[0] / revenue[1] - 1)
-//   /api/v4/upgrades-downgrades-consensus?symbol={T} → [{symbol, strongBuy, buy, hold, sell, strongSell, consensus}]
-//   /api/v4/price-target-consensus?symbol={T}        → [{symbol, targetConsensus, targetMedian, targetHigh, targetLow}]
+//   /api/v4/upgrades-downgrades-consensus?symbol={T} → [{strongBuy, buy, hold, sell, strongSell, consensus}]
+//   /api/v4/price-target-consensus?symbol={T}        → [{targetConsensus, targetHigh, targetLow}]
 // Los valores que el stand-in no tiene van como null.
 using System.Text.Json.Nodes;
 
@@ -26,8 +25,6 @@ public static class FmpHost
             var year = s.Bars.TakeLast(252).ToList();
             return new JsonObject
             {
-                ["symbol"] = s.Symbol, ["companyName"] = s.Name, ["currency"] = s.Currency, ["exchangeShortName"] = s.Market,
-                ["isin"] = s.Isin, ["country"] = s.Country, ["sector"] = s.Sector, ["price"] = price,
                 ["mktCap"] = f?.MarketCap ?? (price * s.Shares), ["beta"] = f?.Beta, ["lastDiv"] = s.AnnualDividend,
                 ["range"] = year.Count == 0 ? null : $"{MarketData.Text(year.Min(b => b.Low), 2)}-{MarketData.Text(year.Max(b => b.High), 2)}",
             };
@@ -47,9 +44,7 @@ public static class FmpHost
                 var scale = (decimal)Math.Pow(1 + (double)(s.RevenueGrowth ?? 0), -i);
                 return (JsonNode)new JsonObject
                 {
-                    ["date"] = $"{DateTime.Today.Year - 1 - i}-12-31", ["symbol"] = s.Symbol,
                     ["revenue"] = Math.Round(s.Revenue.Value * scale), ["ebitda"] = s.Ebitda is { } e ? Math.Round(e * scale) : null,
-                    ["eps"] = Math.Round(s.Eps!.Value * scale, 2),
                 };
             }).ToArray()));
         });
@@ -60,13 +55,13 @@ public static class FmpHost
             var mean = (n[0] + 2.0 * n[1] + 3 * n[2] + 4 * n[3] + 5 * n[4]) / Math.Max(1, n.Sum());
             return new JsonObject
             {
-                ["symbol"] = s.Symbol, ["strongBuy"] = n[0], ["buy"] = n[1], ["hold"] = n[2], ["sell"] = n[3], ["strongSell"] = n[4],
+                ["strongBuy"] = n[0], ["buy"] = n[1], ["hold"] = n[2], ["sell"] = n[3], ["strongSell"] = n[4],
                 ["consensus"] = mean <= 1.5 ? "Strong Buy" : mean <= 2.5 ? "Buy" : mean <= 3.5 ? "Hold" : mean <= 4.5 ? "Sell" : "Strong Sell",
             };
         }));
         g.MapGet("/api/v4/price-target-consensus", (HttpRequest r) => Answer(r, r.Query["symbol"], (s, f) => s.TargetPrice is not { } t ? null : new JsonObject
         {
-            ["symbol"] = s.Symbol, ["targetConsensus"] = t, ["targetMedian"] = t, ["targetHigh"] = null, ["targetLow"] = null,
+            ["targetConsensus"] = t, ["targetHigh"] = null, ["targetLow"] = null,
         }));
     }
 
@@ -75,8 +70,6 @@ public static class FmpHost
         var key = r.Query["apikey"].ToString();
         if (key.Length == 0)
             return SupabaseHost.Json(new JsonObject { ["Error Message"] = "Invalid API KEY. Feel free to create a Free API Key or visit https://site.financialmodelingprep.com/faqs?search=why-is-my-api-key-invalid for more information." }, 401);
-        if (key.StartsWith("overloaded"))
-            return SupabaseHost.Json(new JsonObject { ["Error Message"] = "Limit Reach . Please upgrade your plan or visit our documentation for more details at https://site.financialmodelingprep.com/" }, 429);
         var s = MarketData.Find(symbol);
         var node = s is null ? null : build(s, MarketData.FundamentalsOf(s));
         return SupabaseHost.Json(node as JsonArray ?? (node is null ? new JsonArray() : new JsonArray(node)));

@@ -7,21 +7,17 @@ public static class FredHost
     public const string Host = "api.stlouisfed.org";
 
     public static void Map(WebApplication app)
-        => app.MapGet("/fred/series/observations", (string? series_id, string? api_key, string? sort_order, int? limit,
-            DateTime? observation_start, DateTime? observation_end) =>
+        => app.MapGet("/fred/series/observations", (string? series_id, string? api_key, string? sort_order, int? limit) =>
         {
             if (string.IsNullOrWhiteSpace(api_key))
                 return Error("Bad Request.  Variable api_key is not set. Read https://fred.stlouisfed.org/docs/api/api_key.html for more information.");
             if (series_id is null || !MarketData.Fred.TryGetValue(series_id, out var series))
                 return Error("Bad Request.  The series does not exist.");
 
-            var rows = series.Where(o => o.Date <= DateTime.Today
-                                         && o.Date >= (observation_start ?? DateTime.MinValue)
-                                         && o.Date <= (observation_end ?? DateTime.MaxValue));
+            var rows = series.Where(o => o.Date <= DateTime.Today);
             if (sort_order == "desc") rows = rows.Reverse();
-            var observations = rows.Take(limit ?? 100000)
-                .Select(o => new { date = o.Date.ToString("yyyy-MM-dd"), value = o.Value }).ToList();
-            return Results.Json(new { sort_order = sort_order ?? "asc", count = observations.Count, limit = limit ?? 100000, observations });
+            var observations = rows.Take(limit ?? 100000).Select(o => new { date = o.Date.ToString("yyyy-MM-dd"), value = o.Value });
+            return Results.Json(new { observations });
         }).RequireHost(Host);
 
     private static IResult Error(string message) => Results.Json(new { error_code = 400, error_message = message }, statusCode: 400);

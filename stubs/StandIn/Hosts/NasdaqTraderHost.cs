@@ -11,15 +11,15 @@ public static class NasdaqTraderHost
     public static void Map(WebApplication app)
     {
         app.MapGet("/dynamic/SymDir/nasdaqlisted.txt", () => File(
-            "Symbol|Security Name|Market Category|Test Issue|Financial Status|Round Lot Size|ETF|NextShares",
+            "Symbol|Security Name|Test Issue|ETF",
             s => s.Exchange is "NMS" or "NGM" or "NCM",
-            s => $"{s.Symbol}|{SecurityName(s)}|{s.Exchange switch { "NMS" => "Q", "NGM" => "G", _ => "S" }}|N|N|100|{Etf(s)}|N"))
+            s => $"{s.Symbol}|{SecurityName(s)}|N|{Etf(s)}"))
             .RequireHost(Host);
 
         app.MapGet("/dynamic/SymDir/otherlisted.txt", () => File(
-            "ACT Symbol|Security Name|Exchange|CQS Symbol|ETF|Round Lot Size|Test Issue|NASDAQ Symbol",
+            "ACT Symbol|Security Name|Exchange|ETF|Test Issue",
             s => s.Exchange is "NYQ" or "PCX" or "ASE" or "BTS",
-            s => $"{s.Symbol}|{SecurityName(s)}|{s.Exchange switch { "NYQ" => "N", "PCX" => "P", "ASE" => "A", _ => "Z" }}|{s.Symbol}|{Etf(s)}|100|N|{s.Symbol}"))
+            s => $"{s.Symbol}|{SecurityName(s)}|{s.Exchange switch { "NYQ" => "N", "PCX" => "P", "ASE" => "A", _ => "Z" }}|{Etf(s)}|N"))
             .RequireHost(Host);
     }
 

@@ -22,9 +22,8 @@ public static class OpenFigiHost
             }
             if (jobs.ValueKind != JsonValueKind.Array)
                 return Results.Text("Request body must be a JSON array.", statusCode: 400);
-            var max = string.IsNullOrWhiteSpace(request.Headers["X-OPENFIGI-APIKEY"]) ? 10 : 100;
-            if (jobs.GetArrayLength() > max)
-                return Results.Text($"Too many mapping jobs. Max {max} jobs per request.", statusCode: 413);
+            if (jobs.GetArrayLength() > 10)
+                return Results.Text("Too many mapping jobs. Max 10 jobs per request.", statusCode: 413);
 
             return Results.Json(jobs.EnumerateArray().Select(Map).ToList());
         }).RequireHost(Host);
@@ -32,7 +31,7 @@ public static class OpenFigiHost
     private static object Map(JsonElement job)
     {
         string Get(string name) => job.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString()! : "";
-        var (idType, idValue, exchCode) = (Get("idType"), Get("idValue"), Get("exchCode"));
+        var (idType, idValue) = (Get("idType"), Get("idValue"));
         if (idType is not ("TICKER" or "ID_ISIN"))
             return new { error = "Invalid idType." };
 
@@ -42,7 +41,6 @@ public static class OpenFigiHost
                 ? s.Isin.Equals(idValue, StringComparison.OrdinalIgnoreCase)
                 : s.BaseSymbol.Equals(idValue, StringComparison.OrdinalIgnoreCase))
             .Select(s => new { ticker = s.BaseSymbol, name = s.Name.ToUpperInvariant(), exchCode = ExchCode(s) })
-            .Where(d => exchCode.Length == 0 || d.exchCode == exchCode)
             .ToList();
         return data.Count > 0 ? new { data } : (object)new { warning = "No identifier found." };
     }

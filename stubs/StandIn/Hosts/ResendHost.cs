@@ -29,10 +29,8 @@ public static class ResendHost
                 return Error(422, "validation_error", "Invalid JSON body.");
 
             string Text(string name) => body.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString()! : "";
-            var to = body.TryGetProperty("to", out var toEl)
-                ? toEl.ValueKind == JsonValueKind.Array
-                    ? toEl.EnumerateArray().Select(e => e.GetString() ?? "").ToList()
-                    : [toEl.GetString() ?? ""]
+            var to = body.TryGetProperty("to", out var toEl) && toEl.ValueKind == JsonValueKind.Array
+                ? toEl.EnumerateArray().Select(e => e.GetString() ?? "").ToList()
                 : new List<string>();
 
             foreach (var field in new[] { "from", "subject" })

@@ -2,7 +2,7 @@
 // (/auth/v1: signup, token por contraseña y por refresh_token, recover, PUT user), las funciones RPC de
 // /rest/v1/rpc y las edge functions de /functions/v1. Las tablas (/rest/v1/{tabla}) están en SupabaseRest.cs.
 // Todo vive en memoria mientras corre el stand-in. Tokens: aleatorios, ligados a su usuario; el de acceso caduca
-// a los STANDIN_TOKEN_LIFETIME_SECONDS segundos (3600 por defecto) y entonces responde 401.
+// a la hora y entonces responde 401.
 // Bearer = SUPABASE_SERVICE_ROLE_KEY → rol de servicio (ve y escribe todo; único que escribe entitlements);
 // Bearer = la propia apikey (clave publicable) o sin Bearer → anon. Checkout nunca cambia el plan.
 using System.Security.Cryptography;
@@ -15,7 +15,7 @@ public static class SupabaseHost
 {
     public const string Host = "project-ref.example";
     internal enum Role { Anon, User, Service }
-    private sealed record Account(Guid Id, string Email, string Password, JsonObject Meta);
+    private sealed record Account(Guid Id, string Email, string Password);
 
     internal static readonly object Gate = new();
     private static readonly Dictionary<Guid, Account> _users = new();
@@ -24,7 +24,7 @@ public static class SupabaseHost
     private static readonly Dictionary<(Guid, string, string), int> _usage = new();
     private static readonly string[] _kinds = ["asset", "portfolio", "news", "upcoming_dividends"];
 
-    private static int Lifetime => int.TryParse(Environment.GetEnvironmentVariable("STANDIN_TOKEN_LIFETIME_SECONDS"), out var s) ? s : 3600;
+    private const int Lifetime = 3600;
     private static string Period => DateTime.UtcNow.ToString("yyyy-MM");
 
     public static void Map(WebApplication app)
@@ -81,7 +81,6 @@ public static class SupabaseHost
     internal static (Role Role, Guid User, IResult? Error) Caller(HttpRequest r)
     {
         var apikey = r.Headers["apikey"].ToString();
-        if (apikey.Length == 0) apikey = r.Query["apikey"].ToString();
         if (apikey.Length == 0)
             return (Role.Anon, Guid.Empty, Json(new JsonObject { ["message"] = "No API key found in request" }, 401));
         var service = Environment.GetEnvironmentVariable("SUPABASE_SERVICE_ROLE_KEY");
@@ -103,12 +102,7 @@ public static class SupabaseHost
 
     // ---- auth ----
 
-    private static JsonObject UserJson(Account a) => new()
-    {
-        ["id"] = a.Id, ["aud"] = "authenticated", ["role"] = "authenticated", ["email"] = a.Email,
-        ["user_metadata"] = a.Meta.DeepClone(),
-        ["identities"] = new JsonArray(new JsonObject { ["id"] = a.Id, ["user_id"] = a.Id, ["provider"] = "email" }),
-    };
+    private static JsonObject UserJson(Account a) => new() { ["id"] = a.Id, ["email"] = a.Email };
 
     private static IResult Session(Account a)
     {
@@ -116,12 +110,7 @@ public static class SupabaseHost
         var refresh = NewToken();
         _access[access] = (a.Id, DateTime.UtcNow.AddSeconds(Lifetime));
         _refresh[refresh] = a.Id;
-        return Json(new JsonObject
-        {
-            ["access_token"] = access, ["token_type"] = "bearer", ["expires_in"] = Lifetime,
-            ["expires_at"] = DateTimeOffset.UtcNow.AddSeconds(Lifetime).ToUnixTimeSeconds(),
-            ["refresh_token"] = refresh, ["user"] = UserJson(a),
-        });
+        return Json(new JsonObject { ["access_token"] = access, ["refresh_token"] = refresh, ["user"] = UserJson(a) });
     }
 
     private static async Task<IResult> SignUp(HttpRequest r)
@@ -142,7 +131,7 @@ public static class SupabaseHost
                     string.Equals(Str(p["username"]), username, StringComparison.OrdinalIgnoreCase)))
                 return Auth(500, "unexpected_failure",
                     "Database error saving new user: duplicate key value violates unique constraint \"profiles_username_key\"");
-            var account = new Account(Guid.NewGuid(), email, password, (JsonObject)meta.DeepClone());
+            var account = new Account(Guid.NewGuid(), email, password);
             _users[account.Id] = account;
             // Disparador de alta: la fila de profiles se crea con los datos del registro.
             SupabaseRest.Insert("profiles", new JsonObject

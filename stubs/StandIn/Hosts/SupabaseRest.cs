@@ -1,8 +1,7 @@
 // Stand-in de PostgREST del proyecto Supabase (https://project-ref.example/rest/v1/{tabla}): tablas en memoria,
-// sin esquema, con los filtros que usa el código (col=eq|neq|gt|gte|lt|lte|like|ilike|in|is.valor, not.,
-// or=(…), and=(…) anidados), select=, order=col.asc|desc[.nullsfirst|nullslast], limit=, offset=;
-// POST inserta o hace upsert (on_conflict + Prefer: resolution=merge-duplicates|ignore-duplicates),
-// PATCH y DELETE con filtro; Prefer: return=representation|minimal.
+// sin esquema, con los filtros que usa el código (col=eq|ilike|in.valor, or=(…) con and(…) anidados), select=,
+// order=col.asc|desc[.nullslast], limit=; POST inserta o hace upsert (on_conflict + Prefer:
+// resolution=merge-duplicates), PATCH con filtro; Prefer: return=representation|minimal.
 // Seguridad de filas: un usuario solo ve y escribe las filas cuya columna de dueño (user_id / account_id /
 // id en profiles) es la suya; anon solo lee tablas sin dueño; algunas tablas solo las escribe la clave de servicio.
 using System.Text.Json.Nodes;
@@ -69,7 +68,7 @@ internal static class SupabaseRest
     private static bool Same(JsonNode? cell, Guid id) => string.Equals(Str(cell), id.ToString(), StringComparison.OrdinalIgnoreCase);
 
     internal static void Map(IEndpointRouteBuilder g) =>
-        g.MapMethods("/rest/v1/{table}", ["GET", "POST", "PATCH", "DELETE"], Handle);
+        g.MapMethods("/rest/v1/{table}", ["GET", "POST", "PATCH"], Handle);
 
     private static async Task<IResult> Handle(HttpContext ctx, string table)
     {
@@ -107,7 +106,6 @@ internal static class SupabaseRest
             {
                 case "GET":
                     IEnumerable<JsonObject> result = Order(matched, req.Query["order"].ToString());
-                    if (int.TryParse(req.Query["offset"], out var offset)) result = result.Skip(offset);
                     if (int.TryParse(req.Query["limit"], out var limit)) result = result.Take(limit);
                     return Json(Project(result, select));
 
@@ -134,21 +132,17 @@ internal static class SupabaseRest
                             foreach (var (k, v) in item) existing[k] = v?.DeepClone();
                             written.Add(existing);
                         }
-                        else if (!prefer.Contains("resolution=ignore-duplicates"))
+                        else
                             return Pg(409, "23505", $"duplicate key value violates unique constraint \"{table}_pkey\"");
                     }
                     return representation ? Json(Project(written, select), 201) : Results.StatusCode(201);
 
-                case "PATCH":
+                default: // PATCH
                     var values = body as JsonObject ?? new JsonObject();
                     foreach (var r in matched)
                         if (Unique(table, values, r) is { } dup) return dup;
                     foreach (var r in matched)
                         foreach (var (k, v) in values) r[k] = v?.DeepClone();
-                    return representation ? Json(Project(matched, select)) : Results.NoContent();
-
-                default: // DELETE
-                    rows.RemoveAll(matched.Contains);
                     return representation ? Json(Project(matched, select)) : Results.NoContent();
             }
         }
@@ -181,8 +175,8 @@ internal static class SupabaseRest
         foreach (var (key, values) in query)
             foreach (var value in values)
             {
-                if (key is "select" or "order" or "limit" or "offset" or "on_conflict" or "columns" or "apikey") continue;
-                parts.Add(key is "or" or "and" or "not.or" or "not.and" ? Logic(key, value!) : Condition(key, value!));
+                if (key is "select" or "order" or "limit" or "on_conflict") continue;
+                parts.Add(key == "or" ? Logic(key, value!) : Condition(key, value!));
             }
         return r => parts.All(p => p(r));
     }
@@ -190,23 +184,20 @@ internal static class SupabaseRest
     private static Func<JsonObject, bool> Logic(string op, string list)
     {
         if (!list.StartsWith('(') || !list.EndsWith(')')) throw new FormatException($"failed to parse logic tree ({list})");
-        var negate = op.StartsWith("not.");
-        var any = op.EndsWith("or");
+        var any = op == "or";
         var items = Split(list[1..^1]).Select(item =>
         {
-            var m = Regex.Match(item, @"^((?:not\.)?(?:and|or))(\(.*\))$", RegexOptions.Singleline);
+            var m = Regex.Match(item, @"^(and|or)(\(.*\))$", RegexOptions.Singleline);
             if (m.Success) return Logic(m.Groups[1].Value, m.Groups[2].Value);
             var dot = item.IndexOf('.');
             if (dot < 0) throw new FormatException($"failed to parse logic tree ({list})");
             return Condition(item[..dot], item[(dot + 1)..]);
         }).ToList();
-        return r => (any ? items.Any(i => i(r)) : items.All(i => i(r))) != negate;
+        return r => any ? items.Any(i => i(r)) : items.All(i => i(r));
     }
 
     private static Func<JsonObject, bool> Condition(string column, string expr)
     {
-        var negate = expr.StartsWith("not.");
-        if (negate) expr = expr[4..];
         var dot = expr.IndexOf('.');
         if (dot < 0) throw new FormatException($"failed to parse filter ({expr})");
         var op = expr[..dot];
@@ -214,25 +205,19 @@ internal static class SupabaseRest
         Func<string?, bool> test = op switch
         {
             "eq" => x => x == value,
-            "neq" => x => x is not null && x != value,
-            "gt" => x => x is not null && Compare(x, value) > 0,
-            "gte" => x => x is not null && Compare(x, value) >= 0,
-            "lt" => x => x is not null && Compare(x, value) < 0,
-            "lte" => x => x is not null && Compare(x, value) <= 0,
-            "like" or "ilike" => Like(value, op == "ilike"),
+            "ilike" => ILike(value),
             "in" when value.StartsWith('(') && value.EndsWith(')') => In(Split(value[1..^1]).Select(Unquote).ToHashSet()),
-            "is" when value is "null" or "true" or "false" => x => x == (value == "null" ? null : value),
             _ => throw new FormatException($"failed to parse filter ({op}.{value})"),
         };
-        return r => test(Str(r[column])) != negate;
+        return r => test(Str(r[column]));
     }
 
     private static Func<string?, bool> In(HashSet<string> set) => x => x is not null && set.Contains(x);
 
-    private static Func<string?, bool> Like(string pattern, bool ignoreCase)
+    private static Func<string?, bool> ILike(string pattern)
     {
         var regex = new Regex("^" + Regex.Escape(pattern).Replace(@"\*", ".*").Replace("%", ".*").Replace("_", ".") + "$",
-            (ignoreCase ? RegexOptions.IgnoreCase : RegexOptions.None) | RegexOptions.Singleline);
+            RegexOptions.IgnoreCase | RegexOptions.Singleline);
         return x => x is not null && regex.IsMatch(x);
     }
 
@@ -270,7 +255,7 @@ internal static class SupabaseRest
         {
             var p = term.Split('.');
             var desc = p.Contains("desc");
-            var nullsFirst = p.Contains("nullsfirst") || desc && !p.Contains("nullslast");
+            var nullsFirst = desc && !p.Contains("nullslast");
             var comparer = Comparer<JsonObject>.Create((a, b) =>
             {
                 string? x = Str(a[p[0]]), y = Str(b[p[0]]);

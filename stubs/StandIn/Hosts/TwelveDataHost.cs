@@ -29,26 +29,17 @@ public static class TwelveDataHost
             var change = q.Last.Close - q.Previous.Close;
             return Results.Json(new
             {
-                symbol = s.Symbol, name = s.Name, exchange = s.Market, currency = s.Currency,
-                datetime = q.Last.Date.ToString("yyyy-MM-dd"), timestamp = MarketData.Unix(q.Last.Date),
-                open = MarketData.Text(q.Last.Open, 5), high = MarketData.Text(q.Last.High, 5),
-                low = MarketData.Text(q.Last.Low, 5), close = MarketData.Text(q.Last.Close, 5),
-                volume = q.Last.Volume.ToString(), previous_close = MarketData.Text(q.Previous.Close, 5),
+                name = s.Name, exchange = s.Market, currency = s.Currency,
+                close = MarketData.Text(q.Last.Close, 5), previous_close = MarketData.Text(q.Previous.Close, 5),
                 change = MarketData.Text(change, 5),
-                percent_change = MarketData.Text(q.Previous.Close == 0 ? 0 : change / q.Previous.Close * 100, 5),
-                is_market_open = false
+                percent_change = MarketData.Text(q.Previous.Close == 0 ? 0 : change / q.Previous.Close * 100, 5)
             });
         });
 
         api.MapGet("/stocks", (string? symbol) => Results.Json(new
         {
             data = (MarketData.FindLoose(symbol) is { Type: "EQUITY" } s ? new[] { s } : [])
-                .Select(x => new
-                {
-                    symbol = x.BaseSymbol, name = x.Name, currency = x.Currency, exchange = x.Market,
-                    country = MarketData.CountryName(x.Country), type = "Common Stock", isin = x.Isin
-                }),
-            status = "ok"
+                .Select(x => new { currency = x.Currency, exchange = x.Market, country = MarketData.CountryName(x.Country), isin = x.Isin })
         }));
     }
 }
