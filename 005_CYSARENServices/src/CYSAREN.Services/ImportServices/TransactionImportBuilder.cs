@@ -71,6 +71,7 @@ public sealed class TransactionImportBuilder
 		}
 
 		TransactionType type = ParseTransactionType(values.GetValueOrDefault(ImportField.TransactionType, "buy"));
+		decimal price = ParseDecimal(values, ImportField.Price, mapping);
 
 		result.Transaction = new Transaction
 		{
@@ -78,8 +79,8 @@ public sealed class TransactionImportBuilder
 			Type = type,
 			Date = date,
 			Quantity = quantity,
-			Price = ParseDecimal(values, ImportField.Price, mapping),
-			GrossDividend = type == TransactionType.Dividend ? quantity * ParseDecimal(values, ImportField.Price, mapping) : 0m,
+			Price = price,
+			GrossDividend = type == TransactionType.Dividend ? quantity * price : 0m,
 			Commission = ParseDecimal(values, ImportField.Commission, mapping),
 			MarketFees = ParseDecimal(values, ImportField.MarketFees, mapping),
 			CurrencyExchangeFee = ParseDecimal(values, ImportField.CurrencyExchangeFee, mapping),
