@@ -133,5 +133,13 @@ public class ChartTests
 
         Assert.True(line.Selected);
         Assert.Equal((new Point(200, 250), new Point(470, 380)), (line.Start, line.End));
+
+        // empty space inside the line's box does not select it; a line drawn right to left is hit on itself
+        window.MouseDown(new Point(460, 260), MouseButton.Left);
+        window.MouseUp(new Point(460, 260), MouseButton.Left);
+        Assert.False(line.Selected);
+        (line.Start, line.End) = (line.End, line.Start);
+        window.MouseDown(new Point(335, 315), MouseButton.Left);
+        Assert.True(line.Selected);
     }
 }

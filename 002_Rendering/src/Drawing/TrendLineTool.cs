@@ -55,11 +55,19 @@ public class TrendLineTool(): IDrawingTool
 
     public bool HitTest(Point p)
     {
-        var rect =
-            new Rect(Start, End)
-                .Inflate(6);
+        // Distance from the point to the segment (its nearest point), at most 6 px
+        Vector d = End - Start;
 
-        return rect.Contains(p);
+        Vector v = p - Start;
+
+        double lengthSquared = d * d;
+
+        double t =
+            lengthSquared == 0
+                ? 0
+                : Math.Clamp(v * d / lengthSquared, 0, 1);
+
+        return Point.Distance(p, Start + d * t) <= 6;
     }
 
     public void Move(Vector delta)

@@ -56,6 +56,9 @@ public class SMAIndicator : IIndicator
         decimal min =
             candles.Min(c => c.Low);
 
+        if (max == min)
+            return;
+
         double scaleY =
             area.Height /
             (double)(max - min);

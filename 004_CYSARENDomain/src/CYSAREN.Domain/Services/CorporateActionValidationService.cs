@@ -134,6 +134,12 @@ public static class CorporateActionValidationService
             return false;
         }
 
+        if (action.RightsSold + action.RightsExercised + action.RightsExpired >
+            (action.RightsAssigned + action.RightsPurchased))
+        {
+            return false;
+        }
+
         return true;
     }
 

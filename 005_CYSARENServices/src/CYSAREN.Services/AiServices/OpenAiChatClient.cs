@@ -39,7 +39,8 @@ internal static class OpenAiChatClient
 
         using var response = await _http.SendAsync(request, cancellationToken);
         var json = await response.Content.ReadAsStringAsync(cancellationToken);
-        using var doc = JsonDocument.Parse(string.IsNullOrWhiteSpace(json) ? "{}" : json);
+        // Un error puede llegar como página HTML (p. ej. de una pasarela saturada): lo que no es JSON se lee como vacío
+        using var doc = JsonDocument.Parse(json.TrimStart().StartsWith('{') ? json : "{}");
         var root = doc.RootElement;
 
         if (!response.IsSuccessStatusCode)

@@ -454,6 +454,7 @@ public sealed class AliasConsensusService
         });
         request.Headers.Add("Prefer", "resolution=merge-duplicates,return=minimal");
         using var response = await _http.SendAsync(request);
+        response.EnsureSuccessStatusCode();
     }
 
     private static string Str(System.Text.Json.JsonElement e, string name) =>

@@ -804,7 +804,9 @@ public sealed class AssetCatalogService
             var searchUrl = $"{SupabaseAppConfig.Default.Url}/rest/v1/asset_catalog?{orClause}{typeCondition}" +
                             "&select=ticker,market,name,country,currency,type,isin,source,rank" +
                             "&limit=50";
-            results.AddRange(await FetchCatalogRowsWithRankFallbackAsync(searchUrl));
+            // Rows already found by the exact-ticker query are not added twice.
+            var found = await FetchCatalogRowsWithRankFallbackAsync(searchUrl);
+            results.AddRange(found.Where(r => !results.Any(x => x.Ticker == r.Ticker && x.Market == r.Market)).ToList());
         }
         catch
         {

@@ -914,7 +914,7 @@ namespace CYSAREN.Services.Diagnostics
         {
             ArgumentNullException.ThrowIfNull(asset);
 
-            var hash = asset.Ticker.GetHashCode() & int.MaxValue;
+            var hash = asset.Ticker.Sum(c => c);
             var index = hash % 3;
 
             return index switch
@@ -929,7 +929,7 @@ namespace CYSAREN.Services.Diagnostics
         {
             ArgumentNullException.ThrowIfNull(asset);
 
-            var hash = asset.Ticker.GetHashCode() & int.MaxValue;
+            var hash = asset.Ticker.Sum(c => c);
             var index = hash % 3;
 
             return index switch

@@ -113,17 +113,20 @@ public sealed class CircuitBreaker
                 provider,
                 _ => new CircuitState());
 
-        return new CircuitInfo
+        lock (state)
         {
-            IsOpen =
-                state.IsOpen,
+            return new CircuitInfo
+            {
+                IsOpen =
+                    state.IsOpen,
 
-            Failures =
-                state.Failures,
+                Failures =
+                    state.Failures,
 
-            NextRetry =
-                state.NextRetry
-        };
+                NextRetry =
+                    state.NextRetry
+            };
+        }
     }
 }
 

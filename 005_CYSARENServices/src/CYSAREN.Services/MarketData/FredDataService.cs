@@ -76,7 +76,7 @@ public sealed class FredDataService
         var url = $"https://api.stlouisfed.org/fred/series/observations?series_id={Uri.EscapeDataString(seriesId)}&api_key={Uri.EscapeDataString(key)}&file_type=json&sort_order=desc&limit=10";
         try
         {
-            using var doc = JsonDocument.Parse(await _http.GetStringAsync(url));
+            using var doc = JsonDocument.Parse(await _http.GetStringAsync(url, cancellationToken));
             if (!doc.RootElement.TryGetProperty("observations", out var observations) ||
                 observations.ValueKind != JsonValueKind.Array)
             {

@@ -8,7 +8,8 @@ public sealed class MarketHttpClient
 {
     private static readonly HttpClient _client = CreateClient();
 
-    public Task<string> GetStringAsync(string url) => _client.GetStringAsync(url);
+    public Task<string> GetStringAsync(string url, CancellationToken cancellationToken = default) =>
+        _client.GetStringAsync(url, cancellationToken);
 
     private static HttpClient CreateClient()
     {

@@ -44,7 +44,7 @@ namespace CYSAREN.Services.PortfolioServices
             if (dates.Last() < endDate.Date)
                 return false;
 
-            return true;
+            return GetMissingDates(startDate, endDate).Count == 0;
         }
 
         public DateTime? GetFirstLocalDate()
