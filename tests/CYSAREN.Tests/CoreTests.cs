@@ -241,6 +241,13 @@ public class CoreTests
         Assert.Equal((-20m, true, 0m, 0m), (loss.Gain, loss.LossDisallowed, loss.TaxableGain, loss.EstimatedTax));
 
         Assert.Null(SaleSimulator.Simulate(tx, null, new Asset { Ticker = "NOPE" }, 1, 10, 0, 0m));
+
+        // Con el primer lote ya vendido ese mismo día, solo cuentan los lotes de la simulada: 4 del segundo (coste 80),
+        // aunque la venta anotada tenga un Id mayor.
+        var recorded = Tx(a, Sell, D(2024, 6, 1), 10, 12);
+        recorded.Id = new Guid("ffffffff-0000-0000-0000-000000000000");
+        var after = SaleSimulator.Simulate([.. tx, recorded], null, a, 4, 15, 2, 10_000m, D(2024, 6, 1))!;
+        Assert.Equal((4m, 80m, -22m), (after.Quantity, after.CostBasis, after.Gain));
     }
 
     [Fact]
@@ -316,6 +323,17 @@ public class CoreTests
         Assert.Equal([D(2024, 1, 8), D(2024, 1, 9), D(2024, 1, 10), D(2024, 1, 11), D(2024, 1, 12), D(2024, 1, 14)], daily.Select(s => s.Date));
         Assert.Equal([110m, 110m, 66m, 136m, 148m, 148m], daily.Select(s => s.MarketValue));
         Assert.Equal([D(2024, 1, 8), D(2024, 1, 11), D(2024, 1, 12), D(2024, 1, 14)], estimated.Order());
+
+        // Con cotizaciones: D en dólares a cambio 0,5 cuesta 50 € y vale 10 × 12 × 0,5 = 60 €; de C se venden 15
+        // con 10 compradas: realiza 20 y las 5 de más quedan a −60 de coste y −5 × 12 de valor. Beneficio 10 + 20.
+        var c = new Asset { Ticker = "CCC" };
+        var d = new Asset { Ticker = "DDD", Currency = "USD" };
+        var usd = Tx(d, Buy, D(2024, 1, 8), 10, 10);
+        usd.ExchangeRate = 0.5m;
+        prices[c.Id] = prices[d.Id] = [new() { Date = D(2024, 1, 10), Close = 12 }];
+        var last = PortfolioHistoryReconstructor.ReconstructWithRealPrices([usd, Tx(c, Buy, D(2024, 1, 8), 10, 10), Tx(c, Sell, D(2024, 1, 9), 15, 12)],
+            prices, (x, _) => x == d ? 0.5m : 1m)[^1];
+        Assert.Equal((0m, -10m, 30m), (last.MarketValue, last.TotalCost, last.Profit));
     }
 
     [Fact]

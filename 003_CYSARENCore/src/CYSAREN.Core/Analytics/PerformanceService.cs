@@ -204,12 +204,13 @@ public static class PortfolioHistoryReconstructor
     /// <summary>
     /// Reconstructs a history on every date that has a quote for one of the traded assets.
     ///
-    /// MarketValue uses the latest close on or before each date; open quantities without
-    /// a usable quote are valued at their book cost.
+    /// MarketValue uses the latest close on or before each date, converted with fxToBase like the
+    /// daily reconstruction; open quantities without a usable quote are valued at their book cost.
     /// </summary>
     public static List<PortfolioSnapshot> ReconstructWithRealPrices(
         IEnumerable<Transaction> portfolioTransactions,
-        IReadOnlyDictionary<Guid, IReadOnlyList<AssetPricePoint>> priceHistoryByAsset)
+        IReadOnlyDictionary<Guid, IReadOnlyList<AssetPricePoint>> priceHistoryByAsset,
+        Func<Asset, DateTime, decimal>? fxToBase = null)
     {
         ArgumentNullException.ThrowIfNull(portfolioTransactions);
         ArgumentNullException.ThrowIfNull(priceHistoryByAsset);
@@ -225,6 +226,7 @@ public static class PortfolioHistoryReconstructor
             return [];
 
         var assetIds = ordered.Select(t => t.Asset.Id).Distinct().ToList();
+        var assetsById = ordered.Select(t => t.Asset).DistinctBy(a => a.Id).ToDictionary(a => a.Id);
         var allSnapshotDates = priceHistoryByAsset
             .Where(kv => assetIds.Contains(kv.Key))
             .SelectMany(kv => kv.Value)
@@ -261,7 +263,7 @@ public static class PortfolioHistoryReconstructor
 
             foreach (var kv in assetState)
             {
-                if (kv.Value.qty <= 0m)
+                if (kv.Value.qty == 0m)
                     continue;
 
                 if (!priceHistoryByAsset.TryGetValue(kv.Key, out var prices) || prices.Count == 0)
@@ -277,8 +279,10 @@ public static class PortfolioHistoryReconstructor
                 historyCursorByAsset[kv.Key] = priceIndex;
 
                 var hasPrice = prices.Count > 0 && prices[priceIndex].Date.Date <= date;
+                var fxRate = fxToBase is not null ? fxToBase(assetsById[kv.Key], date) : 1m;
+                if (fxRate <= 0m) fxRate = 1m;
 
-                marketValue += hasPrice ? kv.Value.qty * prices[priceIndex].Close : kv.Value.cost;
+                marketValue += hasPrice ? kv.Value.qty * prices[priceIndex].Close * fxRate : kv.Value.cost;
             }
 
             var profit = marketValue - totalCost + realizedProfit;

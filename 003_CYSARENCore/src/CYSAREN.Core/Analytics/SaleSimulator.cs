@@ -33,6 +33,7 @@ public static class SaleSimulator
         var portfolioCurrency = tx.FirstOrDefault()?.PortfolioCurrency ?? "EUR";
         var sale = new Transaction
         {
+            Id = Guid.AllBitsSet, // Sorts after the sales already recorded on the same day
             Asset = asset,
             Type = TransactionType.Sell,
             Date = date ?? DateTime.Now,
@@ -57,7 +58,7 @@ public static class SaleSimulator
         TaxLotMatcher.ApplyTwoMonthRule(lots, assetTx);
 
         // The new sale's own lots are the ones we want to report; older realised lots are excluded.
-        var newLots = lots.Where(l => l.SellDate == sale.Date).ToList();
+        var newLots = lots.Where(l => l.SellTransactionId == sale.Id).ToList();
         if (newLots.Count == 0) return null; // e.g. nothing to sell — silent no-op
 
         var saleValue = newLots.Sum(l => l.SaleValue);

@@ -24,6 +24,9 @@ public sealed class RealizedLotMatch
     /// <summary>The transaction of the buy lot the matched quantity came from.</summary>
     public Guid BuyTransactionId { get; set; }
 
+    /// <summary>The sale transaction the matched quantity belongs to.</summary>
+    public Guid SellTransactionId { get; set; }
+
     /// <summary>
     /// True when this lot was a sale that landed within two calendar months of a same-asset BUY — see
     /// <see cref="TaxLotMatcher.ApplyTwoMonthRule"/>. The realised loss is kept on the row (so the user
@@ -133,7 +136,8 @@ public static class TaxLotMatcher
                   SellUnitPrice = matched > 0 ? saleValue / matched : 0m,
                   CostBasis = matched * lot.UnitCost,
                   SaleValue = saleValue,
-                  BuyTransactionId = lot.Transaction.Id
+                  BuyTransactionId = lot.Transaction.Id,
+                  SellTransactionId = actualTx.Id
                });
 
                lot.Quantity -= matched;

@@ -315,7 +315,7 @@ public sealed class PerformanceEngine
             PerformancePeriod.EspecificMonth => !filter.Year.HasValue || !filter.Month.HasValue ||
                                               (date.Year == filter.Year.Value && date.Month == filter.Month.Value),
             PerformancePeriod.DateRange => (!filter.StartDate.HasValue || date >= filter.StartDate.Value) &&
-                                         (!filter.EndDate.HasValue || date <= filter.EndDate.Value),
+                                         (!filter.EndDate.HasValue || date.Date <= filter.EndDate.Value.Date),
             _ => true // All
         };
     }
