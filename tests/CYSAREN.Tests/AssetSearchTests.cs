@@ -150,6 +150,7 @@ public class AssetSearchTests
     public async Task Funds_DiscoveryReviewRanking_ApprovedSearch()
     {
         var funds = FundCatalogService.Instance;
+        var serviceKey = Environment.GetEnvironmentVariable("SUPABASE_SERVICE_ROLE_KEY");
         try
         {
             var (_, token) = await SignUpAsync();
@@ -166,7 +167,11 @@ public class AssetSearchTests
             Assert.Equal(("US9229087286", "VTSAX"), (approved.Ticker, approved.HistoryTicker));
             Assert.NotNull(approved.Return1Y);
 
-            await funds.SetDecisionAsync("ZZFDX", true, "Gestora Ejemplo", "Renta variable");
+            // Con una clave que el servidor rechaza, la decisión no se da por grabada.
+            Environment.SetEnvironmentVariable("SUPABASE_SERVICE_ROLE_KEY", "clave-caducada");
+            Assert.False(await funds.SetDecisionAsync("ZZFDX", true, "Gestora Ejemplo", "Renta variable"));
+            Environment.SetEnvironmentVariable("SUPABASE_SERVICE_ROLE_KEY", serviceKey);
+            Assert.True(await funds.SetDecisionAsync("ZZFDX", true, "Gestora Ejemplo", "Renta variable"));
             Assert.Empty(await funds.GetReviewQueueAsync());
             Assert.Equal(["ZZFDX"], (await funds.SearchApprovedAsync("sin datos", s => s.ToLowerInvariant())).Select(r => r.Ticker));
 
@@ -180,6 +185,7 @@ public class AssetSearchTests
         }
         finally
         {
+            Environment.SetEnvironmentVariable("SUPABASE_SERVICE_ROLE_KEY", serviceKey);
             await AppAccountServices.Cloud.SignOutAsync();
         }
     }

@@ -20,12 +20,15 @@ public class ImportTests
             "32/01/2025;Compra;AAPL;1;1;0;USD;\n" +
             "04/01/2025;Compra;;1;1;0;USD;\n" +
             "05/01/2025;Compra;MSFT;abc;1;0;USD;\n" +
-            "06/01/2025;Compra;NOEXISTE;1;1;0;USD;\n");
+            "06/01/2025;Compra;NOEXISTE;1;1;0;USD;\n" +
+            "08/03/2025;Split;AAPL;2;1;0;USD;\n" +
+            "09/03/2025;Compra;AAPL;1;;0;USD;\n" +
+            "10/03/2025;Compra;MSFT;1;400;0;;\n");
         var mapping = new ImportColumnMapping { ColumnMap = ImportColumnMappingSuggester.Suggest(csv.Headers) };
 
         var rows = await new TransactionImportBuilder().BuildAsync(csv, mapping, "EUR");
 
-        Assert.Equal([1, 2, 3], rows.Where(r => r.IsValid).Select(r => r.RowNumber));
+        Assert.Equal([1, 2, 3, 10], rows.Where(r => r.IsValid).Select(r => r.RowNumber));
         var (buy, sell, dividend) = (rows[0].Transaction!, rows[1].Transaction!, rows[2].Transaction!);
         Assert.Equal((TransactionType.Buy, 10m, 150.25m, 1.5m, "primera", "EUR"),
             (buy.Type, buy.Quantity, buy.Price, buy.Commission, buy.Notes, buy.PortfolioCurrency));
@@ -37,5 +40,8 @@ public class ImportTests
         Assert.StartsWith("Fila sin ticker", rows[4].Error);
         Assert.Equal("Cantidad no válida ('abc').", rows[5].Error);
         Assert.StartsWith("No se pudo identificar el activo 'NOEXISTE': ", rows[6].Error);
+        Assert.Equal("Tipo de operación no reconocido ('Split').", rows[7].Error);
+        Assert.Equal("Precio no válido ('').", rows[8].Error);
+        Assert.Equal("USD", rows[9].Transaction!.Currency); // divisa vacía: la del activo
     }
 }

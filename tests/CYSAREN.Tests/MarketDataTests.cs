@@ -44,6 +44,10 @@ public sealed class MarketDataTests
             Assert.False((await provider.GetQuoteAsync("ZZZZ"))?.Success ?? false, provider.Name);
         }
 
+        // Finnhub completa la cotización con el perfil del ticker sin sufijo; uno solo numérico (Tokio) conserva sus cifras.
+        var toyota = await new FinnhubProvider().GetQuoteAsync("7203.T");
+        Assert.Equal(("JP3633400001", "JPY"), (toyota?.Isin, toyota?.Currency));
+
         // Un ticker inexistente no cuenta como fallo de los proveedores: tras tres, Yahoo sigue cotizando.
         for (var i = 0; i < 3; i++)
             Assert.False((await MarketDataService.Instance.GetQuoteAsync("ZZZZ", true)).Success);
@@ -147,6 +151,9 @@ public sealed class MarketDataTests
         Assert.StartsWith("CYSAREN", stored.Provider);
 
         Assert.True(await StoredPriceService.Instance.RefreshAllAsync() >= 3);
+        // Cancelada a medias: lo ya consultado se guarda y se cuenta.
+        using (var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(3)))
+            Assert.True(await StoredPriceService.Instance.RefreshAllAsync(cancel.Token) > 0);
         Assert.NotNull(await StoredPriceService.Instance.TryGetAsync("SAN.MC"));
 
         // Tres fallos abren el circuito de Yahoo: la cotización sale del siguiente proveedor.

@@ -17,6 +17,19 @@ namespace CYSAREN.Tests;
 [Collection("Services")]
 public class PortfolioTests
 {
+    [Fact]
+    public void AssetsAndBrokers_CloudSaveRejected_NotReportedAsSaved_MigrationRetried()
+    {
+        // Un token que el servidor rechaza: el guardado en la nube no se da por hecho…
+        var userId = Guid.NewGuid();
+        Assert.False(new AssetPersistence().Save([new Asset { Ticker = "SAN.MC" }], userId, "caducado"));
+        Assert.False(new BrokerPersistence().Save([new Broker { Name = "Degiro" }], userId, "caducado"));
+
+        // …y la migración de activos a verificados no queda marcada como hecha: se repite en la próxima carga.
+        Assert.True(new AssetPersistence().Load(userId, "caducado").Single().DataVerified);
+        Assert.False(File.Exists(AccountTests.AppFile(Environment.SpecialFolder.LocalApplicationData, $"assets_verified_migration_{userId}.done")));
+    }
+
     private static Transaction Buy(Asset asset, DateTime date, decimal quantity, decimal price) =>
         new() { Asset = asset, Type = TransactionType.Buy, Date = date, Quantity = quantity, Price = price };
 

@@ -70,8 +70,18 @@ public sealed class TransactionImportBuilder
 			return result;
 		}
 
-		TransactionType type = ParseTransactionType(values.GetValueOrDefault(ImportField.TransactionType, "buy"));
+		if (ParseTransactionType(values.GetValueOrDefault(ImportField.TransactionType, "buy")) is not TransactionType type)
+		{
+			result.Error = "Tipo de operación no reconocido ('" + values.GetValueOrDefault(ImportField.TransactionType) + "').";
+			return result;
+		}
+
 		decimal price = ParseDecimal(values, ImportField.Price, mapping);
+		if (price <= 0)
+		{
+			result.Error = "Precio no válido ('" + values.GetValueOrDefault(ImportField.Price) + "').";
+			return result;
+		}
 
 		result.Transaction = new Transaction
 		{
@@ -86,7 +96,7 @@ public sealed class TransactionImportBuilder
 			CurrencyExchangeFee = ParseDecimal(values, ImportField.CurrencyExchangeFee, mapping),
 			OtherFees = ParseDecimal(values, ImportField.OtherFees, mapping),
 			Taxes = ParseDecimal(values, ImportField.Taxes, mapping),
-			Currency = values.GetValueOrDefault(ImportField.Currency, asset.Currency),
+			Currency = string.IsNullOrWhiteSpace(values.GetValueOrDefault(ImportField.Currency)) ? asset.Currency : values[ImportField.Currency],
 			PortfolioCurrency = portfolioCurrency,
 			ExchangeRate = 1m,
 			Broker = values.GetValueOrDefault(ImportField.Broker, string.Empty),
@@ -140,7 +150,7 @@ public sealed class TransactionImportBuilder
 		return decimal.TryParse(cleaned, NumberStyles.Any, CultureInfo.InvariantCulture, out decimal value) ? value : 0m;
 	}
 
-	private static TransactionType ParseTransactionType(string text)
+	private static TransactionType? ParseTransactionType(string text)
 	{
 		text = text.Trim().ToLowerInvariant();
 
@@ -153,6 +163,6 @@ public sealed class TransactionImportBuilder
 		if (text.Contains("interes", StringComparison.Ordinal) || text.Contains("interés", StringComparison.Ordinal) || text.Contains("interest", StringComparison.Ordinal))
 			return TransactionType.Interest;
 
-		return TransactionType.Buy;
+		return null;
 	}
 }

@@ -302,8 +302,8 @@ public sealed class FinnhubProvider : RestMarketProvider
             clean = clean.Split('.')[0];
         }
         
-        // También eliminar dígitos finales
-        while (clean.Length > 1 && char.IsDigit(clean[^1]))
+        // También eliminar dígitos finales (no en los tickers solo numéricos, como 7203.T o 0700.HK)
+        while (clean.Length > 1 && char.IsDigit(clean[^1]) && !clean.All(char.IsDigit))
         {
             clean = clean[..^1];
         }
@@ -340,7 +340,7 @@ public sealed class FinnhubProvider : RestMarketProvider
                 return null;
 
             var cleanTicker = CleanTicker(ticker);
-            var url = $"https://finnhub.io/api/v1/stock/profile2?symbol={cleanTicker}&token={apiKey}";
+            var url = $"https://finnhub.io/api/v1/stock/profile2?symbol={Uri.EscapeDataString(cleanTicker)}&token={apiKey}";
             var json = await Http.GetStringAsync(url);
             using var doc = JsonDocument.Parse(json);
             

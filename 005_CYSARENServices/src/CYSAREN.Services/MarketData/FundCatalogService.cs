@@ -124,16 +124,21 @@ public sealed class FundCatalogService
             if (entry.Status == "pending")
             {
                 // Con datos resueltos basta 1 año de histórico utilizable.
+                // Lo que el servidor no acepta sigue pendiente.
                 if (hasHistory)
                 {
-                    await PatchAsync(entry.Ticker, Update(row!, "approved"), key);
-                    approved++;
+                    if (await PatchAsync(entry.Ticker, Update(row!, "approved"), key))
+                        approved++;
+                    else
+                        pending++;
                 }
                 else if (entry.FirstSeen is { } first && DateTime.UtcNow - first > RejectAfter)
                 {
-                    await PatchAsync(entry.Ticker,
-                        new { status = "rejected", category = "Sin 1 año de histórico" }, key);
-                    rejected++;
+                    if (await PatchAsync(entry.Ticker,
+                            new { status = "rejected", category = "Sin 1 año de histórico" }, key))
+                        rejected++;
+                    else
+                        pending++;
                 }
                 else
                 {
@@ -282,14 +287,15 @@ public sealed class FundCatalogService
     /// <summary>
     /// Registra una decisión manual del administrador: indica la categoría
     /// del fondo, su gestora y aprueba o rechaza. Solo con la clave de servicio.
+    /// Devuelve false si no se pudo grabar.
     /// </summary>
-    public async Task SetDecisionAsync(string ticker, bool approve, string managingEntity, string category)
+    public async Task<bool> SetDecisionAsync(string ticker, bool approve, string managingEntity, string category)
     {
         var key = ServiceRoleKey;
         if (string.IsNullOrWhiteSpace(key))
-            return;
+            return false;
 
-        await PatchAsync(ticker, new
+        var saved = await PatchAsync(ticker, new
         {
             status = approve ? "approved" : "rejected",
             managing_entity = managingEntity?.Trim() ?? "",
@@ -297,6 +303,7 @@ public sealed class FundCatalogService
             category_source = approve ? "Aprobado por el administrador" : "Rechazado por el administrador"
         }, key);
         _approved = null;
+        return saved;
     }
 
     private async Task<List<FundCatalogEntry>?> QueryAsync(string filter, string bearer)
@@ -317,7 +324,7 @@ public sealed class FundCatalogService
         }
     }
 
-    private async Task PatchAsync(string ticker, object values, string key)
+    private async Task<bool> PatchAsync(string ticker, object values, string key)
     {
         using var request = new HttpRequestMessage(
             HttpMethod.Patch, Table + "?ticker=eq." + Uri.EscapeDataString(ticker))
@@ -328,23 +335,25 @@ public sealed class FundCatalogService
         request.Headers.Add("apikey", key);
         request.Headers.Add("Prefer", "return=minimal");
         using var response = await _http.SendAsync(request);
+        return response.IsSuccessStatusCode;
     }
     public async Task<IReadOnlyList<FundCatalogEntry>> GetApprovedAsync()
     {
-        if (_approved is not null && DateTime.UtcNow - _approvedAt < ApprovedCacheTtl)
-            return _approved;
+        if (_approved is { } cached && DateTime.UtcNow - _approvedAt < ApprovedCacheTtl)
+            return cached;
 
         await _cacheLock.WaitAsync();
         try
         {
-            if (_approved is not null && DateTime.UtcNow - _approvedAt < ApprovedCacheTtl)
-                return _approved;
+            if (_approved is { } current && DateTime.UtcNow - _approvedAt < ApprovedCacheTtl)
+                return current;
 
             var fetched = await QueryAsync("status=eq.approved&order=ticker", SupabaseAppConfig.Default.PublishableKey);
             _approvedUnavailable = fetched is null && _approved is null;
-            _approved = fetched ?? _approved ?? [];
+            var approved = fetched ?? _approved ?? [];
+            _approved = approved;
             _approvedAt = DateTime.UtcNow;
-            return _approved;
+            return approved;
         }
         finally
         {

@@ -20,12 +20,13 @@ public sealed class BrokerPersistence
         _http.DefaultRequestHeaders.Add("apikey", SupabaseAppConfig.Default.PublishableKey);
     }
 
-    public void Save(IEnumerable<Broker> brokers, System.Guid userId, string accessToken)
+    // Devuelve false si, con sesión, no se pudo escribir la fila de brokers_data.
+    public bool Save(IEnumerable<Broker> brokers, System.Guid userId, string accessToken)
     {
         var list = brokers.ToList();
         WriteCache(userId, list);
         if (string.IsNullOrEmpty(accessToken))
-            return;
+            return true;
 
         try
         {
@@ -43,7 +44,7 @@ public sealed class BrokerPersistence
                 using var doc = updateResp.Content.ReadAsStream();
                 var rows = JsonSerializer.Deserialize<SupabaseBrokersRow[]>(doc);
                 if (rows is not null && rows.Length > 0)
-                    return;
+                    return true;
             }
 
             var insert = new HttpRequestMessage(HttpMethod.Post,
@@ -52,8 +53,9 @@ public sealed class BrokerPersistence
             insert.Headers.Authorization =
                 new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", accessToken);
             using var insertResp = _http.Send(insert);
+            return insertResp.IsSuccessStatusCode;
         }
-        catch { }
+        catch { return false; }
     }
 
     public List<Broker> Load(System.Guid userId, string accessToken)

@@ -83,5 +83,5 @@ public sealed class BrokerRepository
         => _brokers.Any(x =>
             x.Name.Equals(name, System.StringComparison.OrdinalIgnoreCase));
 
-    public void Save() => _persistence.Save(_brokers, _userId, _accessToken);
+    public bool Save() => _persistence.Save(_brokers, _userId, _accessToken);
 }

@@ -108,10 +108,13 @@ public sealed class StoredPriceService
             // The harvest waits a while for the quota instead of
             // silently skipping a ticker.
             var waits = 0;
+            // Cancelling ends the harvest, but what was already fetched is still saved.
             while (!RateLimitManager.Instance.CanExecute(YahooName, limits)
                 && waits++ < 24)
-                await Task.Delay(TimeSpan.FromSeconds(5), cancellationToken);
-            if (!RateLimitManager.Instance.CanExecute(YahooName, limits)) break;
+                try { await Task.Delay(TimeSpan.FromSeconds(5), cancellationToken); }
+                catch (OperationCanceledException) { break; }
+            if (cancellationToken.IsCancellationRequested
+                || !RateLimitManager.Instance.CanExecute(YahooName, limits)) break;
             RateLimitManager.Instance.RegisterRequest(YahooName);
             try
             {
@@ -124,7 +127,8 @@ public sealed class StoredPriceService
             }
             catch { /* One invalid symbol does not end the collective refresh. */ }
             if (rows.Count >= 100) { saved += await TryUpsertAsync(rows); rows.Clear(); }
-            await Task.Delay(TimeSpan.FromMilliseconds(700), cancellationToken);
+            try { await Task.Delay(TimeSpan.FromMilliseconds(700), cancellationToken); }
+            catch (OperationCanceledException) { break; }
         }
         if (rows.Count > 0) saved += await TryUpsertAsync(rows);
         return saved;

@@ -38,14 +38,15 @@ public sealed class AssetPersistence
     }
 
     // Create or replace an entire 'assets_data' row with provided assets.
-    public void Save(IEnumerable<Asset> assets, Guid userId, string accessToken)
+    // Returns false when there is an access token but the row could not be written.
+    public bool Save(IEnumerable<Asset> assets, Guid userId, string accessToken)
     {
         var list = assets.ToList();
         WriteCache(userId, list);
 
         if (string.IsNullOrEmpty(accessToken))
         {
-            return;
+            return true;
         }
 
         try
@@ -76,7 +77,7 @@ public sealed class AssetPersistence
 
                 if (updatedRows is { Length: > 0 })
                 {
-                    return;
+                    return true;
                 }
             }
 
@@ -93,9 +94,12 @@ public sealed class AssetPersistence
             };
             insertRequest.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
             using var postResponse = _http.Send(insertRequest);
+
+            return postResponse.IsSuccessStatusCode;
         }
         catch
         {
+            return false;
         }
     }
 
@@ -230,10 +234,10 @@ public sealed class AssetPersistence
             }
         }
 
-        // Save migration changes to Supabase/cache
-        if (needsSave)
+        // Save migration changes to Supabase/cache; if Supabase rejects them, the migration runs again next time
+        if (needsSave && !Save(assets, userId, accessToken))
         {
-            Save(assets, userId, accessToken);
+            return;
         }
 
         // Mark migration as complete (even if no changes needed)

@@ -103,7 +103,7 @@ public sealed class AssetRepository
 
         lock (_sync)
         {
-            _batchDepth--;
+            Interlocked.Decrement(ref _batchDepth);
             flush = _batchDepth == 0 && _pendingSave;
 
             if (flush)
@@ -220,7 +220,7 @@ public sealed class AssetRepository
 
     public IEnumerable<Asset> GetAll() => Assets;
 
-    public void Save()
+    public bool Save()
     {
         List<Asset> snapshot;
 
@@ -230,13 +230,13 @@ public sealed class AssetRepository
             {
                 _pendingSave = true;
 
-                return;
+                return true;
             }
 
             snapshot = Assets.ToList();
         }
 
-        _persistence.Save(snapshot, _userId, _accessToken);
+        return _persistence.Save(snapshot, _userId, _accessToken);
     }
 
     /// <summary>
