@@ -163,6 +163,7 @@ public sealed class TransactionImportBuilder
 		if (text.Contains("interes", StringComparison.Ordinal) || text.Contains("interés", StringComparison.Ordinal) || text.Contains("interest", StringComparison.Ordinal))
 			return TransactionType.Interest;
 
-		return null;
+		// Una celda vacía es una compra, como cuando no hay columna de tipo
+		return text.Length == 0 ? TransactionType.Buy : null;
 	}
 }
