@@ -1,6 +1,7 @@
 using System.Text;
 using CYSAREN.Domain.Entities;
 using CYSAREN.Services.Accounts;
+using CYSAREN.Services.Accounts.Supabase;
 using CYSAREN.Services.AiServices;
 using CYSAREN.Services.AssetServices;
 using CYSAREN.Services.MarketData;
@@ -67,6 +68,15 @@ public class AiTests
         var cached = await service.AnalyzeAsync(asset);
         Assert.Equal((analysis.GeneratedAtUtc, analysis.Rationale, analysis.News.Count, used + 1),
             (cached.GeneratedAtUtc, cached.Rationale, cached.News.Count, quota.AssetAnalysesUsed));
+
+        // Con la cuota que se le pasa (plan de pago en la nube) y sin dividendos de los proveedores:
+        // el análisis de dividendos anidado usa esa misma cuota, no la local.
+        await AccountTests.WritePaidRowAsync(AppAccountServices.Cloud.Session.UserId, "premium");
+        var remote = new RemoteEntitlementService(SupabaseAppConfig.Default, AppAccountServices.Cloud.Session);
+        await remote.RefreshAsync();
+        quota.CurrentPlan = MembershipPlan.Premium;
+        await service.AnalyzeAsync(new Asset { Ticker = "BTC-USD", Name = "Bitcoin USD", Currency = "USD" }, entitlements: remote);
+        Assert.Equal(used + 1, quota.AssetAnalysesUsed);
     });
 
     [Fact]

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using CYSAREN.Core.Engines;
 using CYSAREN.Domain.Entities;
 using CYSAREN.Domain.Enums;
 using CYSAREN.Services.Accounts;
@@ -213,16 +214,45 @@ public class PortfolioTests
     }
 
     [Fact]
+    public async Task History_Reconstructed_SaleAfterSplit_UnpricedHoldingsValued()
+    {
+        var san = new Asset { Ticker = "SAN.MC", Name = "Banco Santander", Currency = "EUR" };
+        var fund = new Asset { Name = "Fondo sin ticker", Currency = "EUR" };
+        var unlisted = new Asset { Ticker = "NOCOTIZA", Currency = "EUR" };
+        var portfolio = new Portfolio();
+        portfolio.Transactions.Add(Buy(san, new DateTime(2025, 1, 6), 100, 4m));
+        portfolio.Transactions.Add(Buy(fund, new DateTime(2025, 1, 6), 10, 50m));
+        portfolio.Transactions.Add(Buy(unlisted, new DateTime(2025, 1, 6), 5, 20m));
+        new CorporateActionPortfolioService().ApplySplit(portfolio, san, new DateTime(2025, 2, 3), 2m);
+        portfolio.Transactions.Add(new Transaction { Asset = san, Type = TransactionType.Sell, Date = new DateTime(2025, 3, 3), Quantity = 100, Price = 3m });
+
+        // Tras el split se venden 100 de 200 títulos: queda la mitad del coste; lo que no cotiza vale su coste.
+        await new PortfolioHistoricalReconstructionService().ReconstructAsync(portfolio, new DateTime(2025, 3, 3), new DateTime(2025, 3, 31));
+        var last = portfolio.History.Where(s => s.Date >= new DateTime(2025, 3, 3)).MaxBy(s => s.Date)!;
+        var close = portfolio.GetAssetPriceHistory(san.Id).Single(p => p.Date == last.Date).Close;
+        Assert.Equal((800m, 100m * close + 600m), (last.TotalCost, last.MarketValue));
+
+        // La foto de hoy: la venta tras el split realiza 300 - 200.
+        new PortfolioEngine().Rebuild(portfolio);
+        await new PortfolioHistoryService().UpdateTodayAsync(portfolio);
+        Assert.Equal(100m, portfolio.History.Single(s => s.Date == DateTime.Today).RealizedProfit);
+    }
+
+    [Fact]
     public void ImportMappings_AddOrUpdateRemove_Persisted()
     {
+        // Un fichero truncado (guardado interrumpido) se carga como vacío.
+        var file = AccountTests.AppFile(Environment.SpecialFolder.MyDocuments, "import-mappings.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        File.WriteAllText(file, "[{\"Id\":");
         var repository = ImportMappingRepository.Instance;
+        Assert.Empty(repository.Mappings);
         var mapping = new ImportColumnMapping { ColumnMap = { ["Fecha"] = ImportField.Date, ["Títulos"] = ImportField.Quantity } };
         repository.AddOrUpdate(mapping);
         repository.AddOrUpdate(new ImportColumnMapping { Id = mapping.Id, ColumnMap = mapping.ColumnMap, DateFormat = "yyyy-MM-dd", DecimalSeparator = "." });
         var other = new ImportColumnMapping();
         repository.AddOrUpdate(other);
 
-        var file = AccountTests.AppFile(Environment.SpecialFolder.MyDocuments, "import-mappings.json");
         var saved = JsonSerializer.Deserialize<List<ImportColumnMapping>>(File.ReadAllText(file))!.Single(m => m.Id == mapping.Id);
         Assert.Equal(("yyyy-MM-dd", ".", ImportField.Quantity), (saved.DateFormat, saved.DecimalSeparator, saved.ColumnMap["Títulos"]));
         Assert.Single(repository.Mappings, m => m.Id == mapping.Id);

@@ -67,7 +67,7 @@ public sealed class AssetAiAnalysisService
                 Content = JsonContent.Create(new { ticker = asset.Ticker, name = asset.Name, market = asset.Market }),
             };
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-            var response = await _proxyHttp.SendAsync(request, cancellationToken);
+            using var response = await _proxyHttp.SendAsync(request, cancellationToken);
             if (!response.IsSuccessStatusCode)
             {
                 return null;
@@ -99,7 +99,7 @@ public sealed class AssetAiAnalysisService
                 Content = JsonContent.Create(new { ticker = asset.Ticker, name = asset.Name, market = asset.Market }),
             };
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-            var response = await _proxyHttp.SendAsync(request, cancellationToken);
+            using var response = await _proxyHttp.SendAsync(request, cancellationToken);
             if (!response.IsSuccessStatusCode)
             {
                 return null;
@@ -333,7 +333,7 @@ public sealed class AssetAiAnalysisService
             {
                 try
                 {
-                    var dividendAnalysis = await AnalyzeDividendsAsync(asset, cancellationToken);
+                    var dividendAnalysis = await AnalyzeDividendsAsync(asset, cancellationToken, language, quota);
                     if (dividendAnalysis.HasData)
                     {
                         cachedDividendAnalysis = dividendAnalysis;

@@ -105,9 +105,22 @@ public sealed class PortfolioHistoryService
             decimal quantityInPosition = 0m;
             decimal costInPosition = 0m;
 
+            // Cada operación corporativa (split, contrasplit...) ajusta los títulos antes de las
+            // operaciones posteriores: una venta tras un split se compara con los títulos de ese momento.
+            var actions = portfolio.CorporateActions
+                .Where(a => a.Asset?.Id == group.Key && a.Ratio > 0m)
+                .OrderBy(a => a.Date)
+                .ToList();
+            int nextAction = 0;
+
             foreach (Transaction item in
                 group.OrderBy(t => t.Date))
             {
+                while (nextAction < actions.Count && actions[nextAction].Date.Date < item.Date.Date)
+                {
+                    quantityInPosition = Math.Truncate(quantityInPosition * actions[nextAction++].Ratio);
+                }
+
                 if (item.Type == TransactionType.Buy)
                 {
                     quantityInPosition += item.Quantity;

@@ -105,7 +105,17 @@ public sealed class ImportMappingRepository
             return;
 
         string json = File.ReadAllText(FileName);
-        List<ImportColumnMapping>? loadedMappings = JsonSerializer.Deserialize<List<ImportColumnMapping>>(json, _jsonOptions);
+        List<ImportColumnMapping>? loadedMappings;
+
+        try
+        {
+            loadedMappings = JsonSerializer.Deserialize<List<ImportColumnMapping>>(json, _jsonOptions);
+        }
+        catch (JsonException)
+        {
+            // Fichero corrupto o truncado: la colección queda vacía.
+            return;
+        }
 
         if (loadedMappings != null)
             Mappings.AddRange(loadedMappings);

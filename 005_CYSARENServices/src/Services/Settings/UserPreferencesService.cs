@@ -57,6 +57,10 @@ public sealed class UserPreferencesService
 
         if (userId == Guid.Empty || string.IsNullOrEmpty(accessToken))
             return;
+        // Si la carga falló (el diccionario no quedó en el cache), solo lleva estos valores:
+        // el upsert sustituiría el resto de preferencias guardadas, así que no se envía.
+        if (!_cache.TryGetValue(userId, out var loaded) || !ReferenceEquals(loaded, cache))
+            return;
         try
         {
             using var req = new HttpRequestMessage(HttpMethod.Post,

@@ -309,6 +309,7 @@ public sealed class SupabaseAccountService : IAccountService
     public Task SignOutAsync()
     {
         _currentUser = null;
+        _coOwners.Clear();
         _session.Clear();
         return Task.CompletedTask;
     }
@@ -648,6 +649,9 @@ public sealed class SupabaseAccountService : IAccountService
                 };
             }
         }
+
+        // Respuesta de error (401, 500...): no es una cuenta sin fila, así que no se devuelve un usuario vacío.
+        response.EnsureSuccessStatusCode();
 
         // Sin fila en profiles: usuario mínimo con el id y el email de la sesión.
         return new User

@@ -147,21 +147,26 @@ public sealed class PortfolioHistoricalReconstructionService
                 continue;
             }
 
-            decimal averageCost = CalculateOpenCost(group);
+            decimal averageCost = CalculateOpenCost(portfolio, asset.Id, group);
             totalCost += averageCost;
 
+            // Sin cotización (sin ticker o sin histórico), como PerformanceService: el último
+            // precio conocido del activo o, sin él, su coste; con histórico que empieza después
+            // de la fecha, su primera cotización.
             if (!historyByAsset.TryGetValue(asset.Id, out var priceHistory))
             {
+                marketValue += asset.LastPrice > 0m ? quantity * asset.LastPrice : averageCost;
                 continue;
             }
 
             var price = priceHistory
                 .Where(p => p.Date <= date)
                 .OrderByDescending(p => p.Date)
-                .FirstOrDefault();
+                .FirstOrDefault() ?? priceHistory.MinBy(p => p.Date);
 
             if (price is null)
             {
+                marketValue += asset.LastPrice > 0m ? quantity * asset.LastPrice : averageCost;
                 continue;
             }
 
@@ -250,13 +255,24 @@ public sealed class PortfolioHistoricalReconstructionService
         return Math.Truncate(quantity * action.Ratio);
     }
 
-    private static decimal CalculateOpenCost(IEnumerable<Transaction> transactions)
+    // Coste de los títulos abiertos; como en QuantityAtDate, cada operación corporativa ajusta los
+    // títulos antes de las operaciones posteriores, para que una venta tras un split se compare
+    // con los títulos de ese momento.
+    private static decimal CalculateOpenCost(Portfolio portfolio, Guid assetId, IEnumerable<Transaction> transactions)
     {
+        var actions = portfolio.CorporateActions
+            .Where(a => a.Asset?.Id == assetId)
+            .OrderBy(a => a.Date)
+            .ToList();
+        var next = 0;
         decimal quantity = 0m;
         decimal costBasis = 0m;
 
         foreach (var tx in transactions.OrderBy(t => t.Date))
         {
+            while (next < actions.Count && actions[next].Date.Date < tx.Date.Date)
+                quantity = CalculateHistoricalQuantity(quantity, actions[next++]);
+
             if (tx.Type == TransactionType.Buy)
             {
                 quantity += tx.Quantity;
