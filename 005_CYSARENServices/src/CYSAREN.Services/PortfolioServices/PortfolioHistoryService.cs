@@ -108,7 +108,7 @@ public sealed class PortfolioHistoryService
             // Cada operación corporativa (split, contrasplit...) ajusta los títulos antes de las
             // operaciones posteriores: una venta tras un split se compara con los títulos de ese momento.
             var actions = portfolio.CorporateActions
-                .Where(a => a.Asset?.Id == group.Key && a.Ratio > 0m)
+                .Where(a => a.Asset?.Id == group.Key)
                 .OrderBy(a => a.Date)
                 .ToList();
             int nextAction = 0;
@@ -118,7 +118,8 @@ public sealed class PortfolioHistoryService
             {
                 while (nextAction < actions.Count && actions[nextAction].Date.Date < item.Date.Date)
                 {
-                    quantityInPosition = Math.Truncate(quantityInPosition * actions[nextAction++].Ratio);
+                    quantityInPosition = PortfolioHistoricalReconstructionService.CalculateHistoricalQuantity(
+                        quantityInPosition, actions[nextAction++]);
                 }
 
                 if (item.Type == TransactionType.Buy)

@@ -240,7 +240,7 @@ public sealed class PortfolioHistoricalReconstructionService
         return quantity;
     }
 
-    private static decimal CalculateHistoricalQuantity(decimal quantity, CorporateAction action)
+    internal static decimal CalculateHistoricalQuantity(decimal quantity, CorporateAction action)
     {
         if (quantity <= 0)
         {
