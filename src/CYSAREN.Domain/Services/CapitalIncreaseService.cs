@@ -5,7 +5,7 @@ namespace CYSAREN.Domain.Services;
 
 public sealed class CapitalIncreaseService
 {
-    private static readonly CorporateActionRightsService RightsService = new();
+    private static readonly CorporateActionRightsService _rightsService = new();
 
     public CorporateAction Create(
         Asset asset,
@@ -48,7 +48,7 @@ public sealed class CapitalIncreaseService
         ArgumentNullException.ThrowIfNull(portfolio);
         ArgumentNullException.ThrowIfNull(action);
 
-        RightsService.AssignRights(portfolio, action, quantity);
+        _rightsService.AssignRights(portfolio, action, quantity);
     }
 
     public void PurchaseRights(
@@ -62,7 +62,7 @@ public sealed class CapitalIncreaseService
         ArgumentNullException.ThrowIfNull(portfolio);
         ArgumentNullException.ThrowIfNull(action);
 
-        RightsService.PurchaseRights(
+        _rightsService.PurchaseRights(
             portfolio,
             action,
             quantity,
@@ -82,7 +82,7 @@ public sealed class CapitalIncreaseService
         ArgumentNullException.ThrowIfNull(portfolio);
         ArgumentNullException.ThrowIfNull(action);
 
-        RightsService.SellRights(
+        _rightsService.SellRights(
             portfolio,
             action,
             quantity,
@@ -123,7 +123,7 @@ public sealed class CapitalIncreaseService
                 "El precio de suscripción no puede ser negativo.");
         }
 
-        RightsService.ExerciseRights(
+        _rightsService.ExerciseRights(
             portfolio,
             action,
             rightsQuantity,
@@ -140,25 +140,25 @@ public sealed class CapitalIncreaseService
         ArgumentNullException.ThrowIfNull(portfolio);
         ArgumentNullException.ThrowIfNull(action);
 
-        RightsService.ExpireRights(portfolio, action, quantity);
+        _rightsService.ExpireRights(portfolio, action, quantity);
     }
 
     public decimal GetAvailableRights(CorporateAction action)
     {
         ArgumentNullException.ThrowIfNull(action);
-        return RightsService.GetAvailableRights(action);
+        return _rightsService.GetAvailableRights(action);
     }
 
     public bool HasAvailableRights(CorporateAction action)
     {
         ArgumentNullException.ThrowIfNull(action);
-        return RightsService.HasAvailableRights(action);
+        return _rightsService.HasAvailableRights(action);
     }
 
     public bool CanExerciseRights(CorporateAction action, decimal rightsQuantity)
     {
         ArgumentNullException.ThrowIfNull(action);
-        return RightsService.CanExerciseRights(action, rightsQuantity);
+        return _rightsService.CanExerciseRights(action, rightsQuantity);
     }
 
     public decimal GetNewShares(CorporateAction action)
@@ -176,24 +176,24 @@ public sealed class CapitalIncreaseService
     public decimal GetNetRightsSale(CorporateAction action)
     {
         ArgumentNullException.ThrowIfNull(action);
-        return RightsService.GetNetRightsSale(action);
+        return _rightsService.GetNetRightsSale(action);
     }
 
     public decimal GetRightsPurchaseCost(CorporateAction action)
     {
         ArgumentNullException.ThrowIfNull(action);
-        return RightsService.GetRightsPurchaseCost(action);
+        return _rightsService.GetRightsPurchaseCost(action);
     }
 
     public decimal GetNetCashFlow(CorporateAction action)
     {
         ArgumentNullException.ThrowIfNull(action);
-        return RightsService.GetNetCorporateActionCash(action);
+        return _rightsService.GetNetCorporateActionCash(action);
     }
 
     public decimal GetNetCorporateActionCash(CorporateAction action)
     {
         ArgumentNullException.ThrowIfNull(action);
-        return RightsService.GetNetCorporateActionCash(action);
+        return _rightsService.GetNetCorporateActionCash(action);
     }
 }
