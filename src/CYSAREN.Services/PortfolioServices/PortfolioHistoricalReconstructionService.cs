@@ -150,7 +150,7 @@ public sealed class PortfolioHistoricalReconstructionService
             decimal averageCost = CalculateOpenCost(portfolio, asset.Id, group);
             totalCost += averageCost;
 
-            // Sin cotización (sin ticker o sin histórico), como PerformanceService: el último
+            // Sin cotización (sin ticker o sin histórico), como PortfolioHistoryReconstructor: el último
             // precio conocido del activo o, sin él, su coste; con histórico que empieza después
             // de la fecha, su primera cotización.
             if (!historyByAsset.TryGetValue(asset.Id, out var priceHistory))
