@@ -93,18 +93,18 @@ public static class TaxLotMatcher
 
          var openLots = new List<OpenLot>();
 
-         foreach (var tx in timeline)
+         foreach (var timelineEvent in timeline)
          {
-            if (tx.Action != null)
+            if (timelineEvent.Action != null)
             {
-                var applied = ApplyCorporateActionToLots(openLots, tx.Action);
+                var applied = ApplyCorporateActionToLots(openLots, timelineEvent.Action);
                 if (applied > 0)
-                    capitalReturnExcesses?.Add(new CapitalReturnExcess(tx.Action, applied));
+                    capitalReturnExcesses?.Add(new CapitalReturnExcess(timelineEvent.Action, applied));
                 continue;
             }
 
             // It's a Transaction
-            var actualTx = tx.Transaction!;
+            var actualTx = timelineEvent.Transaction!;
             if (actualTx.Type == TransactionType.Buy)
             {
                openLots.Add(new OpenLot
