@@ -176,23 +176,23 @@ public static class TaxLotMatcher
 
        if (action.CostBasisReduction > 0)
        {
-           decimal totalHistoricalUSD = openLots.Sum(l => l.Quantity * l.UnitCost);
+           decimal totalHistoricalCost = openLots.Sum(l => l.Quantity * l.UnitCost);
            if (isCR)
            {
-               excess = Math.Max(0m, action.CostBasisReductionPortfolioCurrency - Math.Max(0m, totalHistoricalUSD));
+               excess = Math.Max(0m, action.CostBasisReductionPortfolioCurrency - Math.Max(0m, totalHistoricalCost));
            }
 
-           decimal totalReductionUSD = action.CostBasisReductionPortfolioCurrency; 
-           if (totalHistoricalUSD > 0)
+           decimal totalReduction = action.CostBasisReductionPortfolioCurrency; 
+           if (totalHistoricalCost > 0)
            {
                foreach (var lot in openLots)
                {
                    if (lot.Quantity <= 0) continue;
-                   decimal lotValueUSD = lot.Quantity * lot.UnitCost;
-                   decimal lotProportionUSD = lotValueUSD / totalHistoricalUSD;
-                   decimal reductionUSD = Math.Min(lotValueUSD, totalReductionUSD * lotProportionUSD);
-                   decimal newLotValueUSD = Math.Max(0m, lotValueUSD - reductionUSD);
-                   lot.UnitCost = newLotValueUSD / lot.Quantity;
+                   decimal lotValue = lot.Quantity * lot.UnitCost;
+                   decimal lotProportion = lotValue / totalHistoricalCost;
+                   decimal reduction = Math.Min(lotValue, totalReduction * lotProportion);
+                   decimal newLotValue = Math.Max(0m, lotValue - reduction);
+                   lot.UnitCost = newLotValue / lot.Quantity;
                }
            }
        }
