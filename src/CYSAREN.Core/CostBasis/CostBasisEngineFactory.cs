@@ -8,12 +8,10 @@ public static class CostBasisEngineFactory
 {
     public static ICostBasisEngine Create(Portfolio portfolio)
     {
-        ICostBasisEngine engine = portfolio.CostBasisMethod switch
+        return portfolio.CostBasisMethod switch
         {
             CostBasisMethod.Fifo => new FifoEngine(),
             _ => new AverageCostEngine()
         };
-
-        return engine;
     }
 }
