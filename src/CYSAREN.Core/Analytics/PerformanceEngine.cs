@@ -14,13 +14,11 @@ public sealed class PerformanceEngine
         ArgumentNullException.ThrowIfNull(portfolio);
         ArgumentNullException.ThrowIfNull(filter);
 
-        var transactions = portfolio.Transactions
+        return portfolio.Transactions
             .Where(t => t.Asset != null && MatchesTransaction(t, filter))
             .OrderBy(t => t.Date)
             .ThenBy(t => t.Id)
             .ToList();
-
-        return transactions;
     }
 
     public static PerformanceResult Calculate(
