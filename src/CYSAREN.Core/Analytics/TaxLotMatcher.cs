@@ -93,18 +93,18 @@ public static class TaxLotMatcher
 
          var openLots = new List<OpenLot>();
 
-         foreach (var tx in timeline)
+         foreach (var timelineEvent in timeline)
          {
-            if (tx.Action != null)
+            if (timelineEvent.Action != null)
             {
-                var applied = ApplyCorporateActionToLots(openLots, tx.Action);
+                var applied = ApplyCorporateActionToLots(openLots, timelineEvent.Action);
                 if (applied > 0)
-                    capitalReturnExcesses?.Add(new CapitalReturnExcess(tx.Action, applied));
+                    capitalReturnExcesses?.Add(new CapitalReturnExcess(timelineEvent.Action, applied));
                 continue;
             }
 
             // It's a Transaction
-            var actualTx = tx.Transaction!;
+            var actualTx = timelineEvent.Transaction!;
             if (actualTx.Type == TransactionType.Buy)
             {
                openLots.Add(new OpenLot
@@ -176,23 +176,23 @@ public static class TaxLotMatcher
 
        if (action.CostBasisReduction > 0)
        {
-           decimal totalHistoricalUSD = openLots.Sum(l => l.Quantity * l.UnitCost);
+           decimal totalHistoricalCost = openLots.Sum(l => l.Quantity * l.UnitCost);
            if (isCR)
            {
-               excess = Math.Max(0m, action.CostBasisReductionPortfolioCurrency - Math.Max(0m, totalHistoricalUSD));
+               excess = Math.Max(0m, action.CostBasisReductionPortfolioCurrency - Math.Max(0m, totalHistoricalCost));
            }
 
-           decimal totalReductionUSD = action.CostBasisReductionPortfolioCurrency; 
-           if (totalHistoricalUSD > 0)
+           decimal totalReduction = action.CostBasisReductionPortfolioCurrency; 
+           if (totalHistoricalCost > 0)
            {
                foreach (var lot in openLots)
                {
                    if (lot.Quantity <= 0) continue;
-                   decimal lotValueUSD = lot.Quantity * lot.UnitCost;
-                   decimal lotProportionUSD = lotValueUSD / totalHistoricalUSD;
-                   decimal reductionUSD = Math.Min(lotValueUSD, totalReductionUSD * lotProportionUSD);
-                   decimal newLotValueUSD = Math.Max(0m, lotValueUSD - reductionUSD);
-                   lot.UnitCost = newLotValueUSD / lot.Quantity;
+                   decimal lotValue = lot.Quantity * lot.UnitCost;
+                   decimal lotProportion = lotValue / totalHistoricalCost;
+                   decimal reduction = Math.Min(lotValue, totalReduction * lotProportion);
+                   decimal newLotValue = Math.Max(0m, lotValue - reduction);
+                   lot.UnitCost = newLotValue / lot.Quantity;
                }
            }
        }
