@@ -54,7 +54,7 @@ public class ChartInfoPanel
         $"Change : {ChangePct:N2}%",
         118);
 
-        void Text(string text,double yy)
+        void Text(string text,double y)
         {
             dc.DrawText(
             new FormattedText(
@@ -66,7 +66,7 @@ public class ChartInfoPanel
             Brushes.White),
             new Point(
             panel.Left+10,
-            yy));
+            y));
         }
     }
 }
