@@ -72,9 +72,6 @@ public class CandleRenderer
         double candleWidth =
             viewport.CandleWidth;
 
-        double spacing =
-            viewport.CandleSpacing;
-
         double total =
             viewport.TotalCandleWidth;
 
