@@ -96,16 +96,16 @@ public static class AssetResolutionService
             }
 
             // Manual price overrides recorded under the placeholder symbol follow the instrument.
-            foreach (var fixOld in portfolio.AssetPriceHistories.Where(history =>
+            foreach (var priceHistory in portfolio.AssetPriceHistories.Where(history =>
                          history.AssetId == oldId || history.Ticker.Equals(oldTicker, StringComparison.OrdinalIgnoreCase)).ToList())
             {
                 if (merged)
                 {
-                    portfolio.AssetPriceHistories.Remove(fixOld);
+                    portfolio.AssetPriceHistories.Remove(priceHistory);
                 }
                 else
                 {
-                    fixOld.Ticker = canonical.Ticker;
+                    priceHistory.Ticker = canonical.Ticker;
                 }
             }
 
