@@ -41,8 +41,8 @@ public sealed class BrokerPersistence
             using var updateResp = _http.Send(update);
             if (updateResp.IsSuccessStatusCode)
             {
-                using var doc = updateResp.Content.ReadAsStream();
-                var rows = JsonSerializer.Deserialize<SupabaseBrokersRow[]>(doc);
+                using var stream = updateResp.Content.ReadAsStream();
+                var rows = JsonSerializer.Deserialize<SupabaseBrokersRow[]>(stream);
                 if (rows is not null && rows.Length > 0)
                     return true;
             }
@@ -79,8 +79,8 @@ public sealed class BrokerPersistence
                 return LoadFromCache(userId);
 
             using var stream = resp.Content.ReadAsStream();
-            var doc = JsonSerializer.Deserialize<SupabaseBrokersRow[]>(stream);
-            var row = doc?.FirstOrDefault();
+            var rows = JsonSerializer.Deserialize<SupabaseBrokersRow[]>(stream);
+            var row = rows?.FirstOrDefault();
             if (row is null)
                 return MigrateCacheToSupabaseIfNeeded(userId, accessToken);
 
