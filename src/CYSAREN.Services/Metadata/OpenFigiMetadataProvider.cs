@@ -136,9 +136,9 @@ public sealed class OpenFigiMetadataProvider : IMetadataProvider
     /// consultado empieza por ES (ISIN español), prioriza el resultado con exchCode
     /// SM/SQ/SN (Bolsa española) frente a la primera venue devuelta.
     /// </summary>
-    private static AssetMetadata? ParseEntry(string queriedValue, JsonElement firstEntry)
+    private static AssetMetadata? ParseEntry(string queriedValue, JsonElement entry)
     {
-        if (!firstEntry.TryGetProperty("data", out var data) || data.GetArrayLength() == 0) return null;
+        if (!entry.TryGetProperty("data", out var data) || data.GetArrayLength() == 0) return null;
 
         var best = data[0];
         if (queriedValue.StartsWith("ES", StringComparison.OrdinalIgnoreCase))
