@@ -147,15 +147,15 @@ public sealed class PortfolioHistoricalReconstructionService
                 continue;
             }
 
-            decimal averageCost = CalculateOpenCost(portfolio, asset.Id, group);
-            totalCost += averageCost;
+            decimal openCost = CalculateOpenCost(portfolio, asset.Id, group);
+            totalCost += openCost;
 
             // Sin cotización (sin ticker o sin histórico), como PerformanceService: el último
             // precio conocido del activo o, sin él, su coste; con histórico que empieza después
             // de la fecha, su primera cotización.
             if (!historyByAsset.TryGetValue(asset.Id, out var priceHistory))
             {
-                marketValue += asset.LastPrice > 0m ? quantity * asset.LastPrice : averageCost;
+                marketValue += asset.LastPrice > 0m ? quantity * asset.LastPrice : openCost;
                 continue;
             }
 
@@ -166,7 +166,7 @@ public sealed class PortfolioHistoricalReconstructionService
 
             if (price is null)
             {
-                marketValue += asset.LastPrice > 0m ? quantity * asset.LastPrice : averageCost;
+                marketValue += asset.LastPrice > 0m ? quantity * asset.LastPrice : openCost;
                 continue;
             }
 
