@@ -328,7 +328,7 @@ public sealed class PortfolioReportService
     private static void BuildModelo720Section(IContainer container, Modelo720Result result, decimal ownershipFraction = 1m)
     {
         decimal scaledTotal = result.TotalValue;
-        bool exceedsThreshold = scaledTotal > 50_000m;
+        bool exceedsThreshold = scaledTotal > Modelo720Calculator.DeclarationThreshold;
 
         container.Column(column =>
         {
@@ -420,7 +420,7 @@ public sealed class PortfolioReportService
     {
         if (entries.Count == 0) return;
         decimal total = entries.Sum(e => e.ValueEur);
-        bool exceeds = total > 50_000m;
+        bool exceeds = total > Modelo720Calculator.DeclarationThreshold;
 
         column.Item().PaddingTop(8).Text(title).FontSize(10).Bold();
         foreach (var entry in entries)
