@@ -56,7 +56,7 @@ public sealed class PortfolioReportService
         // Si se especifica un idioma, los textos del documento usan ese idioma aunque el
         // usuario actual tenga configurado otro. Con null se mantiene el idioma activo.
         using IDisposable? languageScope = language.HasValue
-            ? Settings.LocalizationService.UseLanguage(language.Value) : (IDisposable?)null;
+            ? Settings.LocalizationService.UseLanguage(language.Value) : null;
 
         var lotMatches = Core.Analytics.TaxLotMatcher.Match(fiscalYear.HasValue ? portfolio.Transactions : filteredTransactions, portfolio.CorporateActions);
 
