@@ -327,8 +327,8 @@ public sealed class PortfolioReportService
 
     private static void BuildModelo720Section(IContainer container, Modelo720Result result, decimal ownershipFraction = 1m)
     {
-        decimal scaledTotal = result.TotalValue;
-        bool exceedsThreshold = scaledTotal > Modelo720Calculator.DeclarationThreshold;
+        decimal totalValue = result.TotalValue;
+        bool exceedsThreshold = totalValue > Modelo720Calculator.DeclarationThreshold;
 
         container.Column(column =>
         {
@@ -388,7 +388,7 @@ public sealed class PortfolioReportService
                 }
 
                 column.Item().PaddingTop(10)
-                    .Text(string.Format(Settings.LocalizationService.Instance.T("PortfolioReport.Modelo720.TotalForeignAssets"), $"{scaledTotal:N2}")).Bold().FontSize(11);
+                    .Text(string.Format(Settings.LocalizationService.Instance.T("PortfolioReport.Modelo720.TotalForeignAssets"), $"{totalValue:N2}")).Bold().FontSize(11);
 
                 column.Item().Text(exceedsThreshold
                         ? Settings.LocalizationService.Instance.T("PortfolioReport.Modelo720.ExceedsThresholdNote")
