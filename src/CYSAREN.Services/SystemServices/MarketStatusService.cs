@@ -2,7 +2,7 @@ using System;
 
 namespace CYSAREN.Services.SystemServices;
 
-/// <summary>Estado del mercado de cotizaciones (BME en MVP — un solo mercado).</summary>
+/// <summary>Estado del mercado de cotizaciones (BME — un solo mercado).</summary>
 public sealed class MarketStatusService
 {
     private static readonly MarketStatusService _instance = new();
