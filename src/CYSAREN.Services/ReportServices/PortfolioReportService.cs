@@ -56,7 +56,7 @@ public sealed class PortfolioReportService
         // Si se especifica un idioma, los textos del documento usan ese idioma aunque el
         // usuario actual tenga configurado otro. Con null se mantiene el idioma activo.
         using IDisposable? languageScope = language.HasValue
-            ? Settings.LocalizationService.UseLanguage(language.Value) : (IDisposable?)null;
+            ? Settings.LocalizationService.UseLanguage(language.Value) : null;
 
         var lotMatches = Core.Analytics.TaxLotMatcher.Match(fiscalYear.HasValue ? portfolio.Transactions : filteredTransactions, portfolio.CorporateActions);
 
@@ -327,8 +327,8 @@ public sealed class PortfolioReportService
 
     private static void BuildModelo720Section(IContainer container, Modelo720Result result, decimal ownershipFraction = 1m)
     {
-        decimal scaledTotal = result.TotalValue;
-        bool exceedsThreshold = scaledTotal > 50_000m;
+        decimal totalValue = result.TotalValue;
+        bool exceedsThreshold = totalValue > Modelo720Calculator.DeclarationThreshold;
 
         container.Column(column =>
         {
@@ -388,7 +388,7 @@ public sealed class PortfolioReportService
                 }
 
                 column.Item().PaddingTop(10)
-                    .Text(string.Format(Settings.LocalizationService.Instance.T("PortfolioReport.Modelo720.TotalForeignAssets"), $"{scaledTotal:N2}")).Bold().FontSize(11);
+                    .Text(string.Format(Settings.LocalizationService.Instance.T("PortfolioReport.Modelo720.TotalForeignAssets"), $"{totalValue:N2}")).Bold().FontSize(11);
 
                 column.Item().Text(exceedsThreshold
                         ? Settings.LocalizationService.Instance.T("PortfolioReport.Modelo720.ExceedsThresholdNote")
@@ -420,7 +420,7 @@ public sealed class PortfolioReportService
     {
         if (entries.Count == 0) return;
         decimal total = entries.Sum(e => e.ValueEur);
-        bool exceeds = total > 50_000m;
+        bool exceeds = total > Modelo720Calculator.DeclarationThreshold;
 
         column.Item().PaddingTop(8).Text(title).FontSize(10).Bold();
         foreach (var entry in entries)
