@@ -942,7 +942,7 @@ public sealed class AssetAiAnalysisService
         {
             // Si Tavily falla (clave inválida, cuota agotada, red...), no tiene
             // sentido abortar el análisis completo — el modelo se apoya igual en
-            // google_search grounding (ver AiTextClient.GenerateWithSearchAsync).
+            // google_search grounding (ver AiTextClient.GenerateAsync con useSearchGrounding).
             return $"(No se pudo obtener contexto web de Tavily: {ex.Message})";
         }
     }
