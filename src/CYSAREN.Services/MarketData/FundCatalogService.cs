@@ -245,11 +245,11 @@ public sealed class FundCatalogService
         var curatedWithHistory = rows.Count(r => curatedTickers.Contains(r.Ticker));
         var newlyResolved = rows.Count - curatedWithHistory;
 
-        var stored_rows = stored
+        var storedRows = stored
             .Where(e => e.ReturnYtd is not null || e.Return6M is not null || e.Return1Y is not null || e.ReturnFull is not null)
             .Select(e => e.ToRankingRow())
             .ToList();
-        rows.AddRange(stored_rows);
+        rows.AddRange(storedRows);
 
         return new FundMarketRankingResult
         {
@@ -257,7 +257,7 @@ public sealed class FundCatalogService
             CuratedTotal = curated.Count,
             CuratedWithHistory = curatedWithHistory,
             CatalogTotal = discovered.Count,
-            CatalogWithHistory = newlyResolved + stored_rows.Count,
+            CatalogWithHistory = newlyResolved + storedRows.Count,
             CatalogAvailable = catalogAvailable
         };
     }
