@@ -305,8 +305,7 @@ public static class TechnicalIndicatorCalculator
         var result = new decimal?[count];
         for (var i = period - 1; i < count; i++)
         {
-            decimal sum;
-            sum = default;
+            decimal sum = default;
             var allPresent = true;
             for (var j = i - period + 1; j <= i; j++)
             {
@@ -465,8 +464,7 @@ public static class TechnicalIndicatorCalculator
             return null;
         }
 
-        decimal sum;
-        sum = default;
+        decimal sum = default;
         for (var i = index - period + 1; i <= index; i++)
         {
             sum += ordered[i].Close;
