@@ -336,8 +336,7 @@ public static class TechnicalIndicatorCalculator
         var denominator = (decimal)(period * (period + 1)) / 2m;
         for (var i = period - 1; i < count; i++)
         {
-            decimal weighted;
-            weighted = default;
+            decimal weighted = default;
             var allPresent = true;
             for (var offset = 1; offset <= period; offset++)
             {
@@ -373,8 +372,7 @@ public static class TechnicalIndicatorCalculator
                 continue;
             }
 
-            decimal sumSquaredDiff;
-            sumSquaredDiff = default;
+            decimal sumSquaredDiff = default;
             var allPresent = true;
             for (var j = i - period + 1; j <= i; j++)
             {
